@@ -1,0 +1,9 @@
+using Kingshop.Api.Central;
+
+namespace Kingshop.Api
+{
+    public static class CommonGlobal
+    {
+        public static AccessToken CentralAccessToken { get; set; }
+    }
+}

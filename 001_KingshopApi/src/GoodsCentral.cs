@@ -5,7 +5,6 @@ using Kingshop.Entity;
 using Kingshop.IApi;
 using Newtonsoft.Json;
 using Torvoza.Kingshop.Commons;
-using Torvoza.Kingshop.Dal.KSCommon;
 using System;
 using System.Collections.Generic;
 using System.Data;

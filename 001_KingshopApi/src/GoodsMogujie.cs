@@ -8,7 +8,6 @@ using Newtonsoft.Json.Linq;
 using Torvoza.Core;
 using Torvoza.Json;
 
-using Kingshop.Common;
 using Kingshop.Entity;
 using Kingshop.Dal;
 using Kingshop.Api.Mogujie;

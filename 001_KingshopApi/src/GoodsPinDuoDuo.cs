@@ -3,6 +3,7 @@ using System.Data;
 using Kingshop.Dal;
 using Torvoza.Kingshop.Commons;
 using Kingshop.Entity;
+using CommonExtend;
 using Torvoza.Core;
 using Kingshop.Api.PinDuoDuo;
 using Kingshop.IApi;

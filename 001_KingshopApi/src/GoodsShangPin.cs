@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 
-using Kingshop.Common;
 using Kingshop.Entity;
 using Kingshop.Dal;
 using Kingshop.IApi;

@@ -3,7 +3,6 @@ using System.Data;
 
 using Torvoza.Json;
 
-using Kingshop.Common;
 using Kingshop.Entity;
 using Kingshop.Dal;
 using Kingshop.Api.Suning;

@@ -6,7 +6,6 @@ using Kingshop.Api.Alibaba;
 using Kingshop.Dal;
 using Kingshop.Entity;
 using Kingshop.IApi;
-using Torvoza.Core;
 
 namespace Kingshop.Api
 {

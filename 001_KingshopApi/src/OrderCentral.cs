@@ -4,6 +4,7 @@ using Kingshop.Entity;
 using Kingshop.IApi;
 using Newtonsoft.Json;
 using Torvoza.Core;
+using ConvertService = Torvoza.Core.ConvertService;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Web;
 using Kingshop.Dal;
 using Kingshop.Entity;
+using KS2_EOrderDownloadLog = Kingshop.Entity.KS2_EOrderDownloadLog;
 using Kingshop.IApi;
 using Torvoza.Core;
 using CommonExtend;

@@ -1,6 +1,6 @@
 using Kingshop.Dal;
-using Kingshop.Dal.OnlineGoods;
 using Kingshop.Entity;
+using KS2_EOrderDownloadLog = Kingshop.Entity.KS2_EOrderDownloadLog;
 using Kingshop.IApi;
 using CommonExtend;
 using Newtonsoft.Json;

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Text;
 using Kingshop.IApi;
 using Kingshop.Entity;
+using KS2_EOrderDownloadLog = Kingshop.Entity.KS2_EOrderDownloadLog;
 using Kingshop.Api.JuMei;
 using Torvoza.Core;
-using Kingshop.Entity.Parameter;
 using Kingshop.Dal;
 namespace Kingshop.Api
 {

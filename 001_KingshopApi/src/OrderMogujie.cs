@@ -4,6 +4,7 @@ using System.Text;
 using Kingshop.Api.Mogujie;
 using Kingshop.Dal;
 using Kingshop.Entity;
+using KS2_EOrderDownloadLog = Kingshop.Entity.KS2_EOrderDownloadLog;
 using Torvoza.Core;
 using CommonExtend;
 using Newtonsoft.Json;

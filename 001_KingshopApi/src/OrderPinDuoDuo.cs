@@ -2,6 +2,7 @@ using CommonExtend;
 using Kingshop.Api.PinDuoDuo;
 using Kingshop.Dal;
 using Kingshop.Entity;
+using KS2_EOrderDownloadLog = Kingshop.Entity.KS2_EOrderDownloadLog;
 using Kingshop.IApi;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Kingshop.Entity;
 using Kingshop.Dal;
 using Torvoza.Kingshop.Commons;
-using Kingshop.Dal.B2B;
 using CommonExtend;
 using Torvoza.Kingshop.Commons.Entity.OnlineOrder;
 using System.Linq;

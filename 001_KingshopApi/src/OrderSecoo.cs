@@ -5,6 +5,7 @@ using System.Text;
 using System.Data;
 using CommonExtend;
 using Kingshop.Entity;
+using KS2_EOrderDownloadLog = Kingshop.Entity.KS2_EOrderDownloadLog;
 using Kingshop.Dal;
 using Kingshop.Api.Secoo;
 using Torvoza.Core;

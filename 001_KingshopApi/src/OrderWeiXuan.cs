@@ -5,10 +5,10 @@ namespace Kingshop.Api
     using Torvoza.Kingshop.Commons;
     using Kingshop.Dal;
     using Kingshop.Entity;
+    using KS2_EOrderDownloadLog = Kingshop.Entity.KS2_EOrderDownloadLog;
     using Kingshop.IApi;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
-    using Torvoza.Core;
     using System;
     using System.Collections.Generic;
     using System.Text;

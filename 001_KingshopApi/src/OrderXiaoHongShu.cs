@@ -2,6 +2,7 @@ using CommonExtend;
 using Kingshop.Api.XiaoHongShu;
 using Kingshop.Dal;
 using Kingshop.Entity;
+using KS2_EOrderDownloadLog = Kingshop.Entity.KS2_EOrderDownloadLog;
 using Kingshop.IApi;
 using Kingshop.Safe.Controller;
 using ConvertService = Torvoza.Core.ConvertService;

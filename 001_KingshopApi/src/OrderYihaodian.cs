@@ -5,6 +5,7 @@ using CommonExtend;
 using Kingshop.Api.Yihaodian;
 using Kingshop.Dal;
 using Kingshop.Entity;
+using KS2_EOrderDownloadLog = Kingshop.Entity.KS2_EOrderDownloadLog;
 using Kingshop.IApi;
 using System.Linq;
 
@@ -19,7 +20,7 @@ namespace Kingshop.Api
     public class OrderYihaodian : IOrder
     {
         private readonly KSCustomerEx _ksCustomerEx;
-        private readonly KS2_RetailOrderDownloadLog _dalKS2_RetailOrderDownloadLog = new KS2_RetailOrderDownloadLog();
+        private readonly Kingshop.Dal.KS2_RetailOrderDownloadLog _dalKS2_RetailOrderDownloadLog = new Kingshop.Dal.KS2_RetailOrderDownloadLog();
         private readonly ApiClient _apiClient;
         private readonly OrderProcessYihaodian _orderProcess;
         protected readonly KS2_RetailOrderStatusLog _dalKS2_RetailOrderStatusLog = new KS2_RetailOrderStatusLog();
@@ -72,7 +73,7 @@ namespace Kingshop.Api
         {
             string onceSign = Utils.NewGuid();
             var ar = new ApiResult();
-            var kdo = new KS2_RetailOrderDownloadLog
+            var kdo = new Kingshop.Entity.KS2_RetailOrderDownloadLog
                           {
                               GUID = onceSign,
                               KSCustomer_ID = _ksCustomerEx.KSCustomer_ID,

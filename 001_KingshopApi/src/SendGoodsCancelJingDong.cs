@@ -4,7 +4,6 @@ using Kingshop.Dal;
 using Kingshop.Entity;
 using Kingshop.IApi;
 using Newtonsoft.Json;
-using Torvoza.Core;
 using Torvoza.Kingshop.Commons;
 using CommonExtend;
 using System;

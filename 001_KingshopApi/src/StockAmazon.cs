@@ -5,7 +5,6 @@ using Kingshop.Entity;
 using Kingshop.IApi;
 using Kingshop.Api.Amazon;
 using CommonExtend;
-using Torvoza.Kingshop.Dal.KSCustomer;
 
 namespace Kingshop.Api
 {

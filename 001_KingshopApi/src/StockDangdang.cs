@@ -7,7 +7,6 @@ using Kingshop.IApi;
 using Kingshop.Api.Dangdang;
 using CommonExtend;
 using System.Xml;
-using Torvoza.Kingshop.Dal.KSCustomer;
 
 namespace Kingshop.Api
 {

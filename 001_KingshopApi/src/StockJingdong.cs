@@ -2,6 +2,7 @@ using CommonExtend;
 using Kingshop.Api.Jingdong;
 using Kingshop.Dal;
 using Kingshop.Entity;
+using KS2_StockLog = Kingshop.Entity.KS2_StockLog;
 using Kingshop.IApi;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -6,6 +6,7 @@ using System.Text;
 using Kingshop.Api.KaoLa;
 using Kingshop.Dal;
 using Kingshop.Entity;
+using KS2_StockLog = Kingshop.Entity.KS2_StockLog;
 using CommonExtend;
 using Torvoza.Kingshop.Commons;
 

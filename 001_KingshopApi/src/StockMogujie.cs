@@ -3,13 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Kingshop.Api.Mogujie;
-using Torvoza.Core;
 using Kingshop.Entity;
+using KS2_StockLog = Kingshop.Entity.KS2_StockLog;
 using System.Data;
 using Kingshop.Dal;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Torvoza.Kingshop.Dal.KSCommon;
 using CommonExtend;
 using Newtonsoft.Json.Serialization;
 

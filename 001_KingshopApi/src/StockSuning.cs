@@ -5,6 +5,7 @@ using System.Text;
 using System.Linq;
 using Kingshop.IApi;
 using Kingshop.Entity;
+using KS2_StockLog = Kingshop.Entity.KS2_StockLog;
 using CommonExtend;
 using Kingshop.Api.Suning;
 using Kingshop.Dal;

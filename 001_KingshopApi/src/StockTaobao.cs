@@ -7,6 +7,7 @@ using Top.Api.Response;
 using Kingshop.Api.Taobao;
 using System.IO;
 using Kingshop.Entity;
+using KS2_StockLog = Kingshop.Entity.KS2_StockLog;
 using CommonExtend;
 using System.Data;
 using Top.Api.Parser;

@@ -8,6 +8,7 @@ using CommonExtend;
 using Kingshop.Api.VIPOXO;
 using Kingshop.Dal;
 using Kingshop.Entity;
+using KS2_StockLog = Kingshop.Entity.KS2_StockLog;
 using Kingshop.IApi;
 using Torvoza.Core;
 using ConvertService = Torvoza.Core.ConvertService;

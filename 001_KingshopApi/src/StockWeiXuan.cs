@@ -6,10 +6,10 @@ using System.Linq;
 
 using Kingshop.IApi;
 using Kingshop.Entity;
+using KS2_StockLog = Kingshop.Entity.KS2_StockLog;
 using Kingshop.Dal;
 using Kingshop.Api.WeiXuan;
 
-using Torvoza.Core;
 using CommonExtend;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -7,6 +7,7 @@ using CommonExtend;
 using Kingshop.Api.Yihaodian;
 using Kingshop.Dal;
 using Kingshop.Entity;
+using KS2_StockLog = Kingshop.Entity.KS2_StockLog;
 using Kingshop.IApi;
 
 namespace Kingshop.Api

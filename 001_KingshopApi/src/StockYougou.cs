@@ -1,5 +1,6 @@
 using Kingshop.Dal;
 using Kingshop.Entity;
+using KS2_StockLog = Kingshop.Entity.KS2_StockLog;
 using Kingshop.IApi;
 using System;
 using System.Collections.Generic;

@@ -159,7 +159,7 @@ namespace Kingshop.Dal
         public static bool IsTheSameAccountCustomerID(string warehouse_No, string customer_ID)
         {
             DataSet dsW = Kingshop.Tool.Tool.GetTableData("Warehouse", "AccountCustomer_ID", "AND Warehouse_no = '" + EscapeSqlValue(warehouse_No) + "'", true);
-            DataSet dsC = Kingshop.Tool.Tool.GetTableData("Customer", "AccountCustomer_ID,Mathod", "Customer_ID = '" + EscapeSqlValue(customer_ID) + "'", true);
+            DataSet dsC = Kingshop.Tool.Tool.GetTableData("Customer", "AccountCustomer_ID,Mathod", "AND Customer_ID = '" + EscapeSqlValue(customer_ID) + "'", true);
 
             DataTable dt = dsW.Tables[0];
             DataTable dtC = dsC.Tables[0];

@@ -11,7 +11,6 @@ using Kingshop.Tool;
 using System.Data.SqlClient;
 using CommonExtend;
 using DatabaseExtend;
-using Microsoft.Practices.EnterpriseLibrary.Data;
 using Torvoza.Kingshop.Commons;
 
 

@@ -2439,7 +2439,7 @@ namespace Kingshop.Dal
 
                 // The cancellation uses its own database object rather than the connection here,
                 // so it is not part of the caller's work on this connection.
-                Microsoft.Practices.EnterpriseLibrary.Data.Database databaseNEW = Torvoza.Core.DatabaseService.NewDatabase();
+                Microsoft.Practices.EnterpriseLibrary.Data.Database databaseNEW = DatabaseService.NewDatabase();
 
                 foreach (DataRow dr in dtRenoticeApply.Rows)
                 {

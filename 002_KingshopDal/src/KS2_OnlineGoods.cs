@@ -9,7 +9,6 @@ using DatabaseExtend;
 using Kingshop.Entity;
 using Kingshop.Dal;
 using CommonExtend;
-using Kingshop.Dal.Options;
 using Torvoza.Kingshop.Commons;
 using Torvoza.Kingshop.NewDal;
 using Newtonsoft.Json;

@@ -220,6 +220,11 @@ namespace Kingshop.Dal
             }
         }
 
+        public static string GetOptionsDataStatic(string Name)
+        {
+            return new KS2_Options().GetOptionsData(Name);
+        }
+
         #region 保存参数
         /// <summary>
         /// 保存参数

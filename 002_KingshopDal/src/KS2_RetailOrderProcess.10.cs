@@ -6,7 +6,6 @@ using DatabaseExtend;
 using System.Text;
 using System.Data.SqlClient;
 using Kingshop.Entity;
-using Kingshop.Safe.Controller;
 using Torvoza.Kingshop.Commons;
 using CommonExtend;
 using Kingshop.Tool;
@@ -15,8 +14,6 @@ namespace Kingshop.Dal
 {
     public partial class KS2_RetailOrderProcess
     {
-        private Kingshop.Dal.Interface.IAutoPostSortingQuery iAutoPostSortingQuery;
-        private readonly KS2_Options _dalKS2_Options;
         //插入零售订单日志
         public void RetailOrderRemarkLog(DbConnection conn, DbTransaction tran, string RetailOrderID, string Remark, string UserNo, int logType,string AssociatedOrder)
         {

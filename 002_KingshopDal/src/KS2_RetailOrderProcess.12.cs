@@ -7,12 +7,11 @@ using System.Threading;
 using System.Data;
 using Kingshop.Entity;
 using Torvoza.Core;
+using ConvertService = Torvoza.Core.ConvertService;
 using CommonExtend;
-using Kingshop.Entity.KS2_RetailOrderProcessEntityList;
 using DatabaseExtend;
 using Newtonsoft.Json;
 using Kingshop.Tool;
-using Kingshop.Dal.Options;
 using Kingshop.Dal.Interface;
 
 namespace Kingshop.Dal

@@ -6,21 +6,13 @@ using System.Data.Common;
 using System.Data;
 using CommonExtend;
 using DatabaseExtend;
-using Kingshop.Dal.Options;
 using Kingshop.Tool;
 using Torvoza.Kingshop.Commons;
-using Kingshop.Dal.Interface;
 using Kingshop.Entity;
 using Newtonsoft.Json.Linq;
-using Kingshop.Safe.Controller;
 using System.Threading;
-using Torvoza.Kingshop.Dal.GoodsChild;
-using Torvoza.Kingshop.Dal.DeliverySplit;
 using Newtonsoft.Json;
-using Torvoza.Kingshop.Dal.RetailOrderDelivery;
-using Torvoza.Kingshop.Dal.RetailOrder;
 using System.Data.SqlClient;
-using Torvoza.Kingshop.Dal.RetailOrderProcess;
 
 namespace Kingshop.Dal
 {

@@ -5,19 +5,11 @@ using System.Text;
 using CommonExtend;
 using DatabaseExtend;
 using Kingshop.Entity;
-using Kingshop.Entity.EntityInterface;
 using Kingshop.Tool;
 using System;
 using Torvoza.Kingshop.Commons;
-using Kingshop.Safe.Controller;
-using Torvoza.Sms.Entity;
-using Kingshop.Dal.Options;
-using Torvoza.Sms;
-using Torvoza.Kingshop.Dal.DeliverySplit;
-using Torvoza.Kingshop.Dal.RetailOrder;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Kingshop.Entity.OutBound;
 
 namespace Kingshop.Dal
 {

@@ -8,7 +8,7 @@ using Kingshop.Tool;
 
 namespace Kingshop.Dal
 {
-    public class KS2_RetailOrderProcess
+    public partial class KS2_RetailOrderProcess
     {
         #region 保存拆单条码信息
         /// <summary>

@@ -10,7 +10,7 @@ using Kingshop.Tool;
 
 namespace Kingshop.Dal
 {
-    public class KS2_RetailOrderProcess
+    public partial class KS2_RetailOrderProcess
     {
         /// <summary>
         /// 匹配待寻仓并确定

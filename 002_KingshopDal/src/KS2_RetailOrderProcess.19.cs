@@ -10,7 +10,6 @@ namespace Kingshop.Dal
 {
     public partial class KS2_RetailOrderProcess
     {
-        PluginManager.PluginManager plugin;
 
 
         /// <summary>

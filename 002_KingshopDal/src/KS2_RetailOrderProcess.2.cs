@@ -6,22 +6,13 @@ using System.Text;
 using CommonExtend;
 using DatabaseExtend;
 using Kingshop.Entity;
-using Torvoza.Sms;
 using Torvoza.Kingshop.Commons;
 using Torvoza.Core;
 using Newtonsoft.Json.Linq;
-using Torvoza.Kingshop.Dal.RetailOrder.GoodsChild;
-using Torvoza.Kingshop.Dal.RetailOrder;
-using Torvoza.Kingshop.Dal.RetailOrder.DeliverySplit;
-using Torvoza.Kingshop.Dal.RetailOrder.RetailOrderDelivery;
 using Kingshop.Tool;
 using Newtonsoft.Json;
-using Torvoza.Kingshop.Dal.RetailOrder.RetailOrderProcess;
-using Kingshop.Dal.Options;
-using Torvoza.Kingshop.Dal.RetailOrder.KSCommon;
 using Kingshop.Dal.Interface;
 using PluginManager;
-using Kingshop.Safe.Controller;
 
 namespace Kingshop.Dal
 {

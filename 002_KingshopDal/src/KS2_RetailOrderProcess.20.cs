@@ -5,15 +5,11 @@ using System.Text;
 using System.Data;
 using System.Data.Common;
 using DatabaseExtend;
-using Kingshop.Dal.Interface;
-using Torvoza.Kingshop.Commons.Entity;
 using Kingshop.Entity;
 using CommonExtend;
 using Kingshop.Tool;
-using Kingshop.Safe.Controller;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Kingshop.Dal.Options;
 
 namespace Kingshop.Dal
 {

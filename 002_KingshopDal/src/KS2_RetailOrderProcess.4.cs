@@ -5,16 +5,8 @@ using System.Linq;
 using System.Text;
 using DatabaseExtend;
 using Kingshop.Entity;
-using Kingshop.Entity.DataKSV;
-using Kingshop.OperatorManageDal;
-using ksv.Kingshop.OperatorManageDal;
 using Newtonsoft.Json;
 using Torvoza.Kingshop.Commons;
-using Torvoza.Kingshop.Commons.JSON;
-using Torvoza.Kingshop.Dal.RetailOrder.Dal;
-using Torvoza.Kingshop.Dal.RetailOrderDelivery;
-using KSV.Safe.Control.DAL.Controller;
-using KS.RetailOrderProcess.Dal;
 using CommonExtend;
 
 namespace Kingshop.Dal

@@ -14,7 +14,6 @@ using Kingshop.Tool;
 using Kingshop.Safe.Controller;
 
 using Newtonsoft.Json;
-using Kingshop.Entity.JsonEntity;
 
 namespace Kingshop.Dal
 {
@@ -156,7 +155,7 @@ namespace Kingshop.Dal
                             // A clustered index on RetailOrderID supports the join to
                             // CustomerVIP.VIP in the UPDATE below, which covers up to 50000 rows
                             // at a time.
-                            Tool.Tool.CreateClusteredIndex(db, conn, sb, tempTable, "RetailOrderID");
+                            Tool.CreateClusteredIndex(db, conn, sb, tempTable, "RetailOrderID");
 
                             sb.Clear();
                             sb.AppendLine(" UPDATE A");
@@ -177,7 +176,7 @@ namespace Kingshop.Dal
                             // The DataTable and the temp table are released every page. This
                             // bounds memory and tempdb use to one page at a time.
                             dtVIP.Dispose();
-                            Tool.Tool.DropTable(db, conn, tempTable);
+                            Tool.DropTable(db, conn, tempTable);
                             forCount++;
                         }
                     }
@@ -243,7 +242,7 @@ namespace Kingshop.Dal
                             // SQL.
                             VIPMarketPlaceSafeController.EncryptReceiverInfo(sessionKey, dtVIP);
                             string tempTable = DatabaseService.DataTableToSqlTmpTable(db, conn, dtVIP);
-                            Tool.Tool.CreateClusteredIndex(db, conn, sb, tempTable, "RetailOrderID");
+                            Tool.CreateClusteredIndex(db, conn, sb, tempTable, "RetailOrderID");
 
                             sb.Clear();
                             sb.AppendLine(" UPDATE A");
@@ -260,7 +259,7 @@ namespace Kingshop.Dal
                             }
 
                             dtVIP.Dispose();
-                            Tool.Tool.DropTable(db, conn, tempTable);
+                            Tool.DropTable(db, conn, tempTable);
                             forCount++;
                         }
                     }
@@ -338,7 +337,7 @@ namespace Kingshop.Dal
                             // have passed for this page.
                             TaoBaoSafeController.EncryptReceiverInfo(sessionKey, dtVIP);
                             string tempTable = DatabaseService.DataTableToSqlTmpTable(db, conn, dtVIP);
-                            Tool.Tool.CreateClusteredIndex(db, conn, sb, tempTable, "RetailOrderID");
+                            Tool.CreateClusteredIndex(db, conn, sb, tempTable, "RetailOrderID");
 
                             sb.Clear();
                             sb.AppendLine(" UPDATE A");
@@ -355,7 +354,7 @@ namespace Kingshop.Dal
                             }
 
                             dtVIP.Dispose();
-                            Tool.Tool.DropTable(db, conn, tempTable);
+                            Tool.DropTable(db, conn, tempTable);
                             forCount++;
                         }
                     }
@@ -475,7 +474,7 @@ namespace Kingshop.Dal
                 // expiry check comes before it.
                 XiaoDianSafeController.CalculateStringIndex(ksCustomer_ID, dtVIP);
                 string tempTable = DatabaseService.DataTableToSqlTmpTable(db, conn, dtVIP);
-                Tool.Tool.CreateClusteredIndex(db, conn, sb, tempTable, "RetailOrderID");
+                Tool.CreateClusteredIndex(db, conn, sb, tempTable, "RetailOrderID");
 
                 sb.Clear();
                 sb.AppendLine(" UPDATE A");
@@ -492,7 +491,7 @@ namespace Kingshop.Dal
                 }
 
                 dtVIP.Dispose();
-                Tool.Tool.DropTable(db, conn, tempTable);
+                Tool.DropTable(db, conn, tempTable);
                 forCount++;
             }
         }
@@ -552,7 +551,7 @@ namespace Kingshop.Dal
                 // copy.
                 YouZanSafeController.CalculateStringIndex(ksCustomer_ID, dtVIP);
                 string tempTable = DatabaseService.DataTableToSqlTmpTable(db, conn, dtVIP);
-                Tool.Tool.CreateClusteredIndex(db, conn, sb, tempTable, "RetailOrderID");
+                Tool.CreateClusteredIndex(db, conn, sb, tempTable, "RetailOrderID");
 
                 sb.Clear();
                 sb.AppendLine(" UPDATE A");
@@ -569,7 +568,7 @@ namespace Kingshop.Dal
                 }
 
                 dtVIP.Dispose();
-                Tool.Tool.DropTable(db, conn, tempTable);
+                Tool.DropTable(db, conn, tempTable);
                 forCount++;
             }
         }
@@ -627,7 +626,7 @@ namespace Kingshop.Dal
                 }
                 KuaiShouSafeController.CalculateStringIndex(ksCustomer_ID, dtVIP);
                 string tempTable = DatabaseService.DataTableToSqlTmpTable(db, conn, dtVIP);
-                Tool.Tool.CreateClusteredIndex(db, conn, sb, tempTable, "RetailOrderID");
+                Tool.CreateClusteredIndex(db, conn, sb, tempTable, "RetailOrderID");
 
                 sb.Clear();
                 sb.AppendLine(" UPDATE A");
@@ -644,7 +643,7 @@ namespace Kingshop.Dal
                 }
 
                 dtVIP.Dispose();
-                Tool.Tool.DropTable(db, conn, tempTable);
+                Tool.DropTable(db, conn, tempTable);
                 forCount++;
             }
         }
@@ -702,7 +701,7 @@ namespace Kingshop.Dal
                 }
                 YunMallSafeController.EncryptReceiverInfo(ksCustomer_ID, dtVIP);
                 string tempTable = DatabaseService.DataTableToSqlTmpTable(db, conn, dtVIP);
-                Tool.Tool.CreateClusteredIndex(db, conn, sb, tempTable, "RetailOrderID");
+                Tool.CreateClusteredIndex(db, conn, sb, tempTable, "RetailOrderID");
 
                 sb.Clear();
                 sb.AppendLine(" UPDATE A");
@@ -719,7 +718,7 @@ namespace Kingshop.Dal
                 }
 
                 dtVIP.Dispose();
-                Tool.Tool.DropTable(db, conn, tempTable);
+                Tool.DropTable(db, conn, tempTable);
                 forCount++;
             }
         }
@@ -801,7 +800,7 @@ namespace Kingshop.Dal
                 }
                 XiaoHongShuSafeController.CalculateStringIndex(ksCustomer_Ex, dtVIP);
                 string tempTable = DatabaseService.DataTableToSqlTmpTable(db, conn, dtVIP);
-                Tool.Tool.CreateClusteredIndex(db, conn, sb, tempTable, "RetailOrderID");
+                Tool.CreateClusteredIndex(db, conn, sb, tempTable, "RetailOrderID");
 
                 sb.Clear();
                 sb.AppendLine(" UPDATE A");
@@ -818,7 +817,7 @@ namespace Kingshop.Dal
                 }
 
                 dtVIP.Dispose();
-                Tool.Tool.DropTable(db, conn, tempTable);
+                Tool.DropTable(db, conn, tempTable);
                 forCount++;
             }
         }

@@ -13,8 +13,6 @@ using Kingshop.Tool;
 using Kingshop.Safe.Controller;
 using System.Security.Cryptography;
 using Newtonsoft.Json;
-using Torvoza.Kingshop.Dal.RetailOrderProcess;
-using Torvoza.Kingshop.Dal.DeliverySplit;
 using CommonExtend.EnumItems;
 
 namespace Kingshop.Dal
@@ -94,7 +92,7 @@ namespace Kingshop.Dal
                 AiKuCunSafeController.CalculateStringIndex(ksCustomer, "AKC", dt);
 
                 var tmpId = db.DataTableToSqlTmpTable(conn, dt);
-                Tool.Tool.CreateClusteredIndex(db, conn, sb, tmpId, "RetailOrderID");
+                Tool.CreateClusteredIndex(db, conn, sb, tmpId, "RetailOrderID");
 
                 sb.Clear();
                 sb.AppendLine(" UPDATE A");
@@ -111,7 +109,7 @@ namespace Kingshop.Dal
                 }
 
                 dt.Dispose();
-                Tool.Tool.DropTable(db, conn, tmpId);
+                Tool.DropTable(db, conn, tmpId);
             }
         }
 
@@ -261,7 +259,7 @@ namespace Kingshop.Dal
                             DrNew["MobileTelPDDIndex"] = dr["ReceiverMobileStringIndex"];
                             dt_CustomerVIP.Rows.Add(DrNew);
 
-                            lstTask.Add(Tool.Task.AddTask(db, conn, trans, "member", vipID, Tool.Task.TaskType.Default));
+                            lstTask.Add(Task.AddTask(db, conn, trans, "member", vipID, Task.TaskType.Default));
                         }
                         conn.SqlBulkCopyToTable(trans, dt_CustomerVIP);
 
@@ -269,7 +267,7 @@ namespace Kingshop.Dal
 
                         foreach (int taskID in lstTask)
                         {
-                            Tool.Task.ExecuteTask(taskID);
+                            Task.ExecuteTask(taskID);
                         }
                         break;
                 }

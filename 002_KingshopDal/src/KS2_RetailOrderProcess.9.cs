@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using DatabaseExtend;
 using Torvoza.Kingshop.Commons;
-using Kingshop.Safe.Controller;
 
 namespace Kingshop.Dal
 {

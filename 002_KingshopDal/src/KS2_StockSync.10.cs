@@ -14,7 +14,7 @@ namespace Kingshop.Dal
     /// <summary>
     /// 同步库存工具类
     /// </summary>
-    public class KS2_StockSync
+    public partial class KS2_StockSync
     {
         #region 变量定义
 

@@ -8,7 +8,6 @@ using Kingshop.Entity;
 using CommonExtend;
 using Kingshop.Dal.Interface;
 using System.Text;
-using Torvoza.Kingshop.Dal.KSCommon;
 
 namespace Kingshop.Dal
 {

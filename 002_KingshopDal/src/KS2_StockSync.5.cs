@@ -7,9 +7,7 @@ using System.Data.Common;
 
 using DatabaseExtend;
 using CommonExtend;
-using Torvoza.Sms;
 using Kingshop.Entity;
-using Kingshop.Dal.Options;
 
 namespace Kingshop.Dal
 {

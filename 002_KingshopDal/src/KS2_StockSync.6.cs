@@ -13,7 +13,7 @@ namespace Kingshop.Dal
     /// connection and StringBuilder, build work tables named by DatabaseService.NewTempTableName,
     /// and return the result table's name for the caller to read and drop.
     /// </summary>
-    public class KS2_StockSync
+    public partial class KS2_StockSync
     {
         #region AM上架下架处理
         /// <summary>

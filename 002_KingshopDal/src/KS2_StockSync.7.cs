@@ -6,7 +6,6 @@ using Torvoza.Kingshop.Commons;
 using System.Data;
 using CommonExtend;
 using System.Data.Common;
-using Kingshop.Dal.Base;
 using Kingshop.Dal.Interface;
 using Kingshop.Entity;
 using PluginManager;

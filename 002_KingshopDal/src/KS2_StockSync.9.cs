@@ -7,8 +7,6 @@ using DatabaseExtend;
 using CommonExtend;
 using System.Data.SqlClient;
 using Kingshop.Entity;
-using Torvoza.Kingshop.Dal.RetailOrder;
-using Torvoza.Kingshop.Dal.RetailOrderProcess;
 using Kingshop.Tool;
 
 namespace Kingshop.Dal

@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Kingshop.Entity;
-using Torvoza.Core;
 using Kingshop.IApi;
 using Kingshop.Dal;
 using Torvoza.Kingshop.Commons;

@@ -1,6 +1,4 @@
 using CommonExtend;
-using Kingshop.Api.Common;
-using Kingshop.Common;
 using Kingshop.Entity;
 using Kingshop.IApi;
 using System;

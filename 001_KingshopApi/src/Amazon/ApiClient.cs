@@ -12,7 +12,6 @@ using MarketplaceWebServiceOrders.Model;
 
 using Kingshop.Entity;
 using CommonExtend;
-using Torvoza.Core.Internal;
 using Torvoza.Kingshop.Commons;
 using Torvoza.Kingshop.Api.TaoBao.Model;
 

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Linq;
 using Kingshop.Entity;
+using CommonExtend;
 using Kingshop.IApi;
 
 namespace Kingshop.Api.BeiDian

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using Kingshop.Entity;
+using CommonExtend;
 using Kingshop.IApi;
 
 namespace Kingshop.Api.BeiDian

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Kingshop.Entity;
+using CommonExtend;
 using Kingshop.IApi;
 
 namespace Kingshop.Api.BeiDian

@@ -1,6 +1,7 @@
 using CommonExtend;
 using Kingshop.Dal;
 using Kingshop.Entity;
+using KS2_StockLog = Kingshop.Entity.KS2_StockLog;
 using Kingshop.IApi;
 using Kingshop.Safe.Controller;
 using Newtonsoft.Json;
@@ -12,7 +13,7 @@ using System.Text;
 
 namespace Kingshop.Api.BeiDian
 {
-    public class StockBeiDian : Kingshop.IApi.Stock, IStock
+    public class StockBeiDian : Kingshop.Api.Stock, IStock
     {
         private readonly ApiClient _apiClient;
 

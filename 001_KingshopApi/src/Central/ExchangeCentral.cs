@@ -5,7 +5,6 @@ using System.Text;
 using System.Data;
 using Kingshop.Dal;
 using Kingshop.Entity;
-using Torvoza.Core;
 using CommonExtend;
 using Torvoza.Kingshop.Commons;
 using Newtonsoft.Json;

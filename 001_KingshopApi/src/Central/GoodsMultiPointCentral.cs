@@ -4,7 +4,6 @@ using System.Data;
 using Kingshop.Dal;
 using Kingshop.Entity;
 using CommonExtend;
-using Torvoza.Core;
 using Torvoza.Kingshop.Commons;
 
 namespace Kingshop.Api.Central

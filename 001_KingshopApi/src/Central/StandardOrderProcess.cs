@@ -8,6 +8,7 @@ using Torvoza.Core;
 using CommonExtend;
 using Torvoza.Kingshop.Commons;
 using Torvoza.Common.Dal;
+using Log = CommonExtend.Log;
 using ConvertService = Torvoza.Core.ConvertService;
 
 namespace Kingshop.Api.Central

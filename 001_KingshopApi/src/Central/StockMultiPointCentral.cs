@@ -1,6 +1,7 @@
 using CommonExtend;
 using Kingshop.Dal;
 using Kingshop.Entity;
+using KS2_StockLog = Kingshop.Entity.KS2_StockLog;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Kingshop.IApi.XiaoDian;
 
 namespace Kingshop.Api.Central
 {

@@ -1,9 +1,7 @@
 using Jd.ACES;
 using Kingshop.Dal;
 using Kingshop.Entity;
-using Kingshop.Entity.KSApi;
 using Kingshop.IApi;
-using Torvoza.Core;
 using Torvoza.Kingshop.Api.JingDongCZ;
 using Torvoza.Kingshop.Commons;
 using Torvoza.Kingshop.NewDal;

@@ -1,6 +1,5 @@
 using Kingshop.Dal;
 using Kingshop.Entity;
-using Kingshop.Entity.KSApi;
 using Kingshop.IApi;
 using Torvoza.Core;
 using Torvoza.Kingshop.Api.JingDongCZ;

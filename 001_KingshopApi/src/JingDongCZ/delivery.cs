@@ -1,12 +1,10 @@
 using System;
 using System.Web;
-using Torvoza.Kingshop.Dal;
 using System.Data;
 using Kingshop.Entity;
 using System.Security.Cryptography;
 using Torvoza.Kingshop.Commons;
 using Torvoza.Kingshop.NewDal;
-using Torvoza.Kingshop.Entity;
 using Kingshop.IApi;
 using CommonExtend;
 

@@ -11,14 +11,11 @@ using System.Threading;
 using System.Web;
 using CommonExtend;
 using Jd.ACES;
-using JdCloud.Com.Ecs.Model;
 using Kingshop.Dal;
-using Kingshop.Email;
 using Kingshop.Entity;
 using Kingshop.IApi;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Torvoza.Kingshop.Dal.RetailOrderProcess;
 
 namespace Kingshop.Api.Jingdong
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Kingshop.Entity;
-using Kingshop.Dal.RetailOrderProcess;
 using Kingshop.Dal;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using Kingshop.Entity;
 using Newtonsoft.Json;
-using Torvoza.Core;
 using System.Web.Security;
 using Newtonsoft.Json.Linq;
 using CommonExtend;

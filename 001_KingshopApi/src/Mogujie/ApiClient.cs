@@ -6,7 +6,6 @@ using System.Collections;
 using Kingshop.Entity;
 using System.Web.Security;
 using Torvoza.Core;
-using Kingshop.Api.Common;
 using Newtonsoft.Json;
 using System.Web;
 using System.Security.Cryptography;
@@ -69,7 +68,7 @@ namespace Kingshop.Api.Mogujie
 
             // Every parameter, including the sign, is sent in the URL query string; there is no
             // body.
-            return Torvoza.Core.PostService.DoPost(APIURL + SplicingRequestParameter(reqParams), null, null, 3);
+            return PostService.DoPost(APIURL + SplicingRequestParameter(reqParams), null, null, 3);
         }
 
         /// <summary>
@@ -109,7 +108,7 @@ namespace Kingshop.Api.Mogujie
             }
             // log对象 用于记录调用日志
             Tool.CallApiSuccess(_ksCustomerEx.SellerNo, _platformName, method);
-            return Torvoza.Core.PostService.DoPost(APIURL + SplicingRequestParameter(reqParams), apiParams, null, 3);
+            return PostService.DoPost(APIURL + SplicingRequestParameter(reqParams), apiParams, null, 3);
         }
 
         /// <summary>
@@ -231,7 +230,7 @@ namespace Kingshop.Api.Mogujie
             reqParams.Add("grant_type", "refresh_token");
             reqParams.Add("refresh_token", refresh_token);
 
-            string result = Torvoza.Core.PostService.DoPost(refreshAPIURL + SplicingRequestParameter(reqParams), null, null, 3);
+            string result = PostService.DoPost(refreshAPIURL + SplicingRequestParameter(reqParams), null, null, 3);
 
             return result;
         }

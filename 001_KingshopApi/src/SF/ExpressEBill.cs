@@ -9,6 +9,7 @@ using Kingshop.Entity;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Torvoza.Common.Dal;
+using Log = CommonExtend.Log;
 using Torvoza.Kingshop.Api.Common;
 using Torvoza.Kingshop.Commons;
 using Kingshop.Dal;

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Web;
 using System.Web.Security;
 using Kingshop.Entity;
+using CommonExtend;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Torvoza.Common.Dal;

@@ -7,6 +7,7 @@ using System.Data;
 using Torvoza.Json;
 using Torvoza.Core;
 using Kingshop.Entity;
+using Kingshop.Safe.Api.TaoBao;
 using CommonExtend;
 using Top.Api.Util;
 using Torvoza.Central;

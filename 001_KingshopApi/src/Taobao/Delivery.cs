@@ -4,10 +4,12 @@ using System.Data;
 
 using Kingshop.Dal;
 using Kingshop.Entity;
+using Kingshop.IApi;
 using Top.Api.Domain;
 using Top.Api.Response;
 using CommonExtend;
 using Torvoza.Core;
+using ConvertService = Torvoza.Core.ConvertService;
 using Torvoza.Common.Dal;
 using Newtonsoft.Json;
 using System.Linq;

@@ -3,9 +3,9 @@ using System.Data;
 
 using Kingshop.Entity;
 using Kingshop.Dal;
-using Kingshop.Api.Common;
 using Torvoza.Kingshop.Api.TaoBao;
 using Torvoza.Core;
+using ConvertService = Torvoza.Core.ConvertService;
 using CommonExtend;
 
 namespace Kingshop.Api.Taobao

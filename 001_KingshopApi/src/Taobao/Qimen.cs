@@ -2,6 +2,7 @@ using System;
 using System.Data;
 
 using Torvoza.Core;
+using ConvertService = Torvoza.Core.ConvertService;
 using Top.Api.Domain;
 using Top.Api.Response;
 using Kingshop.Entity;

@@ -1,5 +1,4 @@
 using Kingshop.Dal;
-using Kingshop.Dal.OnlineGoods;
 using Kingshop.Entity;
 using Torvoza.Common.Dal;
 using Torvoza.Core;

@@ -1,5 +1,6 @@
 using Kingshop.Dal;
 using Kingshop.Entity;
+using KS2_EOrderDownloadLog = Kingshop.Entity.KS2_EOrderDownloadLog;
 using Kingshop.IApi;
 using Torvoza.Core;
 using Torvoza.Kingshop.Commons;

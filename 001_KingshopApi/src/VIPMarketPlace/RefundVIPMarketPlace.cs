@@ -1,5 +1,4 @@
 using CommonExtend;
-using Kingshop.Api.Common;
 using Kingshop.Dal;
 using Kingshop.Entity;
 using Kingshop.IApi;
@@ -7,7 +6,6 @@ using Torvoza.Kingshop.Api.Vip;
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Torvoza.Core;
 using vipapis.marketplace;
 using System.Data;
 using vipapis.marketplace.product;

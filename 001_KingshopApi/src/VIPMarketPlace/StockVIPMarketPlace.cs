@@ -1,5 +1,4 @@
 using CommonExtend;
-using Kingshop.Api.Common;
 using Kingshop.Dal;
 using Kingshop.Entity;
 using Kingshop.IApi;
@@ -9,7 +8,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text;
-using Torvoza.Core;
 
 namespace Kingshop.Api.VIPMarketPlace
 {

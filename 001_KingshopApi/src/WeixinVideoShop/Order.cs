@@ -4,6 +4,7 @@ using System.Linq;
 using CommonExtend;
 using Kingshop.Dal;
 using Kingshop.Entity;
+using KS2_EOrderDownloadLog = Kingshop.Entity.KS2_EOrderDownloadLog;
 using Kingshop.IApi;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

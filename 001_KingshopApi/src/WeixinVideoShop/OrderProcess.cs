@@ -1,5 +1,4 @@
 using CommonExtend;
-using Kingshop.Api.Common;
 using Kingshop.Entity;
 using Torvoza.Kingshop.Commons;
 using System;

@@ -3,7 +3,6 @@ using Kingshop.Dal;
 using Kingshop.Entity;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Torvoza.Kingshop.Commons.API;
 using System;
 using System.Data;
 using System.Linq;

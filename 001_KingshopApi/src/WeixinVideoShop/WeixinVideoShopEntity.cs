@@ -1,11 +1,9 @@
 using CommonExtend;
-using Kingshop.Api.Common;
 using Kingshop.Dal;
 using Kingshop.Entity;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Torvoza.Kingshop.Commons;
-using Torvoza.Kingshop.Commons.API;
 using System;
 using System.Data;
 using ConvertService = Torvoza.Core.ConvertService;

@@ -3,7 +3,6 @@ using System.Text;
 using Torvoza.Kingshop.Commons;
 using Kingshop.Entity;
 using Kingshop.Dal;
-using Torvoza.Core;
 using System.Data;
 using CommonExtend;
 

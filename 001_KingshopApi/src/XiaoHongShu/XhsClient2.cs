@@ -8,11 +8,7 @@ using Torvoza.Common.Dal;
 using Torvoza.Core;
 using Torvoza.Kingshop.Api.Interface;
 using Torvoza.Kingshop.Commons;
-using Torvoza.Kingshop.Entity;
-using Torvoza.Kingshop.Entity.Custom;
-using Torvoza.Kingshop.Entitys;
 using Torvoza.Kingshop.NewDal;
-using Torvoza.NewDal.RetailOrderCenter;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -246,7 +242,7 @@ namespace Kingshop.Api.XiaoHongShu
             int? orderStatus = null;
             if (!string.IsNullOrWhiteSpace(status))
             {
-                orderStatus = status.ConvertToInt();
+                orderStatus = ConvertService.ConvertToInt(status);
             }
             OrdersRequestModel models = new OrdersRequestModel()
             {

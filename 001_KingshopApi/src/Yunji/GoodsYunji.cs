@@ -4,7 +4,6 @@ using Kingshop.Entity;
 using Kingshop.IApi;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Torvoza.Core;
 using System;
 using System.Data;
 

@@ -6,6 +6,7 @@ using System.Text;
 using CommonExtend;
 using Kingshop.Dal;
 using Kingshop.Entity;
+using KS2_EOrderDownloadLog = Kingshop.Entity.KS2_EOrderDownloadLog;
 using Kingshop.IApi;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

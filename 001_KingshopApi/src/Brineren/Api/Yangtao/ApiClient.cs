@@ -6,7 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Web;
 using System.Web.Security;
-using Brineren.Entity;
+using Kingshop.Entity;
 
 namespace Brineren.Api.Yangtao
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Brineren.Entity;
+using Kingshop.Entity;
 using Yhd.Api;
 
 namespace Brineren.Api.Yihaodian

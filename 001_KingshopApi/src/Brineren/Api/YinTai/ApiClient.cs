@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Web;
 using CommonExtend;
-using Brineren.Entity;
+using Kingshop.Entity;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Torvoza.Core;

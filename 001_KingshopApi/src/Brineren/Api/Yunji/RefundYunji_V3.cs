@@ -1,8 +1,8 @@
 using CommonExtend;
 using Brineren.Api.Common;
 using Brineren.Dal;
-using Brineren.Entity;
-using Brineren.IApi;
+using Kingshop.Entity;
+using Kingshop.IApi;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -4,10 +4,11 @@ using System.Data;
 using System.Linq;
 using System.Text;
 using Brineren.Api.Common;
-using Brineren.Entity;
+using Kingshop.Entity;
+using KS2_StockLog = Kingshop.Entity.KS2_StockLog;
 using Brineren.Dal;
 using Brineren.Safe.Controller;
-using Brineren.IApi;
+using Kingshop.IApi;
 using Torvoza.Json;
 using Torvoza.Brineren.Api.Common;
 using Torvoza.Core;
@@ -484,7 +485,7 @@ namespace Brineren.Api.Yunji
             }
             finally
             {
-                new KS2_StockLog().SaveStockLog(ks2_StockLog);
+                new Kingshop.Dal.KS2_StockLog().SaveStockLog(ks2_StockLog);
             }
         }
         #endregion

@@ -1,0 +1,9 @@
+namespace DatabaseExtend
+{
+    public class Database : Microsoft.Practices.EnterpriseLibrary.Data.Database
+    {
+        public Database(string connectionString) : base(connectionString)
+        {
+        }
+    }
+}

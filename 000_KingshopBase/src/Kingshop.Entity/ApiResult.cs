@@ -1,0 +1,8 @@
+namespace Kingshop.Entity
+{
+    public class ApiResult
+    {
+        public int Code { get; set; }
+        public string Msg { get; set; }
+    }
+}

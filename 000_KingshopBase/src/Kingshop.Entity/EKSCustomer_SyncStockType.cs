@@ -1,0 +1,8 @@
+namespace Kingshop.Entity
+{
+    public enum EKSCustomer_SyncStockType
+    {
+        OMSWarehouseOccuptyScale = 1,
+        OMSWarehouseUsableStockScale
+    }
+}

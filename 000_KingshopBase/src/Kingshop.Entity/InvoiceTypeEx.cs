@@ -1,0 +1,7 @@
+namespace Kingshop.Entity
+{
+    public enum InvoiceTypeEx
+    {
+        None
+    }
+}

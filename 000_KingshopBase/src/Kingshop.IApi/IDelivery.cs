@@ -1,0 +1,11 @@
+using Kingshop.Entity;
+
+namespace Kingshop.IApi
+{
+    public interface IDelivery
+    {
+        ApiResult DeliverySend(DeliveryInfo info);
+        void WaybillSend(DeliveryInfo info);
+        ApiResult WholeOrderDelivery(DeliveryInfo info);
+    }
+}

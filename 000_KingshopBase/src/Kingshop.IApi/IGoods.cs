@@ -1,0 +1,10 @@
+using System.Data;
+using Kingshop.Entity;
+
+namespace Kingshop.IApi
+{
+    public interface IGoods
+    {
+        ApiResult Download(DataTable dtBarcode);
+    }
+}

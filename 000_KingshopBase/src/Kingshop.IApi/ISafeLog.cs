@@ -1,0 +1,7 @@
+namespace Kingshop.IApi
+{
+    public interface ISafeLog
+    {
+        void UploadSafeLog(int platformID);
+    }
+}

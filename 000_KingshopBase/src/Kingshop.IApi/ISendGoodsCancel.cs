@@ -1,0 +1,9 @@
+using Kingshop.Entity;
+
+namespace Kingshop.IApi
+{
+    public interface ISendGoodsCancel
+    {
+        ApiResult Cancel();
+    }
+}

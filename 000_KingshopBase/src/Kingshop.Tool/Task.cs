@@ -1,0 +1,39 @@
+using System;
+using System.Data;
+using System.Data.Common;
+using DatabaseExtend;
+
+namespace Kingshop.Tool
+{
+    // The ERP's task queue: the table Task, read by the ERP's own task runner.
+    public class Task
+    {
+        public enum TaskType
+        {
+            Default,
+            Normal,
+            Local,
+            Create,
+            BFNY
+        }
+
+        // Queues a task of the given kind (e.g. "o2oSendNotice") for the given document; returns the task's ID.
+        public static int AddTask(Database db, DbConnection conn, DbTransaction trans, string targetType, string targetID, TaskType taskType)
+        {
+            using (DbCommand cmd = db.GetSqlStringCommand("INSERT INTO Task (Target_Type, Target_ID) VALUES (@Target_Type, @Target_ID); SELECT CAST(SCOPE_IDENTITY() AS INT)"))
+            {
+                cmd.Connection = conn;
+                cmd.Transaction = trans;
+                db.AddInParameter(cmd, "Target_Type", DbType.AnsiString, targetType);
+                db.AddInParameter(cmd, "Target_ID", DbType.AnsiString, targetID);
+                return CommonExtend.ConvertService.ConvertToInt(cmd.ExecuteScalar());
+            }
+        }
+
+        // Running a task is the ERP task runner's work, which this program does not have.
+        public static void ExecuteTask(int taskID)
+        {
+            throw new NotSupportedException("Task " + taskID + " is left to the ERP's task runner.");
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Data;
+
+namespace Torvoza.Core
+{
+    public class ResultDataTable : Result
+    {
+        public DataTable Result { get; set; }
+    }
+}

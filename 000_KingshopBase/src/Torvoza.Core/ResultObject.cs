@@ -1,0 +1,7 @@
+namespace Torvoza.Core
+{
+    public class ResultObject : Result
+    {
+        public object Result { get; set; }
+    }
+}

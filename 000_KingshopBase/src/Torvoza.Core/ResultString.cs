@@ -1,0 +1,7 @@
+namespace Torvoza.Core
+{
+    public class ResultString : Result
+    {
+        public string Result { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Torvoza.Kingshop.Commons
+{
+    public enum ConfigSettingsEnums
+    {
+        ToolDownloadSaveRefund,
+        XHSRotationInterval,
+        openSaveLogTool
+    }
+}

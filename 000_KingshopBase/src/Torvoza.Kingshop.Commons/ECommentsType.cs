@@ -1,0 +1,8 @@
+namespace Torvoza.Kingshop.Commons
+{
+    public enum ECommentsType
+    {
+        京东 = 1,
+        普通备注
+    }
+}

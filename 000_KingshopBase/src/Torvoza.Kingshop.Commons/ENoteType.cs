@@ -1,0 +1,8 @@
+namespace Torvoza.Kingshop.Commons
+{
+    public enum ENoteType
+    {
+        DontNeedNote,
+        NeedNote
+    }
+}

@@ -1,0 +1,7 @@
+namespace Torvoza.Kingshop.Commons
+{
+    public enum EPromoGivenType
+    {
+        Once
+    }
+}

@@ -1,0 +1,8 @@
+namespace Torvoza.Kingshop.Commons
+{
+    public enum EPromoType
+    {
+        Price,
+        Quantity
+    }
+}

@@ -1,0 +1,8 @@
+namespace Torvoza.Kingshop.Commons
+{
+    public enum KS2_PaymentTypes
+    {
+        COD = 1,
+        Available = 2
+    }
+}

@@ -1,0 +1,8 @@
+namespace Torvoza.Kingshop.Commons
+{
+    public enum KSPlatform
+    {
+        蜜芽 = 68,
+        苏州唯品 = 69
+    }
+}

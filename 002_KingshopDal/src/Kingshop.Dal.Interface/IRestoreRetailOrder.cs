@@ -1,0 +1,7 @@
+namespace Kingshop.Dal.Interface
+{
+    public interface IRestoreRetailOrder
+    {
+        string RestoreRetailOrder(string RetailOrderID, string UserNo);
+    }
+}

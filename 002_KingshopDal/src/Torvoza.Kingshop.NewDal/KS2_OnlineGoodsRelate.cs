@@ -1,0 +1,6 @@
+namespace Torvoza.Kingshop.NewDal
+{
+    public class KS2_OnlineGoodsRelate
+    {
+    }
+}

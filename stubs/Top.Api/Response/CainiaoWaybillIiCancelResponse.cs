@@ -1,0 +1,8 @@
+// Stand-in for the Taobao TOP SDK (not served by any registry): only the members this project calls.
+namespace Top.Api.Response
+{
+    public class CainiaoWaybillIiCancelResponse : TopResponse
+    {
+        public bool CancelResult { get; set; }
+    }
+}

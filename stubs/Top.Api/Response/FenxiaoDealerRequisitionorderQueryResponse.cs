@@ -1,0 +1,11 @@
+// Stand-in for the Taobao TOP SDK (not served by any registry): only the members this project calls.
+using System.Collections.Generic;
+using Top.Api.Domain;
+
+namespace Top.Api.Response
+{
+    public class FenxiaoDealerRequisitionorderQueryResponse : TopResponse
+    {
+        public List<DealerOrder> DealerOrders { get; set; }
+    }
+}

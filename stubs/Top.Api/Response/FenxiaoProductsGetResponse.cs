@@ -1,0 +1,13 @@
+// Stand-in for the Taobao TOP SDK (not served by any registry): only the members this project calls.
+using System.Collections.Generic;
+using Top.Api.Domain;
+
+namespace Top.Api.Response
+{
+    public class FenxiaoProductsGetResponse : TopResponse
+    {
+        public long TotalResults { get; set; }
+
+        public List<FenxiaoProduct> Products { get; set; }
+    }
+}

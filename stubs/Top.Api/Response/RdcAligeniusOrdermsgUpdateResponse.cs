@@ -1,0 +1,17 @@
+// Stand-in for the Taobao TOP SDK (not served by any registry): only the members this project calls.
+namespace Top.Api.Response
+{
+    public class RdcAligeniusOrdermsgUpdateResponse : TopResponse
+    {
+        public ResultDomain Result { get; set; }
+
+        public class ResultDomain
+        {
+            public bool Success { get; set; }
+
+            public string ErrorCode { get; set; }
+
+            public string ErrorInfo { get; set; }
+        }
+    }
+}

@@ -7,7 +7,6 @@ using Kingshop.Entity;
 using Kingshop.Dal;
 using Torvoza.Kingshop.Commons;
 using CommonExtend;
-using Torvoza.Kingshop.Commons.Entity.OnlineOrder;
 using System.Linq;
 using System.Text.RegularExpressions;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Kingshop.Entity;
-using Kingshop.Api.Erp;
 using Kingshop.Api.JuMei;
 using Kingshop.Api.Central;
 using CommonExtend;

@@ -8,7 +8,6 @@ using CommonExtend;
 using Kingshop.Api.Taobao;
 using Kingshop.Dal;
 using Kingshop.Entity;
-using Torvoza.ApiBusiness.Entity;
 using Top.Api.Response;
 using Torvoza.Core;
 using ConvertService = Torvoza.Core.ConvertService;

@@ -545,7 +545,7 @@ namespace Kingshop.Dal
                             {
                                 // Type 2 only counts as third-party when the global option
                                 // KS_JushuitanMode is not "1".
-                                if (Kingshop.Dal.Options.KS2_Options.GetOptionsDataStatic("KS_JushuitanMode") != "1")
+                                if (Kingshop.Dal.KS2_Options.GetOptionsDataStatic("KS_JushuitanMode") != "1")
                                 {
                                     isjushui = true;
                                 }

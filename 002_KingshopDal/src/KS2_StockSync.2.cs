@@ -8,6 +8,7 @@ using DatabaseExtend;
 using Kingshop.Entity;
 using Kingshop.Tool;
 using Kingshop.Dal.Interface;
+using Torvoza.Kingshop.Commons;
 namespace Kingshop.Dal
 {
    public partial class KS2_StockSync

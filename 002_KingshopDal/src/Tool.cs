@@ -756,5 +756,13 @@ namespace Kingshop.Dal
             }
         }
 
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, long> apiCallCounts = new System.Collections.Concurrent.ConcurrentDictionary<string, long>();
+
+        // Counts one call of a platform API for the shop (before the request is sent), kept for the process lifetime.
+        public static void CallApiSuccess(string sellerNo, string platformName, string method)
+        {
+            apiCallCounts.AddOrUpdate(sellerNo + "|" + platformName + "|" + method, 1, (key, count) => count + 1);
+        }
+
     }
 }

@@ -14,7 +14,8 @@ namespace Kingshop.Tool
             Normal,
             Local,
             Create,
-            BFNY
+            BFNY,
+            Add
         }
 
         // Queues a task of the given kind (e.g. "o2oSendNotice") for the given document; returns the task's ID.

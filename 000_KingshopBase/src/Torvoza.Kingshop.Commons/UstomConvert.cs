@@ -1,17 +1,19 @@
 using System;
 using System.Data;
+using System.Security.Cryptography;
+using System.Text;
 using Newtonsoft.Json;
 
 namespace Torvoza.Kingshop.Commons
 {
     public static class UstomConvert
     {
-        public static string ToJson(object value)
+        public static string ToJson(this object value)
         {
             return JsonConvert.SerializeObject(value);
         }
 
-        public static T JsonToAnonymousType<T>(string json, T anonymousTypeObject)
+        public static T JsonToAnonymousType<T>(this string json, T anonymousTypeObject)
         {
             return JsonConvert.DeserializeAnonymousType(json, anonymousTypeObject);
         }
@@ -23,12 +25,12 @@ namespace Torvoza.Kingshop.Commons
             return dt;
         }
 
-        public static string ToString(object value)
+        public static string ToString(this object value, string defaultValue = "")
         {
-            return value == null || value == DBNull.Value ? string.Empty : value.ToString();
+            return value == null || value == DBNull.Value ? defaultValue : value.ToString();
         }
 
-        public static bool ToBool<T>(T value, bool defaultValue = false)
+        public static bool ToBool<T>(this T value, bool defaultValue = false)
         {
             string text = ToString(value).Trim();
             if (text == "1")
@@ -38,7 +40,7 @@ namespace Torvoza.Kingshop.Commons
             return bool.TryParse(text, out bool result) ? result : defaultValue;
         }
 
-        public static int ToInt32<T>(T value, int defaultValue = 0)
+        public static int ToInt32<T>(this T value, int defaultValue = 0)
         {
             try
             {
@@ -63,6 +65,37 @@ namespace Torvoza.Kingshop.Commons
         public static DateTime? ToDateTimeOrNull<T>(T value, DateTime? defaultValue = null)
         {
             return DateTime.TryParse(ToString(value), out DateTime result) ? result : defaultValue;
+        }
+
+        // MD5 of the UTF-8 text, 32 lower-case hex digits.
+        public static string ToMD5(this string value)
+        {
+            using (MD5 md5 = MD5.Create())
+            {
+                StringBuilder sb = new StringBuilder();
+                foreach (byte b in md5.ComputeHash(Encoding.UTF8.GetBytes(value ?? string.Empty)))
+                {
+                    sb.Append(b.ToString("x2"));
+                }
+                return sb.ToString();
+            }
+        }
+
+        // Local time of a Unix time stamp in seconds, or in milliseconds (13 digits).
+        public static DateTime StampToDateTime(this long timeStamp)
+        {
+            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            return (timeStamp > 99999999999L ? epoch.AddMilliseconds(timeStamp) : epoch.AddSeconds(timeStamp)).ToLocalTime();
+        }
+
+        public static string GetSecondsTimeStamp(this DateTime time)
+        {
+            return CommonExtend.ConvertService.ConvertToTimeStamp(time, false).ToString();
+        }
+
+        public static string GetMillisecondsTimeStamp(this DateTime time)
+        {
+            return CommonExtend.ConvertService.ConvertToTimeStamp(time, true).ToString();
         }
     }
 }

@@ -13,7 +13,6 @@ using MarketplaceWebServiceOrders.Model;
 using Kingshop.Entity;
 using CommonExtend;
 using Torvoza.Kingshop.Commons;
-using Torvoza.Kingshop.Api.TaoBao.Model;
 
 
 namespace Kingshop.Api.Amazon

@@ -2,7 +2,6 @@ using Kingshop.Api.CaiNiao;
 using Kingshop.Api.Central;
 using Kingshop.Api.Jingdong;
 using Kingshop.Api.Taobao;
-using Kingshop.Api.Vip;
 using Kingshop.Dal;
 using Kingshop.Entity;
 using Newtonsoft.Json;

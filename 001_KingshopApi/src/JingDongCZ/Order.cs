@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Text;
 using CommonExtend;
-using Kingshop.Api.Jingdong;
 
 namespace Kingshop.Api.JingDongCZ
 {

@@ -525,7 +525,7 @@ namespace Kingshop.Api.Jingdong
                 if (_IsNotDownLoadExhangeGoodsOrder && orderJson["returnOrder"].ToString() != "0")
                     continue;
 
-                var order = this.MapAsOrder(orderJson);
+                var order = MapAsOrder(orderJson);
 
                 result.Add(order);
             }
@@ -586,7 +586,7 @@ namespace Kingshop.Api.Jingdong
             return result;
         }
 
-        private order_info_list MapAsOrder(JToken jtOrder)
+        internal static order_info_list MapAsOrder(JToken jtOrder)
         {
             order_info_list order = new order_info_list();
             order.item_info_list = new List<item_info_list>();

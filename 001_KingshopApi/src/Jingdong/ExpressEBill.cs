@@ -36,7 +36,7 @@ namespace Kingshop.Api.Jingdong
                     string ksCustomer_ID = CommonExtend.ConvertService.ConvertToString(row["KSCustomer_ID"]);
                     string cpCode = CommonExtend.ConvertService.ConvertToString(row["JDCpCode"]);
 
-                    dalcust.GetAlphaWaybillKey(ksCustomer_ID, out appKey, out appSecret, out sessionKey, out strExpressNo, out customer_ExpressAccount);
+                    dalcust.GetAlphaWaybillKey(ksCustomer_ID, ref appKey, ref appSecret, ref sessionKey, ref strExpressNo, ref customer_ExpressAccount);
                     string extOrderId = "";
                     extOrderId = retailOrderID;
                     this.UnBind(userNo, appKey, appSecret, sessionKey, ksCustomer_ID, cpCode, extOrderId);

@@ -1,5 +1,4 @@
 using CommonExtend;
-using Kingshop.Api.Response;
 using Kingshop.Entity;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

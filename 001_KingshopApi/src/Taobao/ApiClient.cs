@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Kingshop.Api.Interface;
 using Torvoza.Kingshop.Api.TaoBao;
 using Torvoza.Kingshop.Commons;
 using System.Data;
@@ -10,7 +9,6 @@ using Kingshop.Entity;
 using Kingshop.Safe.Api.TaoBao;
 using CommonExtend;
 using Top.Api.Util;
-using Torvoza.Central;
 using System.Reflection;
 namespace Kingshop.Api.Taobao
 {
@@ -657,7 +655,7 @@ namespace Kingshop.Api.Taobao
             var timeStap = CommonExtend.Utils.DateTimeNowString();
             // The values are paired by position with the service parameters that remain after
             // GetRdsSign drops those named ClientKey and SID.
-            var sign = GetRdsSign("GetOrdersLog", new[] { Seller_Nick, BTime.ToString("yyyy-MM-dd HH:mm:ss"), ETime.ToString("yyyy-MM-dd HH:mm:ss"), PageIndex.ToString(), PageSize.ToString(), SessionKey, ClientKey, SID, timeStap });
+            var sign = GetRdsSign("GetOrdersLog", new[] { Seller_Nick, BTime.ToString("yyyy-MM-dd HH:mm:ss"), ETime.ToString("yyyy-MM-dd HH:mm:ss"), PageIndex.ToString(), PageSize.ToString(), SessionKey, timeStap });
             // ClientKey and SID are still sent to the service even though GetRdsSign never
             // includes parameters with those names in the sign.
             var bytes = _RDS.GetOrdersLog(Seller_Nick, BTime, ETime, PageIndex, PageSize, SessionKey, ClientKey, SID, timeStap, sign);
@@ -740,7 +738,7 @@ namespace Kingshop.Api.Taobao
         public DataSet GetPurchaseOrdersLog(string Seller_Nick, DateTime BTime, DateTime ETime, int PageIndex, int PageSize)
         {
             var timeStap = CommonExtend.Utils.DateTimeNowString();
-            var sign = GetRdsSign("GetPurchaseOrdersLog", new[] { Seller_Nick, BTime.ToString("yyyy-MM-dd HH:mm:ss"), ETime.ToString("yyyy-MM-dd HH:mm:ss"), PageIndex.ToString(), PageSize.ToString(), ClientKey, SID, timeStap });
+            var sign = GetRdsSign("GetPurchaseOrdersLog", new[] { Seller_Nick, BTime.ToString("yyyy-MM-dd HH:mm:ss"), ETime.ToString("yyyy-MM-dd HH:mm:ss"), PageIndex.ToString(), PageSize.ToString(), timeStap });
             var bytes = _RDS.GetPurchaseOrdersLog(Seller_Nick, BTime, ETime, PageIndex, PageSize, ClientKey, SID, timeStap, sign);
             var ds = ZipService.Decompress2DataSet(bytes);
             return ds;

@@ -78,7 +78,7 @@ namespace Kingshop.Api.Taobao
                 string SessionKey = dtSetCustomer.Rows[0]["SessionKey"].ToString().TrimEnd();
                 string sellerNo = dtSetCustomer.Rows[0]["SellerNo"].ToString().TrimEnd();
                 string realUserId = dtSetCustomer.Rows[0]["RealUserId"].ToString().TrimEnd();
-                Torvoza.Kingshop.Api.TaoBao.ApiClient ApiClient = new Torvoza.Kingshop.Api.TaoBao.ApiClient(new KSCustomerEx { AppKey = AppKey, AppSecret = AppSecret, SessionKey = SessionKey, SellerNo = sellerNo, RealUserId = realUserId, PlatformID = 1 });
+                ApiClient ApiClient = new ApiClient(new KSCustomerEx { AppKey = AppKey, AppSecret = AppSecret, SessionKey = SessionKey, SellerNo = sellerNo, RealUserId = realUserId, PlatformID = 1 });
 
                 ResultString result = ApiClient.CancelWayCode(sellerNo, cpCode, waybillCode, SessionKey);
 

@@ -250,14 +250,14 @@ namespace Kingshop.Api.VIP
         /// <param name="page"></param>
         /// <param name="size"></param>
         /// <returns></returns>
-        public vipapis.vreturn.GetReturnDetailResponse GetRefundOrderDetail(vipapis.common.Warehouse warehouse, string RefundID, string timeFrom, string timeTo, int? page, int? size)
+        public vipapis.vreturn.GetReturnDetailResponse GetRefundOrderDetail(vipapis.common.Warehouse warehouse, string RefundID, string timeFrom = null, string timeTo = null, int? page = null, int? size = null)
         {
             instance.SetAppKey(_ksCustomerEx.AppKey);
             instance.SetAppSecret(_ksCustomerEx.AppSecret);
             instance.SetAccessToken(_ksCustomerEx.SessionKey);
             Tool.CallApiSuccess(_ksCustomerEx.SellerNo, _platformName, "vipapis.vreturn.VendorReturnService.getReturnDetail");
-            // The refund id is passed through unchanged, together with the same time window and
-            // paging values as the list call.
+            // The refund id is passed through unchanged; a time window or paging left null is not
+            // sent (Refund asks by return number alone).
             return new vipapis.vreturn.VendorReturnServiceHelper.VendorReturnServiceClient().getReturnDetail(CommonExtend.ConvertService.ConvertToInt(_ksCustomerEx.MarketID), warehouse, RefundID, timeFrom, timeTo, page, size);
 
         }

@@ -6,7 +6,6 @@ using System.Text;
 using CommonExtend;
 using Kingshop.Dal;
 using Kingshop.Entity;
-using Torvoza.Kingshop.Api.Vip;
 using Torvoza.Kingshop.Commons;
 using vipapis.delivery;
 using Warehouse = vipapis.common.Warehouse;

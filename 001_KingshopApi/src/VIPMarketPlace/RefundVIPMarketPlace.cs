@@ -2,7 +2,6 @@ using CommonExtend;
 using Kingshop.Dal;
 using Kingshop.Entity;
 using Kingshop.IApi;
-using Torvoza.Kingshop.Api.Vip;
 using System;
 using System.Collections.Generic;
 using System.Text;

@@ -44,7 +44,7 @@ namespace Kingshop.Api.WeixinVideoShop
         /// Code 1 means success or nothing to do; -1 is an ordinary failure. Exceptions are logged
         /// and rethrown. The finally block always writes an upload-log row.
         /// </summary>
-        public Kingshop.Entity.ApiResult DeliverySend(DeliveryInfo info)
+        public Kingshop.Entity.ApiResult DeliverySend(Kingshop.Entity.DeliveryInfo info)
         {
             var ExecResult = new ApiResult { Code = 1 };
             var isok = true;
@@ -246,7 +246,7 @@ namespace Kingshop.Api.WeixinVideoShop
         }
 
 
-        public void WaybillSend(DeliveryInfo info)
+        public void WaybillSend(Kingshop.Entity.DeliveryInfo info)
         {
 
         }
@@ -255,7 +255,7 @@ namespace Kingshop.Api.WeixinVideoShop
         /// Shipping the whole order in one parcel is not offered on this platform; always returns
         /// -500.
         /// </summary>
-        public Kingshop.Entity.ApiResult WholeOrderDelivery(DeliveryInfo info)
+        public Kingshop.Entity.ApiResult WholeOrderDelivery(Kingshop.Entity.DeliveryInfo info)
         {
             var execResult = new Kingshop.Entity.ApiResult() { Code = -500, Msg = "不支持整单同一包裹发货" };
             return execResult;

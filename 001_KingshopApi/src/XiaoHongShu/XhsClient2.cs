@@ -1,6 +1,3 @@
-using Kingshop.Api.XiaoHongShu.IModels;
-using Kingshop.Api.XiaoHongShu.Models;
-using Kingshop.Api.YouZhanCloud.Models;
 using Kingshop.Safe.Controller;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

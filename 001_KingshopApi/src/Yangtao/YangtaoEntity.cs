@@ -3,7 +3,6 @@ namespace Kingshop.Api.Yangtao
     using Kingshop.Entity;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
-    using Torvoza.ApiBusiness.BusinessLib;
     using Torvoza.Core;
     using System;
 

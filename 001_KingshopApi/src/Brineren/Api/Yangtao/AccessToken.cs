@@ -1,6 +1,6 @@
 using System;
 
-namespace Brineren.Api.Yangtao
+namespace Kingshop.Api.Yangtao
 {
     /// <summary>
     /// 访问令牌

@@ -8,7 +8,7 @@ using System.Web;
 using System.Web.Security;
 using Kingshop.Entity;
 
-namespace Brineren.Api.Yangtao
+namespace Kingshop.Api.Yangtao
 {
     /// <summary>
     /// 洋桃api客户端

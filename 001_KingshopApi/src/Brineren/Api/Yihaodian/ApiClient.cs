@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Kingshop.Entity;
 using Yhd.Api;
 
-namespace Brineren.Api.Yihaodian
+namespace Kingshop.Api.Yihaodian
 {
     
     /// <summary>

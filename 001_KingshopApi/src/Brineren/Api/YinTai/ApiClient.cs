@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Torvoza.Core;
 
-namespace Brineren.Api.YinTai
+namespace Kingshop.Api.YinTai
 {
     /// <summary>
     /// 银泰类

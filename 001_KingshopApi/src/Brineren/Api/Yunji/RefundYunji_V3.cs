@@ -1,6 +1,5 @@
 using CommonExtend;
-using Brineren.Api.Common;
-using Brineren.Dal;
+using Kingshop.Dal;
 using Kingshop.Entity;
 using Kingshop.IApi;
 using Newtonsoft.Json;
@@ -10,7 +9,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Text;
 
-namespace Brineren.Api.Yunji
+namespace Kingshop.Api.Yunji
 {
     /// <summary>
     /// 退款单下载接口_云集

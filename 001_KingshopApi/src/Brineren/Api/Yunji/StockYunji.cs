@@ -3,21 +3,18 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text;
-using Brineren.Api.Common;
 using Kingshop.Entity;
 using KS2_StockLog = Kingshop.Entity.KS2_StockLog;
-using Brineren.Dal;
-using Brineren.Safe.Controller;
+using Kingshop.Dal;
 using Kingshop.IApi;
 using Torvoza.Json;
-using Torvoza.Brineren.Api.Common;
 using Torvoza.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using CommonExtend;
 using ConvertService = Torvoza.Core.ConvertService;
 
-namespace Brineren.Api.Yunji
+namespace Kingshop.Api.Yunji
 {
     /// <summary>
     /// 线上库存接口_云集

@@ -1,0 +1,7 @@
+namespace Torvoza.Kingshop.Api.JingDongCZ
+{
+    public class Category3
+    {
+        public string code { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Torvoza.Kingshop.Api.JingDongCZ
+{
+    public class SkuModel
+    {
+        public string skuId { get; set; }
+        public string itemNum { get; set; }
+    }
+}

@@ -49,6 +49,14 @@ namespace Kingshop.Dal
             return cmd;
         }
 
+        private static void ExecuteInTrans(Database db, DbConnection conn, DbTransaction trans, string sql, params string[] parameters)
+        {
+            using (DbCommand cmd = NewCommand(db, conn, trans, sql, parameters))
+            {
+                cmd.ExecuteNonQuery();
+            }
+        }
+
         #region 退货（KS2_OnlineExchange.ReturnRetailOrder 调用）
 
         /// <summary>
@@ -68,7 +76,7 @@ namespace Kingshop.Dal
             sb.AppendLine(" GROUP BY " + groupFields);
             try
             {
-                NewCommand(db, conn, trans, sb.ToString());
+                ExecuteInTrans(db, conn, trans, sb.ToString());
                 return tbSize;
             }
             catch (Exception ex)
@@ -95,7 +103,7 @@ namespace Kingshop.Dal
             sb.AppendLine(" WHERE A.RetailOrderID = @RetailOrderID");
             try
             {
-                NewCommand(db, conn, trans, sb.ToString(), "RenoticeApplyID", renoticeApplyID, "RetailOrderID", retailOrderID,
+                ExecuteInTrans(db, conn, trans, sb.ToString(), "RenoticeApplyID", renoticeApplyID, "RetailOrderID", retailOrderID,
                     "Customer_ID", customer_ID, "Warehouse_No", warehouse_No, "Operator", userNo);
                 return renoticeApplyID;
             }
@@ -124,7 +132,7 @@ namespace Kingshop.Dal
             sb.AppendLine("UPDATE KS2_RenoticeApply SET [Status] = 2 WHERE RenoticeApplyID = @RenoticeApplyID");
             try
             {
-                NewCommand(db, conn, trans, sb.ToString(), "CustomerReNoticeID", customerReNoticeID, "RetailOrderID", retailOrderID,
+                ExecuteInTrans(db, conn, trans, sb.ToString(), "CustomerReNoticeID", customerReNoticeID, "RetailOrderID", retailOrderID,
                     "Customer_ID", customer_ID, "RenoticeApplyID", renoticeApplyID, "Operator", userNo);
             }
             catch (Exception ex)
@@ -169,7 +177,7 @@ namespace Kingshop.Dal
             sb.AppendLine(" WHERE A.CheckID = @CheckID");
             try
             {
-                NewCommand(db, conn, trans, sb.ToString(), "CheckID", checkID, "Customer_ID", customer_ID, "User", userNo, "RetailOrderID", retailOrderID);
+                ExecuteInTrans(db, conn, trans, sb.ToString(), "CheckID", checkID, "Customer_ID", customer_ID, "User", userNo, "RetailOrderID", retailOrderID);
             }
             catch (Exception ex)
             {

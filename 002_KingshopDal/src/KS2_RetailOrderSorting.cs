@@ -9,9 +9,7 @@ using DatabaseExtend;
 
 namespace Kingshop.Dal
 {
-    /// <summary>
-    /// 自动配货方案：按可用库存为订单分配仓库（StockType 2）或门店（StockType 1）
-    /// </summary>
+    // 自动配货方案：按可用库存为订单分配仓库（StockType 2）或门店（StockType 1）
     public class KS2_RetailOrderSorting
     {
         public enum AllocateSolutionState
@@ -61,7 +59,7 @@ namespace Kingshop.Dal
         // 店铺|库存类型|库存|SKU -> 本次按比例分给该店铺的数量
         public Dictionary<string, int> _dicCustomerThisDistributionQuantity { get; set; }
 
-        /// <param name="isCustomerStock">true：按店铺 ksCustomerID 在 KS2_Stock 设置的库存来源及比例配货；false：按订单已指定的仓库或门店配货</param>
+        // isCustomerStock：true：按店铺 ksCustomerID 在 KS2_Stock 设置的库存来源及比例配货；false：按订单已指定的仓库或门店配货
         public KS2_RetailOrderSorting(DataTable dtRetailOrder, string ksCustomerID, bool isCustomerStock)
         {
             _dtRetailOrder = dtRetailOrder;

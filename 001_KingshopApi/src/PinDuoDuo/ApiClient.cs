@@ -63,6 +63,11 @@ namespace Kingshop.Api.PinDuoDuo
             return ExecuteApi("pdd.refund.information.get", "after_sales_id", afterSalesId, "order_sn", orderSn);
         }
 
+        public string LogisticsOnlineSend(string orderSn, string logisticsId, string trackingNumber)
+        {
+            return ExecuteApi("pdd.logistics.online.send", "order_sn", orderSn, "logistics_id", logisticsId, "tracking_number", trackingNumber);
+        }
+
         public string CancelWaybill(string wpCode, string waybillCode)
         {
             return ExecuteApi("pdd.waybill.cancel", "wp_code", wpCode, "waybill_code", waybillCode);

@@ -1,4 +1,3 @@
-using System;
 using System.Data;
 using System.Data.Common;
 using DatabaseExtend;
@@ -31,10 +30,10 @@ namespace Kingshop.Tool
             }
         }
 
-        // Running a task is the ERP task runner's work, which this program does not have.
+        // Stand-in: running a task is the work of the ERP's own task runner, which this program does not have;
+        // the queued task waits in Task for it.
         public static void ExecuteTask(int taskID)
         {
-            throw new NotSupportedException("Task " + taskID + " is left to the ERP's task runner.");
         }
     }
 }

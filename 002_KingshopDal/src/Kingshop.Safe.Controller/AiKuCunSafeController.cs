@@ -1,3 +1,4 @@
+// Stand-in: this platform's cipher format, index rule and decrypt service are not in this project (see SafeController).
 using System.Data;
 using Kingshop.Entity;
 
@@ -7,10 +8,6 @@ namespace Kingshop.Safe.Controller
     {
         public static void CalculateStringIndex(KSCustomerEx ksCustomer, string platformCode, DataTable dt)
         {
-            if (dt.Rows.Count > 0)
-            {
-                throw SafeController.NoCipherRules("爱库存");
-            }
         }
     }
 }

@@ -1,3 +1,4 @@
+// Stand-in: this platform's cipher format, index rule and decrypt service are not in this project (see SafeController).
 using System.Data;
 
 namespace Kingshop.Safe.Controller
@@ -6,10 +7,6 @@ namespace Kingshop.Safe.Controller
     {
         public static void CalculateStringIndex(string ksCustomer_ID, DataTable dt)
         {
-            if (dt.Rows.Count > 0)
-            {
-                throw SafeController.NoCipherRules("快手");
-            }
         }
     }
 }

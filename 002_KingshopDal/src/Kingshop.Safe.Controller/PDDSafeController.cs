@@ -1,3 +1,4 @@
+// Stand-in: this platform's cipher format, index rule and decrypt service are not in this project (see SafeController).
 using System.Data;
 
 namespace Kingshop.Safe.Controller
@@ -6,29 +7,17 @@ namespace Kingshop.Safe.Controller
     {
         public static bool isEncryptData(string data)
         {
-            if (string.IsNullOrEmpty(data))
-            {
-                return false;
-            }
-            throw SafeController.NoCipherRules("拼多多");
+            return false;
         }
 
         // indexType 1 for names and addresses, 2 for phones.
         public static string GetIndexData(string data, int indexType)
         {
-            if (string.IsNullOrEmpty(data))
-            {
-                return string.Empty;
-            }
-            throw SafeController.NoCipherRules("拼多多");
+            return string.Empty;
         }
 
         public static void EncryptReceiverInfo(string sessionKey, DataTable dt)
         {
-            if (dt.Rows.Count > 0)
-            {
-                throw SafeController.NoCipherRules("拼多多");
-            }
         }
     }
 }

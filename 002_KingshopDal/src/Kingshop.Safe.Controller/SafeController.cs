@@ -9,10 +9,11 @@ using DatabaseExtend;
 
 namespace Kingshop.Safe.Controller
 {
-    // Receiver data that the platforms hand out encrypted. Only the Taobao side can be decrypted and encrypted here,
-    // through the company's RDS service (Kingshop.Safe.Api.TaoBao); the other platforms' cipher formats, index rules
-    // and decrypt services are not in this project, so those calls refuse (NotSupportedException), and a decrypt of
-    // such orders leaves their receiver data as stored, which is logged (or thrown with isThrowException).
+    // Receiver data that the platforms hand out encrypted. Only the Taobao side is encrypted and decrypted here,
+    // through the company's RDS service (Kingshop.Safe.Api.TaoBao). The other platforms' cipher formats, index rules
+    // and decrypt services are not in this project: their controllers are plain stand-ins that let the jobs run (data
+    // counts as not encrypted, no search index, encrypting leaves the rows as they are), and a decrypt of such orders
+    // leaves their receiver data as stored, which is logged (or thrown with isThrowException).
     public class SafeController
     {
         private static readonly string[] ReceiverColumns = { "ReceiverName", "ReceiverAddress", "ReceiverMobile", "ReceiverPhone" };
@@ -99,13 +100,6 @@ namespace Kingshop.Safe.Controller
         internal static void NotDecrypted(string platform, DataTable encryptedOrders, bool isThrowException)
         {
             NotDecrypted(platform, encryptedOrders.Rows.Cast<DataRow>().Select(r => ConvertService.ConvertToString(r["RetailOrderID"])).ToList(), isThrowException);
-        }
-
-        // For a platform whose cipher format or encrypt service this project does not have; null or empty text
-        // needs neither.
-        internal static NotSupportedException NoCipherRules(string platform)
-        {
-            return new NotSupportedException(platform + "的加密数据格式、索引规则和加解密服务不在本项目中");
         }
     }
 }

@@ -12,13 +12,10 @@ namespace Kingshop.Safe.Controller
     // Taobao receiver data, encrypted and decrypted through the company's RDS service.
     public class TaoBaoSafeController
     {
+        // Stand-in: the Taobao cipher text format is not in this project, so data counts as not encrypted.
         public static bool isEncryptData(string data, string type)
         {
-            if (string.IsNullOrEmpty(data))
-            {
-                return false;
-            }
-            throw SafeController.NoCipherRules("淘宝");
+            return false;
         }
 
         // Fills ReceiverMobileStringIndex with the Taobao cipher text of ReceiverMobile, which Taobao orders

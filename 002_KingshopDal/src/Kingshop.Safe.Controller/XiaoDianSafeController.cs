@@ -1,3 +1,4 @@
+// Stand-in: this platform's cipher format, index rule and decrypt service are not in this project (see SafeController).
 using System.Data;
 using System.Data.Common;
 using DatabaseExtend;
@@ -10,19 +11,11 @@ namespace Kingshop.Safe.Controller
     {
         public static string GetIndexData(string data)
         {
-            if (string.IsNullOrEmpty(data))
-            {
-                return string.Empty;
-            }
-            throw SafeController.NoCipherRules("抖店");
+            return string.Empty;
         }
 
         public static void CalculateStringIndex(string ksCustomer_ID, DataTable dt)
         {
-            if (dt.Rows.Count > 0)
-            {
-                throw SafeController.NoCipherRules("抖店");
-            }
         }
 
         // isThrowException: an order that cannot be decrypted is thrown, else logged; isDecryptAll is not

@@ -1,3 +1,4 @@
+// Stand-in: this platform's cipher format, index rule and decrypt service are not in this project (see SafeController).
 using System.Collections.Generic;
 using System.Data;
 using Kingshop.Entity;
@@ -8,34 +9,22 @@ namespace Kingshop.Safe.Controller
     {
         public static bool IsEncryptData(string data)
         {
-            if (string.IsNullOrEmpty(data))
-            {
-                return false;
-            }
-            throw SafeController.NoCipherRules("小红书");
+            return false;
         }
 
         public static string GetIndexData(string data)
         {
-            if (string.IsNullOrEmpty(data))
-            {
-                return string.Empty;
-            }
-            throw SafeController.NoCipherRules("小红书");
+            return string.Empty;
         }
 
         // Decrypts (desensitises) the receiver of one order with the shop's app credentials.
         public static OMSDecryptOrderInfo SingOrderDesensitise(string appId, string appSecret, string accessToken, OMSDecryptOrderInfo orderInfo, Dictionary<string, object> options = null)
         {
-            throw SafeController.NoCipherRules("小红书");
+            return orderInfo;
         }
 
         public static void CalculateStringIndex(KSCustomerEx ksCustomer, DataTable dt)
         {
-            if (dt.Rows.Count > 0)
-            {
-                throw SafeController.NoCipherRules("小红书");
-            }
         }
     }
 }

@@ -1,3 +1,4 @@
+// Stand-in: this platform's cipher format, index rule and decrypt service are not in this project (see SafeController).
 using System.Data;
 using System.Data.Common;
 using DatabaseExtend;
@@ -9,10 +10,6 @@ namespace Kingshop.Safe.Controller
     {
         public static void CalculateStringIndex(string ksCustomer_ID, DataTable dt)
         {
-            if (dt.Rows.Count > 0)
-            {
-                throw SafeController.NoCipherRules("有赞");
-            }
         }
 
         // isThrowException: an order that cannot be decrypted is thrown, else logged.

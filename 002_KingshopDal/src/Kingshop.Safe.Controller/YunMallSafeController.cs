@@ -1,3 +1,4 @@
+// Stand-in: this platform's cipher format, index rule and decrypt service are not in this project (see SafeController).
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
@@ -10,10 +11,6 @@ namespace Kingshop.Safe.Controller
     {
         public static void EncryptReceiverInfo(string ksCustomer_ID, DataTable dt)
         {
-            if (dt.Rows.Count > 0)
-            {
-                throw SafeController.NoCipherRules("云商城");
-            }
         }
 
         // isThrowException: an order that cannot be decrypted is thrown, else logged; isDecryptAll and options

@@ -50,19 +50,9 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             return Execute(command, null, c => c.ExecuteNonQuery());
         }
 
-        public int ExecuteNonQuery(DbCommand command, DbTransaction transaction)
-        {
-            return Execute(command, transaction, c => c.ExecuteNonQuery());
-        }
-
         public object ExecuteScalar(DbCommand command)
         {
             return Execute(command, null, c => c.ExecuteScalar());
-        }
-
-        public object ExecuteScalar(DbCommand command, DbTransaction transaction)
-        {
-            return Execute(command, transaction, c => c.ExecuteScalar());
         }
 
         public DataSet ExecuteDataSet(DbCommand command)

@@ -6,18 +6,8 @@ namespace Kingshop.Api.Alibaba {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class GetPostResultCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal GetPostResultCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
-        }
-        
-        public string Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((string)(this.results[0]));
-            }
         }
     }
 }

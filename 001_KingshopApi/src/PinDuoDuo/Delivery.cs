@@ -43,15 +43,5 @@ namespace Kingshop.Api.PinDuoDuo
             }
             return result;
         }
-
-        public void WaybillSend(DeliveryInfo info)
-        {
-            throw new NotSupportedException();
-        }
-
-        public ApiResult WholeOrderDelivery(DeliveryInfo info)
-        {
-            return new ApiResult { Code = -500, Msg = "不支持整单同一包裹发货" };
-        }
     }
 }

@@ -1200,10 +1200,9 @@ namespace Kingshop.Api
                             string strFilter = string.Format(" GroupID = '{0}' AND BarCode = '{1}'", groupID, goods.BarCode);
                             DataRow[] rowConditionDetail = dtRPromoExConditionDetail.Select(strFilter);
                             // An included condition counts lines whose barcode is listed for the
-                            // group. An excluding condition also counts lines not listed. For
-                            // price promotions the unit DiscountPrice is added, not the line
-                            // total.
-                            if (rowConditionDetail.Length > 0 || (rowConditionDetail.Length == 0 && isExclude))
+                            // group, an excluding condition the lines not listed. For price
+                            // promotions the unit DiscountPrice is added, not the line total.
+                            if ((rowConditionDetail.Length > 0 && !isExclude) || (rowConditionDetail.Length == 0 && isExclude))
                             {
                                 orderTotalValue += (promoType == (int)EPromoType.Quantity) ? goods.Quantity : goods.DiscountPrice;
                             }
@@ -1585,15 +1584,14 @@ namespace Kingshop.Api
                             rowsRelate[0]["Price"].ConvertToString()));
                         // With a single related row, the line is edited in place: it takes the
                         // related barcode and, for a positive quantity, the quantity is
-                        // multiplied. Quantity is changed before the division, so DiscountPrice is
-                        // divided by the new quantity. Example: price 60, quantity 1, related
-                        // quantity 3 gives quantity 3 at 20.
+                        // multiplied and DiscountPrice divided by the related quantity. Example:
+                        // price 60, quantity 2, related quantity 3 gives quantity 6 at 20.
                         ks2OrderGood.BarCode = rowsRelate[0]["Barcode"].ConvertToString();
                         int quantityNew = rowsRelate[0]["Quantity"].ConvertToInt();
                         if (quantityNew > 0)
                         {
                             ks2OrderGood.Quantity = quantityNew * ks2OrderGood.Quantity;
-                            ks2OrderGood.DiscountPrice = Math.Round(ks2OrderGood.DiscountPrice / ks2OrderGood.Quantity, 2, MidpointRounding.AwayFromZero);
+                            ks2OrderGood.DiscountPrice = Math.Round(ks2OrderGood.DiscountPrice / quantityNew, 2, MidpointRounding.AwayFromZero);
                         }
 
                     }

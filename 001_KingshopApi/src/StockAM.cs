@@ -31,9 +31,8 @@ namespace Kingshop.Api
                 sb.AppendLine(string.Format("[{0}]计算出{1}个SKU的库存", Utils.DateTimeNowString(), dtStock.Rows.Count.ToString()));
 
                 DataSet ds = _dalKS2_StockSync.GetStockScaleOptions(_ksCustomerEx.KSCustomer_ID);
-                // Online handling runs only when the first options table has no rows; any row
-                // there turns off both the on-sale and leave-sale steps.
-                bool isOnLine = ds.Tables[0].Rows.Count == 0;
+                // Online handling runs only when the first options table has rows.
+                bool isOnLine = ds.Tables[0].Rows.Count > 0;
                 // Assumes the second options table has at least one row; if it is empty, this
                 // throws and the run is reported as failed before anything is saved. A DBNull flag
                 // counts as false.

@@ -159,7 +159,7 @@ namespace Kingshop.Api.AiKuCun
                 if (!obj.success)
                 {
                     iErrorTry--;
-                    Log.SaveLog("线上商品下载失败", "错误原因：" + obj.message + "\r\n页数：" + iPageSize + "\r\n返回：" + result);
+                    Log.SaveLog("线上商品下载失败", "错误原因：" + obj.message + "\r\n页数：" + iPageNo + "\r\n返回：" + result);
                     if (iErrorTry <= 0)
                     {
                         break;

@@ -958,7 +958,7 @@ namespace Kingshop.Api.Central
                 }
                 finally
                 {
-                    delivery.InsertOrderStatusUploadLog(info.EOrderID, result.Code == 0, responseMsg, requestID + "\r\n" + result.Msg);
+                    delivery.InsertOrderStatusUploadLog(info.EOrderID, result.Code == 1, responseMsg, requestID + "\r\n" + result.Msg);
                 }
             }
         }
@@ -1415,8 +1415,7 @@ namespace Kingshop.Api.Central
             }
             catch (Exception ex)
             {
-                // The error text goes only into the result message; the log entry itself is empty.
-                Torvoza.Common.Dal.Log.Instance.SaveLog("Api.Central.Delivery.CheckExchangeOrderStatus", "");
+                Torvoza.Common.Dal.Log.Instance.SaveLog("Api.Central.Delivery.CheckExchangeOrderStatus", ex);
                 result.Code = -2;
                 result.Msg = "换货单状态校验异常[" + info.EOrderID + "]," + ex.Message;
 

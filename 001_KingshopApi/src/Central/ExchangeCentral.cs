@@ -194,8 +194,7 @@ namespace Kingshop.Api.Central
             newRow["GoodStatus"] = "2";
 
             newRow["Created"] = item.refundTime;
-            // "hh" is a 12-hour clock, so afternoon times are stored without a PM marker.
-            newRow["Modified"] = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss");
+            newRow["Modified"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
             newRow["BoughtBarcode"] = item.sku;//退货子订单sku，商品sku
             newRow["ExchangeBarcode"] = item.exchangeSku;//换取商品sku

@@ -215,7 +215,7 @@ namespace Kingshop.Api.Dangdang
                     {
                         TimeSpan ts1 = new TimeSpan(0, 0, 30);
                         Thread.Sleep(ts1);
-                        xmlResult = PostService.DoPost(APIURL, param, null, 3);
+                        xmlResult = PostService.DoPost(APIURL, param, _encoding, 3);
                         reCount = reCount - 1;
                     }
                 }
@@ -227,7 +227,7 @@ namespace Kingshop.Api.Dangdang
                     {
                         TimeSpan ts1 = new TimeSpan(0, 0, 1);
                         Thread.Sleep(ts1);
-                        xmlResult = PostService.DoPost(APIURL, param, null, 3);
+                        xmlResult = PostService.DoPost(APIURL, param, _encoding, 3);
                         reCount = reCount - 1;
                     }
                 }
@@ -236,7 +236,7 @@ namespace Kingshop.Api.Dangdang
                     // Any other error gets a single retry after one second.
                     TimeSpan ts1 = new TimeSpan(0, 0, 1);
                     Thread.Sleep(ts1);
-                    xmlResult = PostService.DoPost(APIURL, param, null, 3);
+                    xmlResult = PostService.DoPost(APIURL, param, _encoding, 3);
                 }
             }
             // The last response is returned even if it still holds an error, so callers must check

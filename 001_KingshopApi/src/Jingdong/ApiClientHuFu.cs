@@ -84,7 +84,7 @@ namespace Kingshop.Api.Jingdong
             JObject response = JsonConvert.DeserializeObject(json) as JObject;
             if (response["code"] != null && response["code"].ToString() != "0000")
             {
-                throw new Exception(response["message"].ToString());
+                throw new Exception(response["code"].ToString() + " " + response["msg"]?.ToString());
             }
             int total = ConvertService.ConvertToInt(response["num"]);
             return total;

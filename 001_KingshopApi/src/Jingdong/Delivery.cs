@@ -153,7 +153,7 @@ namespace Kingshop.Api.Jingdong
                 order.AppendFormat("\"customerCode\":\"{0}\",", _ksCustomerEx.MarketID);
                 order.AppendFormat("\"orderId\":\"{0}\",", info.RetailOrderID);
                 order.AppendFormat("\"thrOrderId\":\"{0}\",", info.EOrderID);
-                order.AppendFormat("\"senderName\":\"{0}\",", info.LogisticsID);
+                order.AppendFormat("\"senderName\":\"{0}\",", info.SendPerson);
                 order.AppendFormat("\"senderAddress\":\"{0}\",", info.SendAddress);
                 order.AppendFormat("\"senderTel\":\"{0}\",", info.SendPhone);
                 order.AppendFormat("\"senderMobile\":\"{0}\",", info.SendMobile);

@@ -140,9 +140,7 @@ namespace Kingshop.Api.Jingdong
                 object1.Add(new JProperty("user_id", ConvertService.ConvertToString(ocr["user_id"])));
                 object1.Add(new JProperty("url", ConvertService.ConvertToString(ocr["KSServerUrl"])));
                 object1.Add(new JProperty("db", "MSSQLSERVER"));
-                // The SQL text goes through ConvertOperationType, which only maps print, preview
-                // and query; for any other text it returns an empty string.
-                object1.Add(new JProperty("sql", ConvertOperationType(ConvertService.ConvertToString(ocr["OperationSql"]))));
+                object1.Add(new JProperty("sql", ConvertService.ConvertToString(ocr["OperationSql"])));
                 object1.Add(new JProperty("time_stamp", CommonExtend.ConvertService.ConvertTimeStamp(ConvertService.ConvertToDateTime(ocr["CreateTime"]))));
                 ja.Add(object1);
                 dtLog.Rows.Add(ConvertService.ConvertToString(ocr["LogID"]));

@@ -151,7 +151,7 @@ namespace Kingshop.Api.Yangtao
                 nvc.Remove(key);
             }
 
-            Tool.CallApiSuccess(_ksCustomerEx.SellerNo, "蘑菇街", method);
+            Tool.CallApiSuccess(_ksCustomerEx.SellerNo, "洋桃(洋葱)", method);
             return DoPost(APIURL + method + SplicingRequestParameter(nvc), apiParams);
         }
 

@@ -86,6 +86,11 @@ namespace vipapis.marketplace.product
 
     public class OnShelfResponse
     {
+        private Dictionary<string, bool?> op_results;
+        private Dictionary<string, ShelfResult> shelf_results;
+
+        public Dictionary<string, bool?> GetOp_results() => op_results;
+        public Dictionary<string, ShelfResult> GetShelf_results() => shelf_results;
     }
 
     public class ShelfResult

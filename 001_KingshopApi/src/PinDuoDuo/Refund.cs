@@ -117,10 +117,9 @@ namespace Kingshop.Api.PinDuoDuo
                 // known.
                 var totalCount = int.MaxValue;
                 DateTime dNext = d.AddMinutes(30);//拼多多最大只允许获取30分钟内的数据
-                // Stops once pageIndex*pageSize is greater than the total. Example: with a total
-                // of 75 and a page size of 30, pages 1 and 2 are read (2*30=60<=75), page 3 is not
-                // (90>75), so records 61 to 75 are not fetched.
-                while (pageIndex * pageSize <= totalCount)
+                // Stops once the pages read cover the total. Example: with a total of 75 and a page
+                // size of 30, pages 1 to 3 are read.
+                while ((pageIndex - 1) * pageSize < totalCount)
                 {
                     string result = PddApi.GetRefundList(1, 3, d.ConvertTimeStamp(), dNext.ConvertTimeStamp(), pageIndex, pageSize);
                     var jsonObj = JsonConvert.DeserializeObject<JObject>(result);

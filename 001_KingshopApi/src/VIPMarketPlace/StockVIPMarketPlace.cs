@@ -345,9 +345,8 @@ namespace Kingshop.Api.VIPMarketPlace
                 List<string> ids = new List<string>();
                 string failMessage = "";
                 ids.Add(webGoodsNum);
-                // Listing calls OffShelf with the same argument 1 that delisting uses. A success
-                // is counted only when op_results holds true for this style number.
-                vipapis.marketplace.product.OffShelfResponse result = _apiClient.OffShelf(ids, 1);
+                // A success is counted only when op_results holds true for this style number.
+                vipapis.marketplace.product.OnShelfResponse result = _apiClient.OnShelf(ids);
                 if (result != null && result.GetOp_results() != null && result.GetOp_results().Count > 0)
                 {
                     // When the style number is missing from op_results, the attempt counts as a

@@ -192,9 +192,9 @@ namespace Kingshop.Api.XiaoHongShu
                         // seller id and an authorised status, in one comma-joined value list. Any
                         // value that contains a comma would shift the later columns.
                         new KS2_Commons().UpdateTableColumnValue("ThirdPlatformManagement", "AutoID", AutoID, "SessionKey,SessionKeyExpireTime,RefreshKey,RefreshKeyExpireTime,ShopID,AuthStatus,Operator,UpdateTime", $"{AccessToken_EnCode},{AccessToken_Expires_Str},{RefreshToken_EnCode},{RefreshToken_Expires_Str},{SellerId},1,SYSTEM,{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}");
-                        // Only the cached ApiInfo receives the new keys. AccessToken and
-                        // RefreshToken on this instance keep the values decoded in the
-                        // constructor.
+                        // The cached ApiInfo and this instance both receive the new keys.
+                        AccessToken = model.Data.accessToken;
+                        RefreshToken = model.Data.refreshToken;
                         _apiInfo.SessionKey = AccessToken_EnCode;
                         _apiInfo.RefreshKey = RefreshToken_EnCode;
                         _apiInfo.SessionKeyExpireTime = AccessToken_Expires;

@@ -210,12 +210,12 @@ namespace Kingshop.Api
                 }
                 else if (!flag)
                 {
-                    // The group-based path keeps its own result, so apiResult.Code is still 0
-                    // afterwards and is turned into -1 by the check below.
+                    // The group-based path returns its own result, which becomes apiResult; a Code
+                    // still 0 afterwards is turned into -1 by the check below.
                     if (_ksCustomerEx.PlatformID == 20 && new KS2_Options().IsOptionsTrue(_ksCustomerEx.KSCustomer_ID, EOptionsKey.IsSupporterYouZanByGroup))
                     {
                         //无门店有赞店 按分组获取商品
-                        GetOnlineGoodsByGroupId(0, dtBarcode);
+                        apiResult = GetOnlineGoodsByGroupId(0, dtBarcode);
                     }
                     else
                     {

@@ -83,9 +83,7 @@ namespace Kingshop.Api
                     }
                     if (jo["jingdong_sku_read_searchSkuList_responce"] == null)
                     {
-                        // The check is on the sku search node, even though the message names
-                        // another node.
-                        throw new Exception("不包含节点“ware_skus_get_response”");
+                        throw new Exception("不包含节点“jingdong_sku_read_searchSkuList_responce”");
                     }
                     if (jo["jingdong_sku_read_searchSkuList_responce"]["page"]["data"] == null)
                     {

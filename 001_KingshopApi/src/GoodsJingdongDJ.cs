@@ -223,12 +223,11 @@ namespace Kingshop.Api
         {
             try
             {
-                // Declared outside the loop, so a SKU whose stock query fails keeps the quantity
-                // of the previous SKU.
-                int usableQty = 0;
                 Newtonsoft.Json.Linq.JObject jo = (Newtonsoft.Json.Linq.JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(jsonStr);
                 foreach (var item in jo["result"])
                 {
+                    // Reset for each SKU, so a SKU whose stock query fails gets 0.
+                    int usableQty = 0;
                     string jsonUsableQty = string.Empty;
                     try
                     {

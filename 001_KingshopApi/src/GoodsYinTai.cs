@@ -206,9 +206,8 @@ namespace Kingshop.Api
 
             //先查对比表
             DataTable dtCheckData = _dalKS2_OnlineGoods.GetAllWebBarcodeNumByBarcode(dtBarcode, _ksCustomerEx.KSCustomer_ID);
-            // dtOnlineGoods is new and empty here, so this comparison is never true and the full
-            // download is never started from this point.
-            if (dtCheckData.Rows.Count < dtOnlineGoods.Rows.Count)
+            // Fewer mapped rows than requested barcodes starts a full download first.
+            if (dtCheckData.Rows.Count < dtBarcode.Rows.Count)
             {
                 Download(null);
             }

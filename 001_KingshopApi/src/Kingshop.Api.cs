@@ -1195,8 +1195,7 @@ namespace Kingshop.Api
 
             if (!Enum.IsDefined(typeof(Torvoza.Kingshop.Commons.EPlatform), ksCustomerEx.PlatformID))
             {
-                // The message here names ISendGoodsCancel, although this method builds ISafeLog.
-                throw new ArgumentOutOfRangeException(string.Format("无法创建ISendGoodsCancel的实例，枚举EPlatform未包含值：{0}", ksCustomerEx.PlatformID.ToString()));
+                throw new ArgumentOutOfRangeException(string.Format("无法创建ISafeLog的实例，枚举EPlatform未包含值：{0}", ksCustomerEx.PlatformID.ToString()));
             }
 
             ISafeLog iSafeLog = null;

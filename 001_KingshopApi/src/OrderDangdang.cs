@@ -228,9 +228,9 @@ namespace Kingshop.Api {
                         CommonExtend.Log.SaveLog(strRet);
                         throw new Exception("当当返回异常，请检查日志。");
                     }
-                    // A missing OrderInfo table with no errorResponse stops the loop, so any order
-                    // numbers after this one are not fetched.
-                    break;
+                    // A missing OrderInfo table with no errorResponse skips this order number, and
+                    // the next one is tried.
+                    continue;
                 }
 
                 // An empty table means the shop does not have this order. It is logged and the

@@ -102,9 +102,8 @@ namespace Kingshop.Api
         /// <returns></returns>
         public ApiResult Download(List<string> eOrderIDList)
         {
-            // Refunds are fetched here only when RefundList is null; the field starts as an empty
-            // list, so on a fresh instance this fetch is skipped.
-            if (this.RefundList == null) this.RefundList = this._apiClient.GetRefundInfo();
+            // Refunds are fetched here when RefundList has not been loaded yet.
+            if (this.RefundList == null || this.RefundList.Count == 0) this.RefundList = this._apiClient.GetRefundInfo();
             var orderTotal = 0;
             var sqlTransactionID = Utils.NewGuid();
             ApiResult apiResult = new ApiResult();

@@ -206,9 +206,9 @@ namespace Kingshop.Api
             {
                 orderInfo.ReceiverPhone = null;
             }
-            // The address is cleared when it is encrypted, when isHuFu is set, or when the name
+            // The address is cleared when it is encrypted, when isHuFu is set, or when the address
             // index is present.
-            if ((!string.IsNullOrWhiteSpace(orderInfo.ReceiverAddressEncrypt) || order.isHuFu )|| !string.IsNullOrWhiteSpace(orderInfo.ReceiverNameStringIndex))
+            if ((!string.IsNullOrWhiteSpace(orderInfo.ReceiverAddressEncrypt) || order.isHuFu )|| !string.IsNullOrWhiteSpace(orderInfo.ReceiverAddressStringIndex))
             {
                 orderInfo.ReceiverAddress = null;
             }

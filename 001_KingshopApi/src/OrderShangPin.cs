@@ -201,7 +201,7 @@ namespace Kingshop.Api
                     _dalKS2_RetailOrderStatusLog.InsertAsync(errorEntity);
                     Log.SaveLog("下载零售订单异常", string.Format("线上订单号:{0}. {1}({2})", orderID, ex.Message, ConvertService.ConvertToString(ex.errorCode)));
                 }
-                purchaseOrderList.RemoveAll(m => m.SopPurchaseOrderNo == purchaseOrderList[0].SopPurchaseOrderNo);
+                purchaseOrderList.RemoveAll(m => m.SopPurchaseOrderNo == listDetail[0].SopPurchaseOrderNo);
             }
             // All converted orders are saved in one call under this run's guid, after the loop has
             // finished.
@@ -255,7 +255,7 @@ namespace Kingshop.Api
 
                     // Removal uses the same key as the grouping above, so every pass removes at
                     // least the first row and the loop ends.
-                    listDetail.RemoveAll(m => m.SopPurchaseOrderNo == listDetail[0].SopPurchaseOrderNo);
+                    listDetail.RemoveAll(m => m.SopPurchaseOrderNo == listSplitDetail[0].SopPurchaseOrderNo);
                 }
             }
             return list;

@@ -418,9 +418,6 @@ namespace Kingshop.Api
             }
             finally
             {
-                // Clearing the caller's table here is what lets DownWithdrawOrder reuse one table
-                // across pages. It also runs when the lookup or the return creation throws.
-                dtRefundOrder.Clear();
             }
         }
         public DataTable CreateReturn(DataTable dtOnlineRefund)
@@ -643,16 +640,15 @@ namespace Kingshop.Api
                 GetReturnOrderList(timeFrom, timeTo, pageIndex, pageSize, type, ref dtReturnOrderInfo);
                 if (dtReturnOrderInfo.Rows.Count >= _orderProcess.OrderBatchSaveAmount)
                 {
-                    // Automatic returns must be raised before SaveRefundOrder, because
-                    // AutoReturnOXO clears the shared table in its finally block. The saved table
-                    // is therefore the one AutoReturnOXO has just emptied.
+                    // Automatic returns are raised first; SaveRefundOrder then saves the same rows
+                    // and clears the table for the next pages.
                     AutoReturnOXO(dtReturnOrderInfo);
                     _orderProcess.SaveRefundOrder(ref dtReturnOrderInfo);
                 }
                 pageIndex--;
             }
             // This flushes whatever is left below the batch size. The same order applies: return
-            // notices first, then the save on the table AutoReturnOXO has cleared.
+            // notices first, then the save.
             AutoReturnOXO(dtReturnOrderInfo);
             _orderProcess.SaveRefundOrder(ref dtReturnOrderInfo);
         }

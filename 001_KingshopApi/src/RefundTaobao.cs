@@ -360,7 +360,7 @@ namespace Kingshop.Api
                         {
                             if (dtBeginTime > DateTime.Now)
                             {
-                                CommonExtend.Log.SaveLog("下载RDS选项GetGrandSaleOptions", "未到GrandSaleEndTime开始时间，不下载退款意向单");
+                                CommonExtend.Log.SaveLog("下载RDS选项GetGrandSaleOptions", "未到GrandSaleBeginTime开始时间，不下载退款意向单");
                                 return false;
                             }
                         }

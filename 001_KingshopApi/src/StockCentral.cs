@@ -361,11 +361,11 @@ namespace Kingshop.Api
                         continue;
                     }
                 }
-                // On VIP, an item with no bidding number is sent only if its status is instock. An
-                // instock item is never sent with a quantity of 0 or less.
+                // On VIP, an instock item with no bidding number is not sent. An instock item is
+                // never sent with a quantity of 0 or less.
                 if (_ksCustomerEx.PlatformID == Convert.ToInt32(EPlatform.VIP))//唯品会，无竞拍的下架商品不更新库存
                 {
-                    if (string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["biddingno"])) && ConvertService.ConvertToString(dr["GoodsStatus"]) != "instock")
+                    if (string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["biddingno"])) && ConvertService.ConvertToString(dr["GoodsStatus"]) == "instock")
                     {
                         continue;
                     }

@@ -41,7 +41,7 @@ namespace Kingshop.Api
             dtUploadSucceed.Columns.Add("Barcode");
 
             StringBuilder sb = new StringBuilder();
-            sb.AppendLine(string.Format("[{0}]开始同步店铺[{1}]京东平台线上库存，参数：无", Utils.DateTimeNowString(), _ksCustomerEx.KSCustomer_ID));
+            sb.AppendLine(string.Format("[{0}]开始同步店铺[{1}]尚品平台线上库存，参数：无", Utils.DateTimeNowString(), _ksCustomerEx.KSCustomer_ID));
             try
             {
                 System.Data.DataTable dtFailToUpdate = UploadStock(ref dtUploadSucceed, ref sb, dtBarcode);

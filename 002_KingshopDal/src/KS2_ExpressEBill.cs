@@ -96,8 +96,7 @@ namespace Kingshop.Dal
 			}
 			catch (Exception ex)
 			{
-                // The log label says SelectByOrderID, not CancelByOrderID.
-                Log.SaveLog("KS2_ExpressEBill(SelectByOrderID)", ex, strSql.ToString());
+                Log.SaveLog("KS2_ExpressEBill(CancelByOrderID)", ex, strSql.ToString());
 				throw ex;
 			}
 		}

@@ -29,14 +29,12 @@ namespace Kingshop.Dal
             }
             catch (SqlMsgException sqlEx)
             {
-                // The log label names GetDeliveryInfoByOrderID although this method reads
-                // combination products, so search logs by that label.
-                Log.SaveLog("KS2_GoodsChild(GetDeliveryInfoByOrderID)", sqlEx, sqlEx.sql);
+                Log.SaveLog("KS2_GoodsChild(GetGoodsChild)", sqlEx, sqlEx.sql);
                 throw sqlEx;
             }
             catch (Exception ex)
             {
-                Log.SaveLog("KS2_GoodsChild(GetDeliveryInfoByOrderID)", ex);
+                Log.SaveLog("KS2_GoodsChild(GetGoodsChild)", ex);
                 throw ex;
             }
         }

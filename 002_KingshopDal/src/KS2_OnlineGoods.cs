@@ -254,9 +254,7 @@ namespace Kingshop.Dal
             }
             catch (Exception ex)
             {
-                // The log tag repeats GetNumIdByBarcode's name, so log entries from the two
-                // methods cannot be told apart by tag.
-                Log.SaveLog("KS2_OnlineGoods.GetNumIdByBarcode(string ksCustomer_ID, DataTable dtBarcode)", ex, strSql.ToString());
+                Log.SaveLog("KS2_OnlineGoods.GetFenxiaoNumIdByBarcode(string ksCustomer_ID, DataTable dtBarcode)", ex, strSql.ToString());
                 throw ex;
             }
         }
@@ -2269,9 +2267,7 @@ namespace Kingshop.Dal
                 sb.AppendLine(",Properties");
             }
 
-            // The row number partition leaves out OnlineArea_ID. Rows for the same SKU at
-            // different locations are treated as duplicates, and only one location is kept.
-            sb.AppendLine("       ,ROW_NUMBER() OVER(PARTITION BY KSCustomer_ID,WebGoodsNum,WebBarcodeNum ORDER BY KSCustomer_ID) RowNum");
+            sb.AppendLine("       ,ROW_NUMBER() OVER(PARTITION BY KSCustomer_ID,OnlineArea_ID,WebGoodsNum,WebBarcodeNum ORDER BY KSCustomer_ID) RowNum");
             sb.AppendLine("  INTO [" + tbMultiPointOnlineGoodsRowNum + "]");
             sb.AppendLine("  FROM [" + tbMultiPointOnlineGoods + "]");
 

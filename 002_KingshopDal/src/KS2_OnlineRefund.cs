@@ -1885,10 +1885,7 @@ namespace Kingshop.Dal
             sb.AppendLine(" WHERE 1=1");
             sb.AppendLine(" AND ISNULL(A.RenoticeID,'')=''");
             sb.AppendLine(" AND A.ReturnSn=@ReturnSn");
-            // This NOT EXISTS is not tied to the current ReturnSn, so any incomplete goods row in
-            // the table makes the query return nothing. Operator precedence makes the Long/Size
-            // pair an AND inside the OR.
-            sb.AppendLine(" AND NOT EXISTS(SELECT 1 FROM KS2_JItReturnInfoGoods CA WHERE (ISNULL(CA.Goods_no,'')='' OR ISNULL(CA.ColorID,'')='' OR ISNULL(CA.Long,'')='' AND ISNULL(CA.Size,'')='') )");
+            sb.AppendLine(" AND NOT EXISTS(SELECT 1 FROM KS2_JItReturnInfoGoods CA WHERE CA.ReturnSn=A.ReturnSn AND (ISNULL(CA.Goods_no,'')='' OR ISNULL(CA.ColorID,'')='' OR ISNULL(CA.Long,'')='' OR ISNULL(CA.Size,'')='') )");
             sb.AppendLine(" GROUP BY A.VipPoOrderID");
             // PO numbers whose quantities sum to zero or less yield no return notice.
             sb.AppendLine(" HAVING SUM(A.Quantity)>0");

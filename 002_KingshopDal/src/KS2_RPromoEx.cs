@@ -428,9 +428,7 @@ namespace Kingshop.Dal
                         cmd.ExecuteNonQuery();
                     }
                     strSql.Length = 0;
-                    // If GivenTotal is null, the sum stays null. The promotion filter above treats
-                    // null as 0.
-                    strSql.AppendLine("UPDATE KS2_RPromoExContent SET GivenTotal = GivenTotal + Quantity");
+                    strSql.AppendLine("UPDATE KS2_RPromoExContent SET GivenTotal = ISNULL(GivenTotal,0) + Quantity");
                     strSql.AppendLine(" FROM KS2_RPromoExContent A ");
                     strSql.AppendLine(" INNER JOIN [" + tempGroupTable + "] B ON A.RPromoID = B.RPromoID AND A.GroupID = B.GroupID AND A.ContentID = B.ContentID");
                     using (DbCommand cmd = database.GetSqlStringCommand(strSql.ToString()))

@@ -431,9 +431,7 @@ namespace Kingshop.Dal
                                                     #region 放入本地任务
                                                     int newTaskID = Task.AddTask(db, conn, tran, UseOldSortingTask ? "sendNotice" : "o2oSendNotice", wsid, Task.TaskType.Local);
                                                     #endregion
-                                                    // The receiver record is keyed by the original order
-                                                    // ID, not the split part's ID.
-                                                    RecordReceiverInfo(db, conn, tran, sb, item.RetailOrder.RetailOrderID);
+                                                    RecordReceiverInfo(db, conn, tran, sb, newROID);
                                                     #endregion
                                                 }
                                             }

@@ -57,7 +57,7 @@ namespace Kingshop.Api.AiKuCun
             if (dtCustomer == null || dtCustomer.Rows.Count == 0)
             {
                 objApiResult.Code = -1;
-                objApiResult.Msg = "未设置开小红书电子面单的店铺";
+                objApiResult.Msg = "未设置开爱库存电子面单的店铺";
                 return objApiResult;
             }
             // From here on, the shop id comes from the configured waybill account, not the order

@@ -854,9 +854,7 @@ namespace Kingshop.Api.Central
                         //批量抖店订单轨迹回传轨迹
                         if (!_closedOrderTraceService && _ksCustomerEx.PlatformID == (int)PlatformType.XiaoDian)
                         {
-                            // The table passed here holds the rows of this order and of every
-                            // order handled before it in the loop.
-                            this.XiaoDianTraceBatchRecord(item, dtAll);
+                            this.XiaoDianTraceBatchRecord(item, dtTemp);
                         }
                     }
 

@@ -216,8 +216,7 @@ namespace Kingshop.Api.JingDongCZ
                             row["WebBarcodeNum"] = sku.skuId;
                             row["GoodsStatus"] = "onsale";
                             row["Barcode"] = sku.skuId;
-                            // Unlike the full download, SKU rows on this path get no WebGoods_No,
-                            // while the no-SKU row takes the fetched ware ID.
+                            row["WebGoods_No"] = currentGood.wareId;
                             resultTbale.Rows.Add(row);
                         }
                     }

@@ -233,8 +233,7 @@ namespace Kingshop.Api.JingDongCZ
                 result.CodPaymentAmount = UstomConvert.ToDecimal(order.pay, decimal.Zero) / 100;
             }
 
-            // Unlike the other amounts, the payment amount is stored without division by 100.
-            result.PaymentAmount = UstomConvert.ToDecimal(order.pay, decimal.Zero);
+            result.PaymentAmount = UstomConvert.ToDecimal(order.pay, decimal.Zero) / 100;
 
             Kingshop.Api.Jingdong.OrderDecrypt dec = new Kingshop.Api.Jingdong.OrderDecrypt(KSCustomerEx);
             Kingshop.Api.Jingdong.orderSensitiveInfo info = new Kingshop.Api.Jingdong.orderSensitiveInfo();

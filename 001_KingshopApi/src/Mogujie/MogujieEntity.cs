@@ -60,10 +60,7 @@ namespace Kingshop.Api.Mogujie
 
                             if (jObj["access_expires_in"] != null)
                             {
-                                // The seconds are first divided down to whole days, and that day
-                                // count is then passed to GetDateTimeForSeconds as seconds.
-                                // Example: 604800 s becomes 7, which stores 1970-01-01 00:00:07.
-                                tbl.Rows.Add("access_expires_in", GetDateTimeForSeconds(Convert.ToInt32(jObj["access_expires_in"].ConvertToInt() / 60 / 60 / 24)));
+                                tbl.Rows.Add("access_expires_in", GetDateTimeForSeconds(Convert.ToInt32(jObj["access_expires_in"].ConvertToInt())));
                             }
 
                             if (jObj["refresh_token"] != null)
@@ -73,7 +70,7 @@ namespace Kingshop.Api.Mogujie
 
                             if (jObj["refresh_expires_in"] != null)
                             {
-                                tbl.Rows.Add("refresh_expires_in", GetDateTimeForSeconds(Convert.ToInt32(jObj["refresh_expires_in"].ConvertToInt() / 60 / 60 / 24)));
+                                tbl.Rows.Add("refresh_expires_in", GetDateTimeForSeconds(Convert.ToInt32(jObj["refresh_expires_in"].ConvertToInt())));
                             }
 
                             // Only the fields that were present are added to the table, so keys

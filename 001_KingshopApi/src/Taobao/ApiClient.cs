@@ -402,9 +402,8 @@ namespace Kingshop.Api.Taobao
         /// <returns>字典数据表</returns>
         public ResultDataSet GetOptions(string name)
         {
-            // The configuration key is read exactly as written. When it is empty, the compiled-in
-            // URL is used instead.
-            var url = CommonExtend.Utils.ReadFromPrivateProfile("KingshopAutoSync", "URL", "oubleElevenAgRefundUrl");
+            // When the configuration key is empty, the compiled-in URL is used instead.
+            var url = CommonExtend.Utils.ReadFromPrivateProfile("KingshopAutoSync", "URL", "DoubleElevenAgRefundUrl");
             var Url = _doubleElevenAgRefundUrl;
             if (!string.IsNullOrWhiteSpace(url))
             {

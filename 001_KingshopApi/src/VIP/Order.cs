@@ -384,9 +384,8 @@ namespace Kingshop.Api.VIP
                     int localDown = 0;//记录下载的订单数
                     localDown = beginDownwaitDeliveryOrders(timeFrom, timeFrom.AddMinutes(29), out localTotal, dswaitDeliveryOrder);
                     downTotal += localTotal;
-                    // The format places the downloaded count under "queried" and the reported
-                    // total under "downloaded"; downTotal adds the reported totals.
-                    stringLog.AppendLine(string.Format("[{0}]共查询{1}个订单，下载了{2}个订单", Utils.DateTimeNowString(), localDown, localTotal));
+                    // downTotal adds the reported totals.
+                    stringLog.AppendLine(string.Format("[{0}]共查询{1}个订单，下载了{2}个订单", Utils.DateTimeNowString(), localTotal, localDown));
                     timeFrom = timeFrom.AddMinutes(29);
                 }
 
@@ -395,7 +394,7 @@ namespace Kingshop.Api.VIP
                     int localTotal = 0;
                     int localDown = beginDownwaitDeliveryOrders(timeFrom, timeTo, out localTotal, dswaitDeliveryOrder);
                     downTotal += localTotal;
-                    stringLog.AppendLine(string.Format("[{0}]共查询{1}个订单，下载了{2}个订单", Utils.DateTimeNowString(), localDown, localTotal));
+                    stringLog.AppendLine(string.Format("[{0}]共查询{1}个订单，下载了{2}个订单", Utils.DateTimeNowString(), localTotal, localDown));
                 }
 
                 #region 发送单品编码
@@ -542,8 +541,8 @@ namespace Kingshop.Api.VIP
                     }
                     pageCount--;
                 }
-                // total ends as the last partner code's reported count, not the sum over codes.
-                total = cnTotal;
+                // total sums the reported counts over all partner codes.
+                total += cnTotal;
             }
             return dtOrder.Rows.Count;
         }

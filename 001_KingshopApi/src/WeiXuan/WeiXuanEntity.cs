@@ -70,7 +70,7 @@ namespace Kingshop.Api.WeiXuan
                             }
                             if (jsonRes["access_expires_in"] != null)
                             {
-                                updateControl.Rows.Add(new object[] { "access_expires_in", GetDateTimeForSeconds(ConvertService.ConvertToInt(ConvertService.ConvertToInt(jsonRes["access_expires_in"]) / 60 / 60 / 24)) });//过期时间
+                                updateControl.Rows.Add(new object[] { "access_expires_in", GetDateTimeForSeconds(ConvertService.ConvertToInt(jsonRes["access_expires_in"])) });//过期时间
                             }
                             if (jsonRes["refresh_token"] != null)
                             {
@@ -78,7 +78,7 @@ namespace Kingshop.Api.WeiXuan
                             }
                             if (jsonRes["refresh_expires_in"] != null)
                             {
-                                updateControl.Rows.Add(new object[] { "refresh_expires_in", GetDateTimeForSeconds(ConvertService.ConvertToInt(ConvertService.ConvertToInt(jsonRes["refresh_expires_in"]) / 60 / 60 / 24)) });//过期时间
+                                updateControl.Rows.Add(new object[] { "refresh_expires_in", GetDateTimeForSeconds(ConvertService.ConvertToInt(jsonRes["refresh_expires_in"])) });//过期时间
                             }
                             // Writes only the rows collected above; an empty table is passed
                             // through when the response held none of the four fields.

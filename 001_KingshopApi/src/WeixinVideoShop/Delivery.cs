@@ -184,7 +184,7 @@ namespace Kingshop.Api.WeixinVideoShop
                 {
                         new
                         {
-                            logis_code = info.LogisticsID,//物流公司编码
+                            logis_code = logis_code,//物流公司编码
                             waybill_id = info.ExpressNo,//运单号
                             delivery_mode = 1,//1物流配送 2无需物流
                             orderItemList =orderitems

@@ -168,8 +168,7 @@ namespace Kingshop.Api.XiaoHongShu
                         dr["CompanyName"] = afterSaleInfo.logisticsInfo.afterSale?.expressCompanyName;
                         dr["ExpressNo"] = afterSaleInfo.logisticsInfo.afterSale?.expressNo;
                         dr["Reason"] = afterSaleInfo.afterSaleInfo.desc;
-                        // SkuId is filled with the barcode, not with goods.skuId.
-                        dr["SkuId"] = goods.barcode;
+                        dr["SkuId"] = goods.skuId;
                         dr["Barcode"] = goods.barcode;
                         dr["Num"] = goods.appliedCount;
                         dr["Price"] = goods.price;

@@ -276,8 +276,6 @@ namespace Kingshop.Api.XiaoHongShu
             // Seconds are dropped, so any value within the same minute gives the same timestamp.
             DateTime d = new DateTime(value.Year, value.Month, value.Day, value.Hour, value.Minute, 0);
             // Treats value as local time: the epoch is moved to local time before subtracting.
-            // GetTimeStamp() passes DateTime.UtcNow, so on a server at UTC+8 it yields a value
-            // 28800 seconds ahead of true Unix time.
             TimeSpan span = d - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).ToLocalTime();
 
             return span.TotalSeconds;
@@ -306,7 +304,7 @@ namespace Kingshop.Api.XiaoHongShu
         {
             // ToTimestamp always yields whole minutes, so this string has no fractional part; for
             // example "1700000040".
-            return ToTimestamp(DateTime.UtcNow).ToString();
+            return ToTimestamp(DateTime.Now).ToString();
         }
 
         public string GetTimeStamp(DateTime value)

@@ -95,12 +95,10 @@ namespace Kingshop.Api.Yangtao
                 foreach (DataRow dr in ds_uploadOrders.Tables[0].Rows)
                 {
                     string quantity = ConvertService.ConvertToString(dr["Quantity"]);
-                    // The request carries the lowercased LogisticsID as the carrier code, not
-                    // expressName; expressName shows up only in the error message.
                     list.Add(new
                     {
                         detailId = ConvertService.ConvertToString(dr["EOrderGoodsID"]),/*主订单编号*/
-                        deliveryCompanyCode = ConvertService.ConvertToString(info.LogisticsID.ToLower()).ToString(),/*物流编码*/
+                        deliveryCompanyCode = ConvertService.ConvertToString(expressName.ToLower()).ToString(),/*物流编码*/
                         deliveryCompanyName = ConvertService.ConvertToString(info.LogisticsName),/*物流名称*/
                         deliveryNum = info.ExpressNo,/*面单号*/
                         deliveryQuantity = quantity/*实际发货数量*/

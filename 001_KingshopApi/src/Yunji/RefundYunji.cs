@@ -142,8 +142,7 @@ namespace Kingshop.Api.Yunji
             }
             else
             {
-                // The message key here is "messages", while GetRefundList reads "message".
-                throw new Exception(ConvertService.ConvertToString(jsonResult["messages"]) + ";" + ConvertService.ConvertToString(jsonResult["sub_message"]));
+                throw new Exception(ConvertService.ConvertToString(jsonResult["message"]) + ";" + ConvertService.ConvertToString(jsonResult["sub_message"]));
             }
 
             return total;

@@ -468,9 +468,7 @@ namespace Kingshop.Api.YinTai
             webrequest.Headers.Add("Language", "Chinese");
             ////' 发送参数
             Stream requestStream = webrequest.GetRequestStream();
-            // The byte count is taken from the string length, not from data.Length; with non-ASCII
-            // text the UTF-8 bytes outnumber the characters.
-            requestStream.Write(data, 0, ApiParamterstr.Length);
+            requestStream.Write(data, 0, data.Length);
             requestStream.Close();
             string returnResult = string.Empty;
             // Up to three attempts: a failure that mentions an internal server error or gateway

@@ -30,8 +30,7 @@ namespace Kingshop.Api
             var result = new ApiResult();
             try
             {
-                // Every call, including one that fails, gives Code -1 plus a logged message and no
-                // exception.
+                // A failure gives Code -1 plus a logged message and no exception.
                 new KS2_OnlineGoods().SaveAMGoods(_ksCustomerEx.KSCustomer_ID);
                 result.Code = 1;
             }

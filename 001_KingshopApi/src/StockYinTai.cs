@@ -225,13 +225,13 @@ namespace Kingshop.Api
                 // The cast throws if the response is not a JSON object. That is caught, and the
                 // item counts as failed.
                 JObject resultData = (JObject)JsonConvert.DeserializeObject(result);
-                // Only an explicit true counts as success. The full response is stored in the log
-                // rather than just the description.
+                // Only an explicit true counts as success. The response's description is stored in
+                // the log.
                 if (!ConvertService.ConvertToBool(resultData["isSuccessful"]))
                 {
                     string ss = resultData["description"].ToString().Trim();
                     ks2_StockLog.IsSuccess = false;
-                    ks2_StockLog.FailMessage = "失败，原因：" + result;
+                    ks2_StockLog.FailMessage = "失败，原因：" + ss;
                     return false;
                 }
                 return true;

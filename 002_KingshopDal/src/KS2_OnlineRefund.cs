@@ -1711,7 +1711,7 @@ namespace Kingshop.Dal
                 }
                 // Tax ratio is untaxed over taxed average price, with 0 when the average price is
                 // 0.
-                sb.AppendLine(",CASE WHEN ISNULL(SUM(A.UnitPrice*A.Quantity)/SUM(A.Quantity),0)=0 THEN 0 ELSE (SUM(A.NotTaxPrice)*SUM(A.Quantity)/SUM(A.Quantity))/(SUM(A.UnitPrice*A.Quantity)/SUM(A.Quantity)) END");
+                sb.AppendLine(",CASE WHEN ISNULL(SUM(A.UnitPrice*A.Quantity)/SUM(A.Quantity),0)=0 THEN 0 ELSE (SUM(A.NotTaxPrice*A.Quantity)/SUM(A.Quantity))/(SUM(A.UnitPrice*A.Quantity)/SUM(A.Quantity)) END");
                 sb.AppendLine(" ");
                 sb.AppendLine(" FROM KS2_JItReturnInfoGoods A");
                 if (!string.IsNullOrWhiteSpace(tbModifyPriceTemp))

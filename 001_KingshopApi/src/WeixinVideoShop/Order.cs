@@ -366,7 +366,7 @@ namespace Kingshop.Api.WeixinVideoShop
 
                 if (jObject["order_id_list"] == null)
                 {
-                    throw new Exception($"不包含结点“product”");
+                    throw new Exception($"不包含结点“order_id_list”");
                 }
                 // The cursor values are taken only after the error code and the list node have
                 // passed their checks. A failed page therefore throws without changing the
@@ -414,7 +414,7 @@ namespace Kingshop.Api.WeixinVideoShop
 
                 if (jObject["order"] == null)
                 {
-                    throw new Exception($"不包含结点“product”");
+                    throw new Exception($"不包含结点“order”");
                 }
 
                 var order = MapAsOrder(jObject["order"]);
@@ -748,7 +748,7 @@ namespace Kingshop.Api.WeixinVideoShop
 
             if (jObject["order"] == null)
             {
-                throw new Exception($"不包含结点“product”");
+                throw new Exception($"不包含结点“order”");
             }
 
             var order = MapAsOrder(jObject["order"]);

@@ -295,7 +295,7 @@ namespace Kingshop.Dal
             md5.Clear();
 
             string str = "";
-            for (int i = 0; i < s.Length - 1; i++)
+            for (int i = 0; i < s.Length; i++)
             {
                 str += s[i].ToString("x").PadLeft(2, '0');
             }

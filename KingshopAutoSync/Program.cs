@@ -8,10 +8,7 @@ using Kingshop.Entity;
 
 namespace KingshopAutoSync
 {
-    /// <summary>
-    /// The auto-sync service's start: runs one job for every shop that KS2_Customer lists for it.
-    /// Usage: KingshopAutoSync.exe JOB [FROM] [TO]
-    /// </summary>
+    // The auto-sync service's start: runs one job for every shop that KS2_Customer lists for it.
     public class Program
     {
         private class Job
@@ -108,10 +105,7 @@ namespace KingshopAutoSync
             return args.Length > index ? DateTime.Parse(args[index]) : DateTime.Now.AddDays(daysBack);
         }
 
-        /// <summary>
-        /// Sends shipping for the shop's orders that wait for it: each row of KS2_Delivery's delivery
-        /// data becomes a DeliveryInfo, its columns matched to the properties by name.
-        /// </summary>
+        // Each row of the delivery data becomes a DeliveryInfo, its columns matched to the properties by name.
         private static object Deliver(KSCustomerEx shop, string[] args)
         {
             KS2_Delivery dal = new KS2_Delivery();

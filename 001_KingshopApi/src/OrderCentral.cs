@@ -711,7 +711,7 @@ namespace Kingshop.Api
             {
                 // A single order number can return several orders, and each is processed the same
                 // way as in a paged download.
-                List<OrderInfo> listRetailOrderFlowListInfoResult = _apiClient.GetOrderByByEOrderID(orderID);
+                List<OrderInfo> listRetailOrderFlowListInfoResult = _apiClient.GetOrderByEOrderID(orderID);
                 //订单上的售后信息及其是否有退货信息，还有退货退款单明细
                 //主要用于订单查询中上显示是否有退货退款信息及其退款金额，状态
                 List<ReturnDataContent> lstReturnDataContent = new List<ReturnDataContent>();

@@ -1,5 +1,4 @@
 // Stand-in for the Amazon MWS Orders client library (MarketplaceWebServiceOrders, not served by any registry): only the members this project calls.
-using System;
 using MarketplaceWebServiceOrders.Model;
 
 namespace MarketplaceWebServiceOrders
@@ -17,6 +16,8 @@ namespace MarketplaceWebServiceOrders
 
     public class MarketplaceWebServiceOrdersClient : MarketplaceWebServiceOrders
     {
+        // The API version of the Orders section, sent with every action.
+        private const string Version = "2011-01-01";
         private readonly string _userAgent;
         private readonly string _accessKey;
         private readonly string _secretKey;
@@ -40,11 +41,9 @@ namespace MarketplaceWebServiceOrders
             return Invoke<ListOrderItemsResponse>("ListOrderItems", request);
         }
 
-        // The service URL ends in the API version (".../Orders/2011-01-01"), which is sent as the Version parameter.
         private T Invoke<T>(string action, object request) where T : new()
         {
-            string version = _config.ServiceURL.TrimEnd('/').Substring(_config.ServiceURL.TrimEnd('/').LastIndexOf('/') + 1);
-            return global::MarketplaceWebService.MwsConnection.Invoke<T>(_config.ServiceURL, _userAgent, _accessKey, _secretKey, version, action, request);
+            return global::MarketplaceWebService.MwsConnection.Invoke<T>(_config.ServiceURL, _userAgent, _accessKey, _secretKey, Version, action, request);
         }
     }
 }

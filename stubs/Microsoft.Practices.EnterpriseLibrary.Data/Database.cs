@@ -75,16 +75,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
 
         public IDataReader ExecuteReader(DbCommand command)
         {
-            if (command.Connection != null && command.Connection.State == ConnectionState.Open)
-            {
-                return command.ExecuteReader();
-            }
-            if (command.Connection == null)
-            {
-                command.Connection = CreateConnection();
-            }
-            command.Connection.Open();
-            return command.ExecuteReader(CommandBehavior.CloseConnection);
+            return command.ExecuteReader();
         }
 
         private static string ParameterName(string name)

@@ -57,27 +57,16 @@ namespace com.shangpin.openapi.api.sdk.client
             return Post<ReturnOrderPage>(host, "/purchase/finddorderbypage", appKey, appSecret, timestamp, request);
         }
 
-        // Form fields app_key, timestamp and request (the JSON of the query) are signed with the secret:
-        // sign = upper-case hex MD5 of secret + each field name and value in ordinal name order + secret.
+        // Form fields app_key, request (the JSON of the query) and timestamp are signed with the secret:
+        // sign = upper-case hex MD5 of secret + each field name and value in name order + secret.
         private static ApiResponse<T> Post<T>(string host, string path, string appKey, string appSecret, DateTime timestamp, object request)
         {
-            SortedDictionary<string, string> fields = new SortedDictionary<string, string>(StringComparer.Ordinal)
-            {
-                { "app_key", appKey },
-                { "timestamp", timestamp.ToString("yyyy-MM-dd HH:mm:ss") },
-                { "request", JsonConvert.SerializeObject(request) }
-            };
-            StringBuilder plain = new StringBuilder(appSecret);
-            NameValueCollection form = new NameValueCollection();
-            foreach (var f in fields)
-            {
-                plain.Append(f.Key).Append(f.Value);
-                form.Add(f.Key, f.Value);
-            }
-            plain.Append(appSecret);
+            string json = JsonConvert.SerializeObject(request), time = timestamp.ToString("yyyy-MM-dd HH:mm:ss");
+            NameValueCollection form = new NameValueCollection { { "app_key", appKey }, { "request", json }, { "timestamp", time } };
             using (MD5 md5 = MD5.Create())
             {
-                form.Add("sign", BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(plain.ToString()))).Replace("-", ""));
+                string plain = appSecret + "app_key" + appKey + "request" + json + "timestamp" + time + appSecret;
+                form.Add("sign", BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(plain))).Replace("-", ""));
             }
             using (WebClient client = new WebClient())
             {

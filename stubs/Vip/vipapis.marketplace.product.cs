@@ -75,22 +75,18 @@ namespace vipapis.marketplace.product
         public void SetSpu_ids(List<string> value) => spu_ids = value;
     }
 
+    // Fields are protected so that the serializer finds them in the same-shaped subclass too.
     public class OffShelfResponse
     {
-        private Dictionary<string, bool?> op_results;
-        private Dictionary<string, ShelfResult> shelf_results;
+        protected Dictionary<string, bool?> op_results;
+        protected Dictionary<string, ShelfResult> shelf_results;
 
         public Dictionary<string, bool?> GetOp_results() => op_results;
         public Dictionary<string, ShelfResult> GetShelf_results() => shelf_results;
     }
 
-    public class OnShelfResponse
+    public class OnShelfResponse : OffShelfResponse
     {
-        private Dictionary<string, bool?> op_results;
-        private Dictionary<string, ShelfResult> shelf_results;
-
-        public Dictionary<string, bool?> GetOp_results() => op_results;
-        public Dictionary<string, ShelfResult> GetShelf_results() => shelf_results;
     }
 
     public class ShelfResult

@@ -4,14 +4,15 @@ using Osp.Sdk.Api;
 
 namespace vipapis.order
 {
+    // Fields are protected so that the serializer finds them in the same-shaped subclass too.
     public class InventoryOccupiedOrdersRequest
     {
-        private long? vendor_id;
-        private int? business_type;
-        private long? st_query_time;
-        private long? et_query_time;
-        private int? page;
-        private int? limit;
+        protected long? vendor_id;
+        protected int? business_type;
+        protected long? st_query_time;
+        protected long? et_query_time;
+        protected int? page;
+        protected int? limit;
 
         public void SetVendor_id(long? value) => vendor_id = value;
         public void SetBusiness_type(int? value) => business_type = value;
@@ -21,39 +22,21 @@ namespace vipapis.order
         public void SetLimit(int? value) => limit = value;
     }
 
-    public class InventoryCancelledOrdersRequest
+    public class InventoryCancelledOrdersRequest : InventoryOccupiedOrdersRequest
     {
-        private long? vendor_id;
-        private int? business_type;
-        private long? st_query_time;
-        private long? et_query_time;
-        private int? page;
-        private int? limit;
-
-        public void SetVendor_id(long? value) => vendor_id = value;
-        public void SetBusiness_type(int? value) => business_type = value;
-        public void SetSt_query_time(long? value) => st_query_time = value;
-        public void SetEt_query_time(long? value) => et_query_time = value;
-        public void SetPage(int? value) => page = value;
-        public void SetLimit(int? value) => limit = value;
     }
 
     public class OccupiedOrderResponse
     {
-        private bool? has_next;
-        private List<OccupiedOrder> occupied_orders;
+        protected bool? has_next;
+        protected List<OccupiedOrder> occupied_orders;
 
         public bool? GetHas_next() => has_next;
         public List<OccupiedOrder> GetOccupied_orders() => occupied_orders;
     }
 
-    public class CancelledOrdersResponse
+    public class CancelledOrdersResponse : OccupiedOrderResponse
     {
-        private bool? has_next;
-        private List<OccupiedOrder> occupied_orders;
-
-        public bool? GetHas_next() => has_next;
-        public List<OccupiedOrder> GetOccupied_orders() => occupied_orders;
     }
 
     public class OccupiedOrder

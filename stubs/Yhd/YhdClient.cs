@@ -8,11 +8,8 @@ namespace Yhd.Api
 {
     public class YhdClient
     {
-        private readonly string _url;
-
         public YhdClient(string url, string appKey, string appSecret)
         {
-            _url = url;
         }
 
         public string sendByPost(string url, IDictionary<string, string> parameters, IDictionary<string, string> headers)
@@ -24,14 +21,7 @@ namespace Yhd.Api
             }
             using (WebClient client = new WebClient())
             {
-                if (headers != null)
-                {
-                    foreach (var h in headers)
-                    {
-                        client.Headers[h.Key] = h.Value;
-                    }
-                }
-                return Encoding.UTF8.GetString(client.UploadValues(url ?? _url, form));
+                return Encoding.UTF8.GetString(client.UploadValues(url, form));
             }
         }
     }

@@ -27,10 +27,10 @@ namespace CommonExtend
 
         public static decimal ConvertToDecimal(this object value)
         {
-            IConvertible convertible = value as IConvertible;
-            if (convertible != null && convertible.GetTypeCode() >= TypeCode.Boolean && convertible.GetTypeCode() <= TypeCode.Decimal && convertible.GetTypeCode() != TypeCode.Char)
+            TypeCode code = Convert.GetTypeCode(value);
+            if (code >= TypeCode.Boolean && code <= TypeCode.Decimal && code != TypeCode.Char)
             {
-                return convertible.ToDecimal(CultureInfo.InvariantCulture);
+                return Convert.ToDecimal(value, CultureInfo.InvariantCulture);
             }
             decimal result;
             return decimal.TryParse(ConvertToString(value).Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out result) ? result : 0;

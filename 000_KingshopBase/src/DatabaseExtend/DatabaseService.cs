@@ -82,16 +82,9 @@ namespace DatabaseExtend
         // Drops the table through the database's own p_DropTable, as Tool.DropTable does.
         public static void DropTable(DbConnection conn, DbTransaction trans, string tableName)
         {
-            using (DbCommand cmd = conn.CreateCommand())
+            using (SqlCommand cmd = new SqlCommand("p_DropTable", (SqlConnection)conn, (SqlTransaction)trans) { CommandType = CommandType.StoredProcedure })
             {
-                cmd.Transaction = trans;
-                cmd.CommandType = CommandType.StoredProcedure;
-                cmd.CommandText = "p_DropTable";
-                DbParameter parameter = cmd.CreateParameter();
-                parameter.ParameterName = "@TableName";
-                parameter.DbType = DbType.AnsiString;
-                parameter.Value = tableName;
-                cmd.Parameters.Add(parameter);
+                cmd.Parameters.Add("@TableName", SqlDbType.VarChar).Value = tableName;
                 cmd.ExecuteNonQuery();
             }
         }

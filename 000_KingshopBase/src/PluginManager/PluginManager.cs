@@ -13,7 +13,7 @@ namespace PluginManager
         // A new instance of the first class that implements the interface with this name; null when none does.
         public object GetPluginFunction(string interfaceName)
         {
-            string path = (PluginPath ?? string.Empty).Replace('\\', Path.DirectorySeparatorChar);
+            string path = PluginPath.Replace('\\', Path.DirectorySeparatorChar);
             if (!Directory.Exists(path))
             {
                 return null;

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -89,17 +87,12 @@ namespace Torvoza.Kingshop.Api.JingDongCZ
         {
             JObject data = JObject.FromObject(value, JsonSerializer.Create(new JsonSerializerSettings { DateFormatString = "yyyy-MM-dd HH:mm:ss" }));
             data["ksCustomerId"] = _ksCustomerId;
-            using (WebClient client = new WebClient())
+            JToken result = JToken.Parse(Commons.Common.PostHttpResponse(_serviceUrl + "/api/kingshop/" + apiName, data.ToString(Formatting.None), 100000));
+            if (result is JObject && result["error_response"] != null)
             {
-                client.Headers.Add("Content-Type", "application/json");
-                byte[] reply = client.UploadData(_serviceUrl + "/api/kingshop/" + apiName, "POST", Encoding.UTF8.GetBytes(data.ToString(Formatting.None)));
-                JToken result = JToken.Parse(Encoding.UTF8.GetString(reply));
-                if (result is JObject && result["error_response"] != null)
-                {
-                    throw new Exception(result["error_response"].ToString(Formatting.None));
-                }
-                return result.ToObject<T>();
+                throw new Exception(result["error_response"].ToString(Formatting.None));
             }
+            return result.ToObject<T>();
         }
     }
 }

@@ -81,11 +81,9 @@ namespace Torvoza.Kingshop.Commons
             }
         }
 
-        // Local time of a Unix time stamp in seconds, or in milliseconds (13 digits).
         public static DateTime StampToDateTime(this long timeStamp)
         {
-            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            return (timeStamp > 99999999999L ? epoch.AddMilliseconds(timeStamp) : epoch.AddSeconds(timeStamp)).ToLocalTime();
+            return CommonExtend.ConvertService.ConvertLongDateTime(timeStamp.ToString());
         }
 
         public static string GetSecondsTimeStamp(this DateTime time)

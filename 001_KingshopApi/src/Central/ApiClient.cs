@@ -27,12 +27,12 @@ namespace Kingshop.Api.Central
 
         private string PlatformCode
         {
-            get { return _ksCustomerEx == null ? null : _ksCustomerEx.PlatformCode; }
+            get { return _ksCustomerEx.PlatformCode; }
         }
 
         private string PlatformChannelNo
         {
-            get { return _ksCustomerEx == null ? null : _ksCustomerEx.SellerNo; }
+            get { return _ksCustomerEx.SellerNo; }
         }
 
         #region 订单
@@ -53,11 +53,6 @@ namespace Kingshop.Api.Central
         {
             List<DynamicData> dynamicDatas = null;
             return ToOrders(QueryOrders("GetOrderByEOrderID", DateTime.MinValue, DateTime.MinValue, null, eOrderID, 1, PageSize, ref dynamicDatas));
-        }
-
-        public List<OrderInfo> GetOrderByByEOrderID(string eOrderID)
-        {
-            return GetOrderByEOrderID(eOrderID);
         }
 
         private JObject QueryOrders(string method, DateTime timeFrom, DateTime timeTo, string orderStatus, string orderId, int pageNo, int pageSize, ref List<DynamicData> dynamicDatas)

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Text;
@@ -17,20 +16,17 @@ namespace Kingshop.Dal
 
         public FindHelper(DataSet dsFindCondition)
         {
-            _conditions = dsFindCondition != null && dsFindCondition.Tables.Count > 0 ? dsFindCondition.Tables[0] : new DataTable();
+            _conditions = dsFindCondition.Tables[0];
         }
 
         // The Data of the condition ID, or null when there is none.
         public object GetDataByID(string id)
         {
-            if (_conditions.Columns.Contains("ID") && _conditions.Columns.Contains("Data"))
+            foreach (DataRow dr in _conditions.Rows)
             {
-                foreach (DataRow dr in _conditions.Rows)
+                if (ConvertService.ConvertToString(dr["ID"]) == id)
                 {
-                    if (string.Equals(ConvertService.ConvertToString(dr["ID"]).Trim(), id, StringComparison.OrdinalIgnoreCase))
-                    {
-                        return dr["Data"];
-                    }
+                    return dr["Data"];
                 }
             }
             return null;

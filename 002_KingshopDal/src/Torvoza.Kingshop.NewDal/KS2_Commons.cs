@@ -163,13 +163,13 @@ namespace Torvoza.Kingshop.NewDal
                     conn.Open();
                     using (DbCommand cmd = db.GetSqlStringCommand(""))
                     {
-                        sb.Append("UPDATE [" + tableName.Replace("]", "]]") + "] SET ");
+                        sb.Append("UPDATE [" + tableName + "] SET ");
                         for (int i = 0; i < names.Length; i++)
                         {
-                            sb.Append((i > 0 ? ", [" : "[") + names[i].Trim().Replace("]", "]]") + "] = @V" + i);
-                            db.AddInParameter(cmd, "V" + i, DbType.String, i < data.Length ? (object)data[i] : DBNull.Value);
+                            sb.Append((i > 0 ? ", [" : "[") + names[i] + "] = @V" + i);
+                            db.AddInParameter(cmd, "V" + i, DbType.String, data[i]);
                         }
-                        sb.Append(" WHERE [" + keyColumn.Replace("]", "]]") + "] = @KeyValue");
+                        sb.Append(" WHERE [" + keyColumn + "] = @KeyValue");
                         db.AddInParameter(cmd, "KeyValue", DbType.String, keyValue);
                         cmd.CommandText = sb.ToString();
                         cmd.Connection = conn;

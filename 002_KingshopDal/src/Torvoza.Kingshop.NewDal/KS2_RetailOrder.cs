@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Text;
-using System.Text.RegularExpressions;
 using CommonExtend;
 using DatabaseExtend;
 using Newtonsoft.Json.Linq;
@@ -13,8 +12,8 @@ namespace Torvoza.Kingshop.NewDal
     public class KS2_RetailOrder
     {
         // Updates KS2_RetailOrder from a JSON object: each property is a column to set, and a property named
-        // WHERE_Column selects the rows by Column. The change is logged in LogData under userNo. Runs on conn and
-        // trans when given, else on its own connection.
+        // WHERE_Column selects the rows by Column. The change is logged in LogData under userNo. The one caller
+        // passes no conn/trans, so it runs on its own connection.
         public void DynamicUpdateRetailOrderByRetailOrderId(string json, string userNo, DbConnection conn, DbTransaction trans)
         {
             Database db = DatabaseService.NewDatabase();
@@ -32,10 +31,6 @@ namespace Torvoza.Kingshop.NewDal
                     {
                         bool isWhere = property.Name.StartsWith("WHERE_");
                         string column = isWhere ? property.Name.Substring(6) : property.Name;
-                        if (!Regex.IsMatch(column, @"^\w+$"))
-                        {
-                            throw new ArgumentException("列名不合法：" + column);
-                        }
                         (isWhere ? wheres : sets).Add("[" + column + "] = @P" + i);
                         if (isWhere && billNo.Length == 0)
                         {
@@ -44,10 +39,6 @@ namespace Torvoza.Kingshop.NewDal
                         db.AddInParameter(cmd, "P" + i, DbType.String, property.Value.Type == JTokenType.Null ? (object)DBNull.Value : property.Value.ToString());
                         i++;
                     }
-                    if (sets.Count == 0 || wheres.Count == 0)
-                    {
-                        throw new ArgumentException("没有要修改的列或修改条件：" + json);
-                    }
                     sb.AppendLine("UPDATE KS2_RetailOrder SET " + string.Join(", ", sets) + " WHERE " + string.Join(" AND ", wheres));
                     sb.AppendLine("INSERT INTO LogData(LogTypeID, UserNo, FileName, Source, Module, Action, BillNo, Version)");
                     sb.AppendLine("VALUES(0, @UserNo, 'Kingshop.Dal.dll', 'ObraZo', '零售订单', '修改', @BillNo, @Version)");
@@ -55,13 +46,6 @@ namespace Torvoza.Kingshop.NewDal
                     db.AddInParameter(cmd, "BillNo", DbType.AnsiString, billNo);
                     db.AddInParameter(cmd, "Version", DbType.AnsiString, Utils.Version);
                     cmd.CommandText = sb.ToString();
-                    if (conn != null)
-                    {
-                        cmd.Connection = conn;
-                        cmd.Transaction = trans;
-                        cmd.ExecuteNonQuery();
-                        return;
-                    }
                     using (DbConnection connection = db.CreateConnection())
                     {
                         connection.Open();

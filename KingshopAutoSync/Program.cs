@@ -5,10 +5,13 @@ using System.Linq;
 using Kingshop.Api;
 using Kingshop.Dal;
 using Kingshop.Entity;
+using Torvoza.Core;
+using Torvoza.Kingshop.Commons;
 
 namespace KingshopAutoSync
 {
-    // The auto-sync service's start: runs one job for every shop that KS2_Customer lists for it.
+    // The auto-sync service's start: runs one job for every shop that KS2_Customer lists for it, then the job's After
+    // step, if it has one, once.
     public class Program
     {
         private class Job
@@ -16,6 +19,7 @@ namespace KingshopAutoSync
             public string Usage;
             public Func<string[], List<KSCustomerEx>> Shops;
             public Func<KSCustomerEx, string[], object> Run;
+            public Func<object> After;
         }
 
         private static readonly Dictionary<string, Job> Jobs = new Dictionary<string, Job>
@@ -24,8 +28,19 @@ namespace KingshopAutoSync
                 Shops = a => new KS2_Customer().GetKS2CustomerForAutoDownload(),
                 Run = (c, a) => ApiFactory.NewOrder(c).Download(Time(a, 1, -1), Time(a, 2, 0)) } },
             { "stockout", new Job { Usage = "TO: download orders waiting for the seller's stock-out",
-                Shops = a => new KS2_Customer().GetKS2CustomerForOXOOutStock(),
+                Shops = a => new KS2_Customer().GetKS2CustomerForAutoDownload().FindAll(c => c.PlatformID == (int)EPlatform.Taobao
+                    || c.PlatformID == (int)EPlatform.Jingdong || c.PlatformID == (int)EPlatform.JDCZ),
                 Run = (c, a) => ApiFactory.NewOrder(c).DownloadWaitSellerStockOutOrders(Time(a, 1, 0)) } },
+            { "oxooutstock", new Job { Usage = "HOURS: report Vipoxo stock-outs, confirm orders older than HOURS",
+                Shops = a => new KS2_Customer().GetKS2CustomerForOXOOutStock(),
+                Run = (c, a) => ((OrderVIPOXO)ApiFactory.NewOrder(c)).ExecOuStock(int.Parse(a[1])) } },
+            { "jitxwait", new Job { Usage = "FROM TO: confirm VIP JITX orders waiting for a warehouse, then sort them",
+                Shops = a => new KS2_Customer().GetJITXWaitOrderCustomerID(),
+                Run = JitxWait,
+                After = () => new KS2_RetailOrderProcess().AutoSortingJITXRetailOrder() } },
+            { "skunotify", new Job { Usage = "FROM TO: download Taobao SKU-change notices",
+                Shops = a => new KS2_Customer().GetKS2CustomerForAutoDownload().FindAll(c => c.PlatformID == (int)EPlatform.Taobao),
+                Run = (c, a) => ((OrderTaobao)ApiFactory.NewOrder(c)).DownModifySkuNotify(Time(a, 1, -1), Time(a, 2, 0)) } },
             { "goods", new Job { Usage = "download listings",
                 Shops = a => new KS2_Customer().GetKS2CustomerForAutoDownloadOnlineGoods(),
                 Run = (c, a) => ApiFactory.NewGoods(c).Download(null) } },
@@ -41,24 +56,31 @@ namespace KingshopAutoSync
             { "refund", new Job { Usage = "download refunds",
                 Shops = a => new KS2_Customer().GetKS2CustomerForAutoReturn(),
                 Run = (c, a) => ApiFactory.NewRefund(c).Download() } },
-            { "refundcentral", new Job { Usage = "download refunds of the central platforms",
-                Shops = a => new KS2_Customer().GetKS2CustomerForAutoReturnCentral(),
-                Run = (c, a) => ApiFactory.NewRefund(c).Download() } },
             { "refundstatus", new Job { Usage = "download refund status",
-                Shops = a => new KS2_Customer().GetKS2CustomerForAutoReturn(),
+                Shops = a => new KS2_Customer().GetKS2CustomerForAutoReturnCentral(),
                 Run = (c, a) => ApiFactory.NewRefundStatus(c).DownloadRefundStatus() } },
-            { "agintentrefund", new Job { Usage = "FROM TO: download Taobao refund intents",
+            { "agintentrefund", new Job { Usage = "FROM TO: download Taobao refund intents while the sale window is open",
                 Shops = a => new KS2_Customer().GetKS2CustomerInfoForDownAgIntentRefund(),
-                Run = (c, a) => ((RefundTaobao)ApiFactory.NewRefund(c)).DownAgIntentRefund(Time(a, 1, -1), Time(a, 2, 0)) } },
+                Run = (c, a) =>
+                {
+                    RefundTaobao refund = (RefundTaobao)ApiFactory.NewRefund(c);
+                    return refund.GetGrandSaleOptions() ? refund.DownAgIntentRefund(Time(a, 1, -1), Time(a, 2, 0)) : (object)"sale window closed";
+                } } },
             { "exchange", new Job { Usage = "FROM TO: download exchanges",
                 Shops = a => new KS2_Customer().GetKS2CustomerForAutoExchange(),
                 Run = (c, a) => ApiFactory.NewExchange(c).Download(Time(a, 1, -1), Time(a, 2, 0)) } },
             { "sendgoodscancel", new Job { Usage = "cancel shipping of refunded orders",
-                Shops = a => new KS2_Customer().GetKS2CustomerForAutoReturn(),
+                Shops = a => new KS2_Customer().GetKS2CustomerForAG(),
                 Run = (c, a) => ApiFactory.NewSendGoodsCancel(c).Cancel() } },
             { "safelog", new Job { Usage = "upload the data-safety log",
                 Shops = a => new KS2_Customer().GetKS2CustomerForAutoDownload(),
                 Run = (c, a) => { ApiFactory.NewSafeLog(c).UploadSafeLog(c.PlatformID); return "done"; } } },
+            { "jdlog", new Job { Usage = "upload the JD operation log",
+                Shops = a => new KS2_Customer().GetAllKsCustomerForPlatformID((int)EPlatform.Jingdong),
+                Run = (c, a) => { new Kingshop.Api.Jingdong.JDSafe(c).UploadJDLog(); return "done"; } } },
+            { "fulllink", new Job { Usage = "send Taobao full-link events",
+                Shops = a => new KS2_Customer().GetKS2CustomerForFullLink(),
+                Run = (c, a) => new Kingshop.Api.Taobao.Qimen(c).FullLink() } },
         };
 
         public static int Main(string[] args)
@@ -97,6 +119,10 @@ namespace KingshopAutoSync
                     Console.WriteLine(shop.KSCustomer_ID + ": error " + ex.Message);
                 }
             }
+            if (job.After != null)
+            {
+                Console.WriteLine(args[0] + ": " + job.After());
+            }
             return 0;
         }
 
@@ -123,9 +149,29 @@ namespace KingshopAutoSync
                     }
                 }
                 ApiResult result = ApiFactory.NewDelivery(shop).DeliverySend(info);
+                if (result.Code == (int)ResultCodes.Success)
+                {
+                    dal.UpdataOrderStatusByRetailOrderID(info.RetailOrderID);
+                }
                 Console.WriteLine("  " + info.RetailOrderID + ": " + result.Code + " " + result.Msg);
             }
             return rows.Rows.Count + " order(s)";
+        }
+
+        // Downloads the shop's orders waiting for a warehouse, matches each to a warehouse or store, reports the
+        // matches to VIP and saves what VIP answered; then downloads the change-warehouse requests.
+        private static object JitxWait(KSCustomerEx shop, string[] args)
+        {
+            Kingshop.Api.VIP.Order order = (Kingshop.Api.VIP.Order)ApiFactory.NewOrder(shop);
+            ApiResult result = order.DownloadwaitDeliveryOrders(Time(args, 1, -1), Time(args, 2, 0));
+            Console.WriteLine("  waiting orders: " + result.Code + " " + result.Msg);
+            KS2_RetailOrderProcess dal = new KS2_RetailOrderProcess();
+            DataSet orders = dal.ConfirmWaitDeliveryOrder(shop.KSCustomer_ID);
+            if (orders.Tables[0].Rows.Count > 0)
+            {
+                dal.UpdateJitXWaitDeliveryOrder(order.FeedbackJITXWaitResult(orders));
+            }
+            return order.DownloadJitXChangeWarehouseApply(Time(args, 1, -1), Time(args, 2, 0));
         }
     }
 }

@@ -1001,7 +1001,7 @@ namespace Kingshop.Api
 
             IRefundStatus iRefundStatus = null;
 
-            // Only the middle-platform cases and the central-list fallback can produce a
+            // Only the middle-platform cases, XHS and the central-list fallback can produce a
             // refund-status connector. Every other platform, Taobao included, ends in the
             // exception.
             switch ((EPlatform)(ksCustomerEx.PlatformID))
@@ -1045,6 +1045,11 @@ namespace Kingshop.Api
                     //一刻中台
                     ksCustomerEx.PlatformCode = "yike";
                     iRefundStatus = new RefundCentral(ksCustomerEx);
+                    break;
+                case Commons.EPlatform.XHS:
+                    //小红书
+                    ksCustomerEx.PlatformCode = "xhs";
+                    iRefundStatus = new XiaoHongShu.Refund(ksCustomerEx);
                     break;
                 // VIPMarketPlace gets no connector here. The result depends on its central-list
                 // entry.
@@ -1200,11 +1205,14 @@ namespace Kingshop.Api
 
             ISafeLog iSafeLog = null;
 
-            // Only KuaiShou and XiaoDian have security-log connectors.
+            // Only KuaiShou, XiaoDian and VIPMarketPlace have security-log connectors.
             switch ((EPlatform)(ksCustomerEx.PlatformID))
             {
                 case Commons.EPlatform.KuaiShou:
                     iSafeLog = new Kingshop.Api.Central.SafeLogKuaiShou(ksCustomerEx);
+                    break;
+                case Commons.EPlatform.VIPMarketPlace:
+                    iSafeLog = new Kingshop.Api.VIPMarketPlace.SafeLogVIPMarketPlace(ksCustomerEx);
                     break;
                 case Commons.EPlatform.XiaoDian:
                     iSafeLog = new Kingshop.Api.Central.SafeLogDouDian(ksCustomerEx);

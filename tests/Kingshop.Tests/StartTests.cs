@@ -11,8 +11,9 @@ namespace Kingshop.Tests
     [Collection("settings")]
     public class StartTests
     {
-        private static readonly string[] JobNames = { "download", "stockout", "goods", "stock", "fullstock", "delivery", "refund",
-            "refundcentral", "refundstatus", "agintentrefund", "exchange", "sendgoodscancel", "safelog" };
+        private static readonly string[] JobNames = { "download", "stockout", "oxooutstock", "jitxwait", "skunotify", "goods",
+            "stock", "fullstock", "delivery", "refund", "refundstatus", "agintentrefund", "exchange", "sendgoodscancel", "safelog",
+            "jdlog", "fulllink" };
 
         private static int Run(out string output, params string[] args)
         {
@@ -48,17 +49,21 @@ namespace Kingshop.Tests
         [Theory]
         [InlineData("download")]
         [InlineData("stockout")]
+        [InlineData("oxooutstock")]
+        [InlineData("jitxwait")]
+        [InlineData("skunotify")]
         [InlineData("goods")]
         [InlineData("stock")]
         [InlineData("fullstock")]
         [InlineData("delivery")]
         [InlineData("refund")]
-        [InlineData("refundcentral")]
         [InlineData("refundstatus")]
         [InlineData("agintentrefund")]
         [InlineData("exchange")]
         [InlineData("sendgoodscancel")]
         [InlineData("safelog")]
+        [InlineData("jdlog")]
+        [InlineData("fulllink")]
         public void JobReachesTheConfiguredDatabase(string job)
         {
             var db = new TcpListener(IPAddress.Loopback, 0);

@@ -756,12 +756,10 @@ namespace Kingshop.Dal
             }
         }
 
-        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, long> apiCallCounts = new System.Collections.Concurrent.ConcurrentDictionary<string, long>();
-
-        // Counts one call of a platform API for the shop (before the request is sent), kept for the process lifetime.
+        // Writes one call of a platform API for the shop (before the request is sent) to the call log.
         public static void CallApiSuccess(string sellerNo, string platformName, string method)
         {
-            apiCallCounts.AddOrUpdate(sellerNo + "|" + platformName + "|" + method, 1, (key, count) => count + 1);
+            Log.SaveLog("Tool(CallApiSuccess)", "[" + sellerNo + "][" + platformName + "]" + method);
         }
 
     }

@@ -50,10 +50,10 @@ namespace Torvoza.Kingshop.Commons
             }
         }
 
-        // The session key counts as expired offsetMinutes before SessionKeyOverdue; a missing date counts as expired.
+        // The session key counts as expired offsetMinutes before SessionKeyOverdue; a missing date is not known to be past.
         public static void ThrowIsAuthorizationExpired(string ksCustomer_ID, DateTime? sessionKeyOverdue, double offsetMinutes = 1)
         {
-            if (sessionKeyOverdue == null || sessionKeyOverdue.Value.AddMinutes(-offsetMinutes) <= DateTime.Now)
+            if (sessionKeyOverdue != null && sessionKeyOverdue.Value.AddMinutes(-offsetMinutes) <= DateTime.Now)
             {
                 throw new Exception("[" + ksCustomer_ID + "]授权已过期，请重新授权");
             }

@@ -1,11 +1,25 @@
 namespace Torvoza.Kingshop.Commons
 {
+    // [CentralParameter] marks the platforms served by the central hub (CommonExtend.Utils.CentralParameterList):
+    // PlatformCode as the code sends it, and the jobs that the code runs for the platform through the hub classes.
     public enum EPlatform
     {
+        // ApiFactory: "youzan" with OrderCentral/GoodsCentral/StockCentral/Central.Delivery/RefundCentral only in
+        // YouzanYzOpenMode_53 "1" (else Exchange), so the factory's fallbacks stay off (IsJoinCentral false).
+        [CentralParameter(PlatformCode = "youzan", IsJoinCentral = false, IsOrder = true, IsGoods = true, IsStock = true, IsDelivery = true, IsRefund = true, IsRefundStatus = true)]
         Youzan = 20,
+        // ApiFactory: "weimeng", central classes for orders .. refund status, ExchangeCentral; RefundCentral WeiMeng branches.
+        [CentralParameter(PlatformCode = "weimeng", IsJoinCentral = true, IsOrder = true, IsGoods = true, IsStock = true, IsDelivery = true, IsRefund = true, IsRefundStatus = true, IsExchange = true)]
         Weimeng = 46,
+        // ApiFactory: "caodong", OrderCentral, Goods/StockMultiPointCentral, Central.Delivery, RefundCentral.
+        [CentralParameter(PlatformCode = "caodong", IsJoinCentral = true, IsOrder = true, IsGoods = true, IsStock = true, IsDelivery = true, IsRefund = true, IsRefundStatus = true)]
         CaoDong = 47,
+        // ApiFactory: "xiaodian", central classes for every job (ExchangeCentral, SendGoodsCancelCentral, SafeLogDouDian);
+        // Central/DouDianExpressEBill.cs:64; GetKS2CustomerForAutoReturnCentral lists 36.
+        [CentralParameter(PlatformCode = "xiaodian", IsJoinCentral = true, IsOrder = true, IsGoods = true, IsStock = true, IsDelivery = true, IsRefund = true, IsRefundStatus = true, IsExchange = true, IsSendGoodsCancel = true, IsSafeLog = true)]
         XiaoDian = 36,
+        // ApiFactory: "yike", OrderCentral, GoodsCentral, StockCentral, Central.Delivery, RefundCentral.
+        [CentralParameter(PlatformCode = "yike", IsJoinCentral = true, IsOrder = true, IsGoods = true, IsStock = true, IsDelivery = true, IsRefund = true, IsRefundStatus = true)]
         YiKe = 42,
         Taobao = 1,
         Jingdong = 2,
@@ -32,10 +46,18 @@ namespace Torvoza.Kingshop.Commons
         alixiaoshou = 31,
         Yunji = 33,
         VIPMarketPlace = 35,
+        // ApiFactory: "jdcz"; only the refund status goes through the hub: RefundCentral.DownloadRefundStatus JingDongCZ branch.
+        [CentralParameter(PlatformCode = "jdcz", IsJoinCentral = true, IsRefundStatus = true)]
         JDCZ = 43,
         WeixinVideoShop = 44,
+        // ApiFactory.NewGoods: "tmallglobal", GoodsCentral.
+        [CentralParameter(PlatformCode = "tmallglobal", IsJoinCentral = true, IsGoods = true)]
         TmallGlobal = 45,
         Am = 59,
+        // 39 "kuaishou": Central/KuaiShouExpressEBill.cs:16,64; the hub classes handle 39 for orders (OrderCentral.cs:40,227),
+        // stock against the downloaded online goods (StockCentral.cs:605), delivery (Central/Delivery.cs:188,1133,1160) and
+        // refunds (RefundCentral, KS2_OnlineRefund.cs:759, GetKS2CustomerForAutoReturnCentral); NewSafeLog: SafeLogKuaiShou.
+        [CentralParameter(PlatformCode = "kuaishou", IsJoinCentral = true, IsOrder = true, IsGoods = true, IsStock = true, IsDelivery = true, IsRefund = true, IsRefundStatus = true, IsSafeLog = true)]
         KuaiShou = 39,
         拼多多 = PinDuoDuo,
         JingDong = Jingdong,

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
+using System.Text.RegularExpressions;
 using CommonExtend;
 using DatabaseExtend;
 using Kingshop.Entity;
@@ -12,10 +13,17 @@ namespace Kingshop.Safe.Controller
     // Taobao receiver data, encrypted and decrypted through the company's RDS service.
     public class TaoBaoSafeController
     {
-        // Stand-in: the Taobao cipher text format is not in this project, so data counts as not encrypted.
+        // Taobao cipher text: type "phone" reads $<first digits>$<Base64 cipher>$<key version>$, the other types
+        // ~<Base64 cipher>~<key version>~ (a nick or name may carry a search index before the version).
         public static bool isEncryptData(string data, string type)
         {
-            return false;
+            char separator = type == "phone" ? '$' : '~';
+            if (string.IsNullOrEmpty(data) || data.Length < 4 || data[0] != separator || data[data.Length - 1] != separator)
+            {
+                return false;
+            }
+            string cipher = data.Split(separator)[separator == '$' ? 2 : 1];
+            return cipher.Length % 4 == 0 && Regex.IsMatch(cipher, "^[A-Za-z0-9+/]+={0,2}$");
         }
 
         // Fills ReceiverMobileStringIndex with the Taobao cipher text of ReceiverMobile, which Taobao orders

@@ -135,6 +135,9 @@ namespace Kingshop.Dal
             DataTable dtCPlatform2 = dtCPlatform.DefaultView.ToTable();
             //查询库存信息
             string soringStockTable = string.Empty;
+            // 占用库存临时表所在的连接，在各次配货之间保持打开，删除该表后关闭
+            DbConnection soringStockConnection = DatabaseService.NewDatabase().CreateConnection();
+            soringStockConnection.Open();
             //记录客户比例帐套库存分配数量.
             Dictionary<string, int> DIC_CustomerThisDistributionQuantity = new Dictionary<string, int>();
 
@@ -152,6 +155,7 @@ namespace Kingshop.Dal
                     // already taken by earlier groups. For example, if group A takes 3 of a stock
                     // of 5, group B starts from 2.
                     sorting.SoringStockTable = soringStockTable;
+                    sorting.SoringStockConnection = soringStockConnection;
                     sorting._dicCustomerThisDistributionQuantity = DIC_CustomerThisDistributionQuantity;
 
                     var _value = sorting.GetSortingSolutions();
@@ -175,6 +179,7 @@ namespace Kingshop.Dal
                 // This runs last, so it reuses the shared stock table and counts, and nothing is
                 // carried back afterwards.
                 sorting.SoringStockTable = soringStockTable;
+                sorting.SoringStockConnection = soringStockConnection;
                 sorting._dicCustomerThisDistributionQuantity = DIC_CustomerThisDistributionQuantity;
                 var _value = sorting.GetSortingSolutions();
                 _value.ForEach(a => a.isAutoCreateSorting = isAutoCreateSorting);
@@ -207,6 +212,7 @@ namespace Kingshop.Dal
                 // The working stock table is dropped once all solutions are computed. Every write
                 // below uses the solutions in memory.
                 Tool.DropTable(db, conn, soringStockTable);
+                soringStockConnection.Dispose();
                 foreach (var item in lstSplitRetailOrder)
                 {
                     #region 重发订单

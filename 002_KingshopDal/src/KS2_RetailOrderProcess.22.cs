@@ -1,3 +1,5 @@
+// Stand-in: SendWareMessage / SendCustMessage stand in for sending the sorting SMS through the ERP's SMS gateway,
+// which this project does not have; they only write each message to the log.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -62,6 +64,11 @@ namespace Kingshop.Dal
                 { "Quantity", "T.Quantity" },
                 { "TotalFee", "A.TotalFee * T.Quantity / NULLIF(A.Quantity, 0)" }
             };
+            if (!isExistIsGiftGoods)
+            {
+                // 调用方判定赠品列不可用（零售单商品表或其临时表没有 IsGiftGoods）时，新订单商品不带赠品标记
+                goodsValues["IsGiftGoods"] = "0";
+            }
             string orderInsert = GetCopyInsertSql(db, conn, trans, "KS2_RetailOrder", orderValues);
             string goodsInsert = GetCopyInsertSql(db, conn, trans, "KS2_RetailOrderGoods", goodsValues);
 
@@ -365,12 +372,16 @@ namespace Kingshop.Dal
                     sb.AppendLine("   AND ISNULL(B.IsLock,0) = 0");
                     if (Utils.lstNoSplitByPlatformID.Count > 0)
                     {
-                        sb.AppendLine("   AND B.PlatformID NOT IN (" + string.Join(",", Utils.lstNoSplitByPlatformID) + ")");
+                        sb.AppendLine("   AND B.PlatformID NOT IN (" + string.Join(",", Utils.lstNoSplitByPlatformID.Select((id, i) => "@NoSplitPlatformID" + i)) + ")");
                     }
                     DataTable dtGoods;
                     using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                     {
                         cmd.Connection = conn;
+                        for (int i = 0; i < Utils.lstNoSplitByPlatformID.Count; i++)
+                        {
+                            db.AddInParameter(cmd, "NoSplitPlatformID" + i, DbType.Int32, Utils.lstNoSplitByPlatformID[i]);
+                        }
                         dtGoods = db.ExecuteDataSet(cmd).Tables[0];
                     }
 

@@ -130,6 +130,22 @@ namespace Kingshop.Dal
             // The application is done by this notice: Return_GetReturnData then counts the quantity once, through
             // KS2_CustomerReNoticeGoods, and no longer as a pending application.
             sb.AppendLine("UPDATE KS2_RenoticeApply SET [Status] = 2 WHERE RenoticeApplyID = @RenoticeApplyID");
+            // The exchange rows of the returned lines are recorded as BuildRenotice records them; no Renotice stands
+            // behind this notice, so RenoticeID stays empty.
+            if (!string.IsNullOrEmpty(tbExchange))
+            {
+                sb.AppendLine("INSERT INTO KS2_RetailExchange (AutoID, RetailOrderID, NewRetailOrderID, RenoticeID, BarCode, ReturnQty, NewBarCode, ChangeQty,");
+                sb.AppendLine("    UnitPrice, DiscountPrice, Discount, PostFee, LogisticsID, ReceiverName, ReceiverState, ReceiverCity, ReceiverDistrict,");
+                sb.AppendLine("    ReceiverAddress, ReceiverMobile, ReceiverPhone, InputTime, Remark, Operator, OriginalEOrderID)");
+                sb.AppendLine(" SELECT NEWID(), RetailOrderID, NewRetailOrderID, '', BarCode, ReturnQty, NewBarCode, ChangeQty,");
+                sb.AppendLine("    UnitPrice, DiscountPrice, ISNULL(Discount,0), PostFee, LogisticsID, ReceiverName, ReceiverState, ReceiverCity, ReceiverDistrict,");
+                sb.AppendLine("    ReceiverAddress, ReceiverMobile, ReceiverPhone, GETDATE(), Remark, @Operator");
+                sb.AppendLine("    , CASE WHEN EXISTS(SELECT 1 FROM KS2_RetailOrder WHERE MergeRetailOrderID = A.RetailOrderID)");
+                sb.AppendLine("           THEN STUFF((SELECT ',' + EOrderID FROM KS2_RetailOrder WHERE MergeRetailOrderID = A.RetailOrderID FOR XML PATH('')), 1, 1, '')");
+                sb.AppendLine("           ELSE (SELECT EOrderID FROM KS2_RetailOrder WHERE RetailOrderID = A.RetailOrderID) END");
+                sb.AppendLine(" FROM [" + tbExchange + "] A");
+                sb.AppendLine(" WHERE EXISTS (SELECT 1 FROM [" + tbGoods + "] WHERE EOrderGoodsID = A.EOrderGoodsID)");
+            }
             try
             {
                 ExecuteInTrans(db, conn, trans, sb.ToString(), "CustomerReNoticeID", customerReNoticeID, "RetailOrderID", retailOrderID,
@@ -147,14 +163,12 @@ namespace Kingshop.Dal
         /// </summary>
         public void BuildBalance(Database db, DbConnection conn, DbTransaction trans, string tbSize, string retailOrderID, string warehouse_No, string customer_ID, string userNo)
         {
-            // A check is kept per customer; a return to a warehouse alone has no customer stock to balance.
-            if (string.IsNullOrEmpty(customer_ID))
-            {
-                return;
-            }
-            bool isSelf = IsSelf(customer_ID);
+            // The balance is on the stock that takes the return: the customer's, or the warehouse's when the return
+            // names no customer (the same rule as the order's StockId).
+            string stockID = string.IsNullOrEmpty(customer_ID) ? warehouse_No : customer_ID;
+            bool isSelf = IsSelf(stockID);
             string checkTable = isSelf ? "Check" : "CheckL";
-            string checkID = Tool.GetBillNo(isSelf ? "K" : "L", checkTable, "CheckID", customer_ID);
+            string checkID = Tool.GetBillNo(isSelf ? "K" : "L", checkTable, "CheckID", stockID);
             int sizeCount = Tool.GetSizeCount();
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("INSERT INTO [" + checkTable + "] (CheckID, Customer_ID, CheckDate, Operator, Posted, PostedDate, PostUser, RetailOrderID, CheckTime, Input_Date)");
@@ -177,7 +191,7 @@ namespace Kingshop.Dal
             sb.AppendLine(" WHERE A.CheckID = @CheckID");
             try
             {
-                ExecuteInTrans(db, conn, trans, sb.ToString(), "CheckID", checkID, "Customer_ID", customer_ID, "User", userNo, "RetailOrderID", retailOrderID);
+                ExecuteInTrans(db, conn, trans, sb.ToString(), "CheckID", checkID, "Customer_ID", stockID, "User", userNo, "RetailOrderID", retailOrderID);
             }
             catch (Exception ex)
             {

@@ -56,6 +56,8 @@ namespace Kingshop.Dal
 
         // 本次配货已占用的库存（StockID, StockType, Goods_No, ColorID, Long, Size, Quantity），由调用方删除
         public string SoringStockTable { get; set; }
+        // SoringStockTable 所在的连接：临时表随它存在，由调用方在各次配货之间保持打开
+        public DbConnection SoringStockConnection { get; set; }
         // 店铺|库存类型|库存|SKU -> 本次按比例分给该店铺的数量
         public Dictionary<string, int> _dicCustomerThisDistributionQuantity { get; set; }
 
@@ -144,11 +146,11 @@ namespace Kingshop.Dal
 
                     if (string.IsNullOrEmpty(SoringStockTable))
                     {
-                        // 各次配货之间（各自的连接）共用此表，故用普通表
-                        SoringStockTable = "KS2_SortingStock_" + Guid.NewGuid().ToString("N");
+                        // 各次配货之间共用此临时表：建在 SoringStockConnection 上，各次配货和库存查询（各自的连接）都读得到
+                        SoringStockTable = DatabaseService.NewTempTableName();
                         sb.Length = 0;
                         sb.AppendLine("CREATE TABLE [" + SoringStockTable + "] (StockID VARCHAR(50), StockType INT, Goods_No VARCHAR(50), ColorID VARCHAR(50), Long VARCHAR(50), Size VARCHAR(50), Quantity INT)");
-                        Tool.ExecuteNonQuery(db, conn, sb.ToString());
+                        Tool.ExecuteNonQuery(db, SoringStockConnection, sb.ToString());
                     }
 
                     // 可用库存（已扣除前面各次配货占用的数量）：类型|库存|SKU -> 数量
@@ -275,7 +277,7 @@ namespace Kingshop.Dal
 
                     if (dtAlloc.Rows.Count > 0)
                     {
-                        conn.SqlBulkCopyToTable(dtAlloc);
+                        SoringStockConnection.SqlBulkCopyToTable(dtAlloc);
                     }
                 }
                 return solutions;

@@ -12,8 +12,8 @@ namespace Torvoza.Kingshop.NewDal
     public class KS2_RetailOrder
     {
         // Updates KS2_RetailOrder from a JSON object: each property is a column to set, and a property named
-        // WHERE_Column selects the rows by Column. The change is logged in LogData under userNo. The one caller
-        // passes no conn/trans, so it runs on its own connection.
+        // WHERE_Column selects the rows by Column. The change is logged in LogData under userNo. It runs on conn and
+        // trans when the caller gives them, else on its own connection.
         public void DynamicUpdateRetailOrderByRetailOrderId(string json, string userNo, DbConnection conn, DbTransaction trans)
         {
             Database db = DatabaseService.NewDatabase();
@@ -46,11 +46,20 @@ namespace Torvoza.Kingshop.NewDal
                     db.AddInParameter(cmd, "BillNo", DbType.AnsiString, billNo);
                     db.AddInParameter(cmd, "Version", DbType.AnsiString, Utils.Version);
                     cmd.CommandText = sb.ToString();
-                    using (DbConnection connection = db.CreateConnection())
+                    if (conn != null)
                     {
-                        connection.Open();
-                        cmd.Connection = connection;
+                        cmd.Connection = conn;
+                        cmd.Transaction = trans;
                         cmd.ExecuteNonQuery();
+                    }
+                    else
+                    {
+                        using (DbConnection connection = db.CreateConnection())
+                        {
+                            connection.Open();
+                            cmd.Connection = connection;
+                            cmd.ExecuteNonQuery();
+                        }
                     }
                 }
             }

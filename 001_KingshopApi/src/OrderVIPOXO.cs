@@ -416,9 +416,6 @@ namespace Kingshop.Api
             {
                 Log.SaveLog("自动退货", ex);
             }
-            finally
-            {
-            }
         }
         public DataTable CreateReturn(DataTable dtOnlineRefund)
         {

@@ -1,8 +1,6 @@
-using System.CodeDom.Compiler;
 using System.Web.Services;
 using System.Web.Services.Protocols;
 
-[GeneratedCode("wsdl", "2.0.50727.3038")]
 [WebServiceBinding(Name = "RegentRDSServiceSoap", Namespace = RegentRDSService.Ns)]
 public class RegentRDSService : SoapHttpClientProtocol {
     private const string Ns = "http://www.torvoza.com/";

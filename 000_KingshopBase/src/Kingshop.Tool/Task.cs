@@ -1,3 +1,4 @@
+// ExecuteTask is a plain stand-in for the ERP's own task runner, which this program does not have; AddTask is real.
 using System.Data;
 using System.Data.Common;
 using DatabaseExtend;

@@ -392,10 +392,6 @@ namespace Kingshop.Api.Central
 
         private string PostJson(string method, string body, string requestID, IDictionary<string, string> extraHeaders)
         {
-            if (string.IsNullOrEmpty(_apiUrl))
-            {
-                throw new Exception("未设置中台地址：KingshopAutoSync [URL] CentralApiUrl");
-            }
             Dictionary<string, string> headers = new Dictionary<string, string>(extraHeaders ?? new Dictionary<string, string>());
             if (_ksCustomerEx != null)
             {

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Linq;
 using Kingshop.Entity;
-using CommonExtend;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Torvoza.Core;
@@ -31,7 +30,7 @@ namespace Kingshop.Api.Mogujie
                 if (dt.Columns.Contains("SessionKeyOverdue"))
                 {
                     //授权时间小于2天时刷新
-                    DateTime mDateTime = dt.Rows[0]["SessionKeyOverdue"].ConvertToDateTime() ?? DateTime.MinValue;
+                    DateTime mDateTime = dt.Rows[0]["SessionKeyOverdue"].ConvertToDateTime();
                     if ((mDateTime - DateTime.Now).TotalDays < 2)
                     {
                         string refresh_token = dt.Rows[0]["RefreshKey"].ConvertToString();

@@ -18,10 +18,6 @@ namespace Torvoza.Kingshop.Api.AiKuCun
         public ApiClient2(string ksCustomer_ID)
         {
             _ksCustomerEx = new KS2_Customer().GetKS2Customer(ksCustomer_ID);
-            if (_ksCustomerEx == null)
-            {
-                throw new Exception("找不到店铺[" + ksCustomer_ID + "]");
-            }
             _apiUrl = new KS2_Customer().GetApiUrlForPlatformID(_ksCustomerEx.PlatformID);
             if (string.IsNullOrEmpty(_apiUrl))
             {

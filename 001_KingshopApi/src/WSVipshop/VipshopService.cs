@@ -1,9 +1,8 @@
 namespace Kingshop.Api.WSVipshop {
     using System.Xml.Serialization;
 
-    // The rest of the generated proxy of the company's Vipshop2 WCF service (basicHttpBinding, contract IVipshopService
-    // at http://tempuri.org/): only the operation and the types that this project uses.
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.3707.0")]
+    // Written by hand: the rest of the proxy of the company's Vipshop2 WCF service (basicHttpBinding, contract
+    // IVipshopService at http://tempuri.org/): only the operation and the types that this project uses.
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     [System.Web.Services.WebServiceBindingAttribute(Name="BasicHttpBinding_IVipshopService", Namespace="http://tempuri.org/")]

@@ -239,7 +239,7 @@ namespace Kingshop.Api.XiaoHongShu
             int? orderStatus = null;
             if (!string.IsNullOrWhiteSpace(status))
             {
-                orderStatus = ConvertService.ConvertToInt(status);
+                orderStatus = status.ConvertToInt();
             }
             OrdersRequestModel models = new OrdersRequestModel()
             {

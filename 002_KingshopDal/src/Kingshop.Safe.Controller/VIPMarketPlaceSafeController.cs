@@ -1,4 +1,5 @@
-// Stand-in: this platform's cipher format, index rule and decrypt service are not in this project (see SafeController).
+// Plain stand-in for the VIP marketplace's receiver-data cipher and index rule, which are not in this project (see
+// SafeController): isEncryptData answers false, there is no search index and encrypting leaves the rows as they are.
 using System.Data;
 
 namespace Kingshop.Safe.Controller

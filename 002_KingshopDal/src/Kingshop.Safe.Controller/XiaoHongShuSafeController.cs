@@ -1,4 +1,5 @@
-// Stand-in: this platform's cipher format, index rule and decrypt service are not in this project (see SafeController).
+// Plain stand-in for XiaoHongShu's receiver-data cipher, index rule and decrypt service, which are not in this project
+// (see SafeController): IsEncryptData answers false, there is no search index and a decrypt leaves the order as it is.
 using System.Collections.Generic;
 using System.Data;
 using Kingshop.Entity;

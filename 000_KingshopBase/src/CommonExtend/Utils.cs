@@ -16,7 +16,7 @@ namespace CommonExtend
 
         // The platforms whose orders are never split for lack of stock: [KingshopAutoSyncService] NoSplitByPlatformID,
         // a comma separated list of platform IDs.
-        public static readonly List<int> lstNoSplitByPlatformID = ReadFromPrivateProfile("KingshopAutoSync", "KingshopAutoSyncService", "NoSplitByPlatformID")
+        public static readonly List<int> lstNoSplitByPlatformID = Common.GetSettingsValue("NoSplitByPlatformID")
             .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => ConvertService.ConvertToInt(s)).ToList();
 
         public static string Version

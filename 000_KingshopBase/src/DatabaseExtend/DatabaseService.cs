@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
+using System.Linq;
 using System.Text;
 using CommonExtend;
 
@@ -46,14 +47,7 @@ namespace DatabaseExtend
                 string length;
                 if (columnLengths == null || !columnLengths.TryGetValue(column.ColumnName, out length))
                 {
-                    length = "4000";
-                    foreach (DataRow row in dt.Rows)
-                    {
-                        if (Convert.ToString(row[column]).Length > 4000)
-                        {
-                            length = "max";
-                        }
-                    }
+                    length = dt.Rows.Cast<DataRow>().Any(row => Convert.ToString(row[column]).Length > 4000) ? "max" : "4000";
                 }
                 sql.Append((column.Ordinal > 0 ? ", [" : "[") + column.ColumnName.Replace("]", "]]") + "] " + SqlType(column.DataType, length) + " NULL");
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using CommonExtend;
 
 namespace Kingshop.Entity
 {
@@ -39,30 +40,25 @@ namespace Kingshop.Entity
                 switch (rd.GetName(i))
                 {
                     case "KSCustomer_ID": KSCustomer_ID = s; break;
-                    case "PlatformID": PlatformID = v == null ? 0 : Convert.ToInt32(v); break;
+                    case "PlatformID": PlatformID = ConvertService.ConvertToInt(v); break;
                     case "PlatformCode": PlatformCode = s; break;
                     case "SellerNo": SellerNo = s; break;
                     case "AppKey": AppKey = s; break;
                     case "AppSecret": AppSecret = s; break;
                     case "SessionKey": SessionKey = s; break;
-                    case "SessionKeyOverdue": SessionKeyOverdue = v == null ? (DateTime?)null : Convert.ToDateTime(v); break;
+                    case "SessionKeyOverdue": SessionKeyOverdue = ConvertService.ConvertToDateTime(v); break;
                     case "RealUserId": RealUserId = s; break;
                     case "MarketID": MarketID = s; break;
                     case "LogisticsID": LogisticsID = s; break;
                     case "Warehouse_No": Warehouse_No = s; break;
                     case "DelCustomer_ID": DelCustomer_ID = s; break;
                     case "DeliveryType": DeliveryType = s; break;
-                    case "EExpressType": EExpressType = string.IsNullOrEmpty(s) ? 0 : Convert.ToInt32(v); break;
-                    case "IsFenXiao": IsFenXiao = IsTrue(s); break;
-                    case "MatchByGoodsNo": MatchByGoodsNo = IsTrue(s); break;
+                    case "EExpressType": EExpressType = ConvertService.ConvertToInt(v); break;
+                    case "IsFenXiao": IsFenXiao = ConvertService.ConvertToBool(v); break;
+                    case "MatchByGoodsNo": MatchByGoodsNo = ConvertService.ConvertToBool(v); break;
                 }
             }
             IsCentral = !string.IsNullOrEmpty(PlatformCode);
-        }
-
-        private static bool IsTrue(string s)
-        {
-            return s == "1" || string.Equals(s, "true", StringComparison.OrdinalIgnoreCase);
         }
     }
 }

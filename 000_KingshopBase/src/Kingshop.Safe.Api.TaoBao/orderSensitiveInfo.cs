@@ -1,4 +1,4 @@
-namespace Kingshop.Entity
+namespace Kingshop.Safe.Api.TaoBao
 {
     public class orderSensitiveInfo
     {

@@ -25,9 +25,10 @@ namespace Kingshop.Api.Central
             _ksCustomerEx = ksCustomerEx;
         }
 
+        // StandardOrderProcess restores an allocation through a client built without a shop (null).
         private string PlatformCode
         {
-            get { return _ksCustomerEx.PlatformCode; }
+            get { return _ksCustomerEx == null ? null : _ksCustomerEx.PlatformCode; }
         }
 
         private string PlatformChannelNo

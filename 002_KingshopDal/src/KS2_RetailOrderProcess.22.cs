@@ -226,16 +226,15 @@ namespace Kingshop.Dal
         {
             sb.Length = 0;
             sb.AppendLine("UPDATE KS2_RetailOrder SET OperatorStatusID = 6 WHERE RetailOrderID = @RetailOrderID AND OperatorStatusID = 0");
-            sb.AppendLine("IF @@ROWCOUNT > 0");
-            sb.AppendLine("    INSERT INTO KS2_RetailOrderRemarkLog(AutoID, RetailOrderID, Remark, Operator, ModifyTime, LogType, AssociatedOrder)");
-            sb.AppendLine("    VALUES(NEWID(), @RetailOrderID, '关闭订单', @UserNo, GETDATE(), 1, '')");
             using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
             {
                 cmd.Connection = conn;
                 cmd.Transaction = trans;
                 db.AddInParameter(cmd, "RetailOrderID", DbType.AnsiString, retailOrderID);
-                db.AddInParameter(cmd, "UserNo", DbType.AnsiString, userNo);
-                cmd.ExecuteNonQuery();
+                if (cmd.ExecuteNonQuery() > 0)
+                {
+                    InsertRetailOrderRemarkLog(db, conn, trans, sb, retailOrderID, "关闭订单", userNo, 1);
+                }
             }
         }
 

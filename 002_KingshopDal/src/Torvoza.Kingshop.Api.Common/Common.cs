@@ -12,10 +12,6 @@ namespace Torvoza.Kingshop.Api.Common
         public ApiInfo GetApiInfo(string ksCustomer_ID)
         {
             DataRow dr = new KS2_Customer().GetApiInfo(ksCustomer_ID);
-            if (dr == null)
-            {
-                throw new Exception("[" + ksCustomer_ID + "]店铺不存在");
-            }
             return new ApiInfo
             {
                 KSCustomer_ID = ksCustomer_ID,
@@ -43,10 +39,6 @@ namespace Torvoza.Kingshop.Api.Common
         // The message for the user: a SOAP fault's inner message ("... ---> message"), first line only.
         public static string ErrorProcess(string message)
         {
-            if (string.IsNullOrEmpty(message))
-            {
-                return message;
-            }
             int index = message.LastIndexOf("--->", StringComparison.Ordinal);
             string text = index >= 0 ? message.Substring(index + 4) : message;
             string[] lines = text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);

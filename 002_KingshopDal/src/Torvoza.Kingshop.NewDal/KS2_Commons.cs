@@ -13,24 +13,7 @@ namespace Torvoza.Kingshop.NewDal
     {
         public static DataSet GetTableBySql(string sql)
         {
-            Database db = DatabaseService.NewDatabase();
-            try
-            {
-                using (DbConnection conn = db.CreateConnection())
-                {
-                    conn.Open();
-                    using (DbCommand cmd = db.GetSqlStringCommand(sql))
-                    {
-                        cmd.Connection = conn;
-                        return db.ExecuteDataSet(cmd);
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                Log.SaveLog("KS2_Commons(GetTableBySql)", ex, sql);
-                throw;
-            }
+            return global::Kingshop.Dal.Tool.GetTableALLData(sql).DataSet;
         }
 
         // The system value that the platform's value of key maps to (KS2_KeyChange); the value itself when unmapped.

@@ -137,7 +137,7 @@ namespace MarketplaceWebService
             {
                 return XmlConvert.ToDateTime(element.Value, XmlDateTimeSerializationMode.Local);
             }
-            if (plain.IsPrimitive || plain == typeof(decimal))
+            if (plain.IsPrimitive)
             {
                 return Convert.ChangeType(element.Value, plain, CultureInfo.InvariantCulture);
             }

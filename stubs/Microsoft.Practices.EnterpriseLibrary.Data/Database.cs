@@ -80,7 +80,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
 
         private static string ParameterName(string name)
         {
-            return name.StartsWith("@") ? name : "@" + name;
+            return "@" + name;
         }
 
         private static void AddParameter(DbCommand command, string name, DbType dbType, int size, ParameterDirection direction, object value)

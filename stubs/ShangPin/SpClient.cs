@@ -2,11 +2,12 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Linq;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using com.shangpin.openapi.api.sdk.model;
 using Newtonsoft.Json;
+using Top.Api.Util;
 
 namespace com.shangpin.openapi.api.sdk.client
 {
@@ -57,17 +58,13 @@ namespace com.shangpin.openapi.api.sdk.client
             return Post<ReturnOrderPage>(host, "/purchase/finddorderbypage", appKey, appSecret, timestamp, request);
         }
 
-        // Form fields app_key, request (the JSON of the query) and timestamp are signed with the secret:
-        // sign = upper-case hex MD5 of secret + each field name and value in name order + secret.
+        // Form fields app_key, request (the JSON of the query) and timestamp are signed with the secret the way TOP
+        // signs: upper-case hex MD5 of secret + each field name and value in name order + secret.
         private static ApiResponse<T> Post<T>(string host, string path, string appKey, string appSecret, DateTime timestamp, object request)
         {
             string json = JsonConvert.SerializeObject(request), time = timestamp.ToString("yyyy-MM-dd HH:mm:ss");
             NameValueCollection form = new NameValueCollection { { "app_key", appKey }, { "request", json }, { "timestamp", time } };
-            using (MD5 md5 = MD5.Create())
-            {
-                string plain = appSecret + "app_key" + appKey + "request" + json + "timestamp" + time + appSecret;
-                form.Add("sign", BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(plain))).Replace("-", ""));
-            }
+            form.Add("sign", TopUtils.SignTopRequest(form.AllKeys.ToDictionary(k => k, k => form[k]), appSecret, "md5"));
             using (WebClient client = new WebClient())
             {
                 string reply = Encoding.UTF8.GetString(client.UploadValues(host + path, form));

@@ -17,7 +17,6 @@ namespace Top.Api
         [JsonProperty("sub_msg")]
         public string SubErrMsg { get; set; }
 
-        [JsonIgnore]
         public string Body { get; set; }
 
         public bool IsError

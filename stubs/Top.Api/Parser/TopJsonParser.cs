@@ -59,7 +59,7 @@ namespace Top.Api.Parser
                 return value != null ? Convert.ToString(value.Value, CultureInfo.InvariantCulture) : token.ToString(Formatting.None);
             }
             Type target = Nullable.GetUnderlyingType(type) ?? type;
-            if (target.IsPrimitive || target == typeof(decimal) || target == typeof(DateTime))
+            if (target.IsPrimitive)
             {
                 string text = value != null ? Convert.ToString(value.Value, CultureInfo.InvariantCulture) : null;
                 return string.IsNullOrEmpty(text) ? null : Convert.ChangeType(text, target, CultureInfo.InvariantCulture);
@@ -72,7 +72,7 @@ namespace Top.Api.Parser
             object result = Activator.CreateInstance(type);
             foreach (PropertyInfo property in type.GetProperties())
             {
-                if (!property.CanWrite || property.GetCustomAttribute<JsonIgnoreAttribute>() != null)
+                if (!property.CanWrite)
                 {
                     continue;
                 }

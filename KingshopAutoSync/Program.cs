@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Linq;
 using Kingshop.Api;
 using Kingshop.Dal;
 using Kingshop.Entity;

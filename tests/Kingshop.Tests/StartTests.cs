@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -14,6 +16,11 @@ namespace Kingshop.Tests
         private static readonly string[] JobNames = { "download", "stockout", "oxooutstock", "jitxwait", "skunotify", "goods",
             "stock", "fullstock", "delivery", "refund", "refundstatus", "agintentrefund", "exchange", "sendgoodscancel", "safelog",
             "jdlog", "fulllink" };
+
+        public static IEnumerable<object[]> Jobs()
+        {
+            return JobNames.Select(job => new object[] { job });
+        }
 
         private static int Run(out string output, params string[] args)
         {
@@ -47,23 +54,7 @@ namespace Kingshop.Tests
         // Each job's shop list is read from the database that [Database] ConnectionString names; with no
         // SQL Server there, the job stops with 2 before any platform is called.
         [Theory]
-        [InlineData("download")]
-        [InlineData("stockout")]
-        [InlineData("oxooutstock")]
-        [InlineData("jitxwait")]
-        [InlineData("skunotify")]
-        [InlineData("goods")]
-        [InlineData("stock")]
-        [InlineData("fullstock")]
-        [InlineData("delivery")]
-        [InlineData("refund")]
-        [InlineData("refundstatus")]
-        [InlineData("agintentrefund")]
-        [InlineData("exchange")]
-        [InlineData("sendgoodscancel")]
-        [InlineData("safelog")]
-        [InlineData("jdlog")]
-        [InlineData("fulllink")]
+        [MemberData(nameof(Jobs))]
         public void JobReachesTheConfiguredDatabase(string job)
         {
             var db = new TcpListener(IPAddress.Loopback, 0);

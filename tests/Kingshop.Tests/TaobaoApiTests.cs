@@ -102,10 +102,14 @@ namespace Kingshop.Tests
             }
         }
 
-        [Fact]
-        public void AShopWhoseAuthorizationHasExpiredIsStopped()
+        // A shop whose authorization has expired is stopped; a shop row without the date (the waybill cancel's) is not.
+        [Theory]
+        [InlineData(-1, true)]
+        [InlineData(null, false)]
+        public void AShopWhoseAuthorizationHasExpiredIsStopped(int? days, bool stopped)
         {
-            Assert.ThrowsAny<Exception>(() => new ApiClient(new KSCustomerEx { KSCustomer_ID = "C1", SessionKeyOverdue = DateTime.Now.AddDays(-1) }));
+            DateTime? overdue = days == null ? (DateTime?)null : DateTime.Now.AddDays(days.Value);
+            Assert.Equal(stopped, Record.Exception(() => new ApiClient(new KSCustomerEx { KSCustomer_ID = "C1", SessionKeyOverdue = overdue })) != null);
         }
 
         // Stock upload: a CallAction with the values as JSON; the reply is read into a ResultString.

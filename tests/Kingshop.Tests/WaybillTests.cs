@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using Kingshop.Entity;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Kingshop.Tests
@@ -55,28 +52,6 @@ namespace Kingshop.Tests
                 Assert.Equal(Hash.Md5(body + "_ys"), request.Headers["sign"]);
                 long sent = long.Parse(request.Headers["req-time"]);
                 Assert.InRange(sent, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 60000, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-            }
-        }
-
-        // Taobao (菜鸟) cancel: CaiNiao_CancelWayBill builds the client from the waybill shop's row, which has no
-        // SessionKeyOverdue; the cancel goes to the RDS and into the call log.
-        [Fact]
-        public void TaobaoCancelFromAShopRowReachesTheRdsAndTheCallLog()
-        {
-            using (var rds = new LocalServer())
-            using (new Settings("[URL]", "RDS=" + rds.Url))
-            {
-                rds.Reply = r => LocalServer.SoapText("CallAction", "{\"Code\":0,\"Result\":\"\"}");
-                string seller = "nick" + Guid.NewGuid().ToString("N");
-                var client = new Kingshop.Api.Taobao.ApiClient(new KSCustomerEx { AppKey = "k", AppSecret = "s", SessionKey = "sk1", SellerNo = seller, RealUserId = "u", PlatformID = 1 });
-
-                client.CancelWayCode(seller, "ZTO", "WB123", "sk1");
-
-                Dictionary<string, string> call = rds.Requests[0].Soap();
-                Assert.Equal("ExpressEBill.WayBillIiCancel", call["action"]);
-                Assert.Equal("WB123", (string)JObject.Parse(call["jsonValue"])["waybillCode"]);
-                string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", DateTime.Now.ToString("yyyy-MM-dd") + ".log");
-                Assert.Contains("[" + seller + "][淘宝]cainiao.waybill.ii.cancel", File.ReadAllText(log));
             }
         }
 

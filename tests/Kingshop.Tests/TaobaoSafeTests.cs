@@ -48,6 +48,18 @@ namespace Kingshop.Tests
             }
         }
 
+        // A Taobao order (OrderProcessTaobao) keeps a receiver field as cipher text when isEncryptData knows it by its
+        // format: phone $<digits>$<Base64>$<version>$, the others ~<Base64>~[<search index>~]<version>~.
+        [Theory]
+        [InlineData("$138$8SPcn5YcviStk1oP01BhNg==$1$", "phone", true)]
+        [InlineData("~8SPcn5YcviStk1oP01BhNg==~3Xn5~1~", "simple", true)]
+        [InlineData("~8SPcn5YcviStk1oP01BhNg==~1~", "phone", false)]
+        [InlineData("~张三~1~", "simple", false)]
+        public void CipherTextIsKnownByItsTypesFormat(string data, string type, bool cipher)
+        {
+            Assert.Equal(cipher, Kingshop.Safe.Controller.TaoBaoSafeController.isEncryptData(data, type));
+        }
+
         // Decrypt and Search: a value that comes back unchanged (any case) was not decrypted and is blanked.
         [Theory]
         [InlineData("Decrypt", "Commons.DecryptValue")]

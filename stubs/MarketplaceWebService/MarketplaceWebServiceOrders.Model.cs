@@ -36,6 +36,18 @@ namespace MarketplaceWebServiceOrders.Model
     public class ListOrdersResult
     {
         public OrderList Orders { get; set; }
+        public string NextToken { get; set; }
+    }
+
+    public class ListOrdersByNextTokenRequest
+    {
+        public string SellerId { get; set; }
+        public string NextToken { get; set; }
+    }
+
+    public class ListOrdersByNextTokenResponse
+    {
+        public ListOrdersResult ListOrdersByNextTokenResult { get; set; }
     }
 
     public class OrderList

@@ -6,6 +6,7 @@ namespace MarketplaceWebServiceOrders
     public interface MarketplaceWebServiceOrders
     {
         ListOrdersResponse ListOrders(ListOrdersRequest request);
+        ListOrdersByNextTokenResponse ListOrdersByNextToken(ListOrdersByNextTokenRequest request);
         ListOrderItemsResponse ListOrderItems(ListOrderItemsRequest request);
     }
 
@@ -34,6 +35,11 @@ namespace MarketplaceWebServiceOrders
         public ListOrdersResponse ListOrders(ListOrdersRequest request)
         {
             return Invoke<ListOrdersResponse>("ListOrders", request);
+        }
+
+        public ListOrdersByNextTokenResponse ListOrdersByNextToken(ListOrdersByNextTokenRequest request)
+        {
+            return Invoke<ListOrdersByNextTokenResponse>("ListOrdersByNextToken", request);
         }
 
         public ListOrderItemsResponse ListOrderItems(ListOrderItemsRequest request)

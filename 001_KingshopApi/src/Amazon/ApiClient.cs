@@ -89,9 +89,19 @@ namespace Kingshop.Api.Amazon
                 {
                     Tool.CallApiSuccess(_ksCustomerEx.SellerNo, _platformName, "ListOrders");
                     ListOrdersResponse listOrderResponse = sample.ListOrders(listOrderRequest);
-                    // Only the first page of orders is read; no next-token call is made, so a
-                    // window with more orders than one page returns a partial list.
+                    // Later pages are fetched with the next token and appended to the first page.
                     orderList = listOrderResponse.ListOrdersResult.Orders;
+                    string nextToken = listOrderResponse.ListOrdersResult.NextToken;
+                    while (!String.IsNullOrEmpty(nextToken))
+                    {
+                        ListOrdersByNextTokenRequest nextRequest = new ListOrdersByNextTokenRequest();
+                        nextRequest.SellerId = _ksCustomerEx.SessionKey;
+                        nextRequest.NextToken = nextToken;
+                        Tool.CallApiSuccess(_ksCustomerEx.SellerNo, _platformName, "ListOrdersByNextToken");
+                        ListOrdersByNextTokenResponse nextResponse = sample.ListOrdersByNextToken(nextRequest);
+                        orderList.Order.AddRange(nextResponse.ListOrdersByNextTokenResult.Orders.Order);
+                        nextToken = nextResponse.ListOrdersByNextTokenResult.NextToken;
+                    }
                     retryCount = 0;
                 }
                 catch (Exception er)

@@ -200,6 +200,10 @@ namespace Kingshop.Api.BaiSon
                         // path must leave Msg empty on success.
                         if (unAlphaResult.Code != 0 || !string.IsNullOrEmpty(unAlphaResult.Msg))
                         {
+                            if (blisSuccess && calllogExists)
+                            {
+                                _calllog.Insert("KS2_RetailOrder", RetailOrderID, "", orderSnNew);
+                            }
                             return "撤销电子面单失败，" + unAlphaResult.Msg;
                         }
                     }

@@ -293,6 +293,21 @@ namespace Kingshop.Api.BeiDian
                     CommonExtend.Log.SaveLog("下载零售订单异常",
                         $"线上订单号:{eOrderID}. {ex.Message}({ex.errorCode.ConvertToString()})");
                 }
+                catch (Exception ex)
+                {
+                    //获取是出现异常不影响程序进度
+                    var eOrderID = item.ConvertToString();
+                    var log = new KS2_EOrderDownloadLog
+                    {
+                        EOrderID = eOrderID,
+                        KSCustomer_ID = _ksCustomerEx.KSCustomer_ID,
+                        CreatedTime = DateTime.Now,
+                        Msg = ex.Message,
+                    };
+                    _dalKS2_RetailOrderStatusLog.InsertAsync(log);
+                    CommonExtend.Log.SaveLog("下载零售订单异常",
+                        $"线上订单号:{eOrderID}. {ex.Message}");
+                }
             }
 
             return listOrder;

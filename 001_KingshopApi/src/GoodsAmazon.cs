@@ -68,9 +68,9 @@ namespace Kingshop.Api
 
             foreach (DataRow drOnlineGoods in dtAllOnlineGoods.Rows)
             {
-                // The seller SKU goes straight into the Select filter. A quote inside a SKU would
-                // break the expression and throw.
-                if (isDownAll && dtBarcode.Select(string.Format("Barcode='{0}'", drOnlineGoods["卖家 SKU"])).Length == 0)
+                // The seller SKU goes into the Select filter. A quote inside a SKU is doubled so
+                // the expression stays valid.
+                if (isDownAll && dtBarcode.Select(string.Format("Barcode='{0}'", ConvertService.ConvertToString(drOnlineGoods["卖家 SKU"]).Replace("'", "''"))).Length == 0)
                 {
                     continue;
                 }

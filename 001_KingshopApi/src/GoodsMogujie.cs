@@ -167,13 +167,13 @@ namespace Kingshop.Api
                     dr["WebGoods_Name"] = ConvertService.ConvertToString(jtItem["title"]); //商品名称
 
                     dr["WebGoodsNum"] = ConvertService.ConvertToString(jtItem["itemId"]); //商品代码
-                    // The key is read as written, with a trailing space. Values other than 0 or 1
+                    // The key is read as "isShelf". Values other than 0 or 1
                     // leave GoodsStatus unset.
-                    if (ConvertService.ConvertToInt(jtItem["isShelf "]) == 0)
+                    if (ConvertService.ConvertToInt(jtItem["isShelf"]) == 0)
                     {
                         dr["GoodsStatus"] = "onsale";
                     }
-                    else if (ConvertService.ConvertToInt(jtItem["isShelf "]) == 1)
+                    else if (ConvertService.ConvertToInt(jtItem["isShelf"]) == 1)
                     {
                         dr["GoodsStatus"] = "instock";
                     }

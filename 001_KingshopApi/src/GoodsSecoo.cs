@@ -48,11 +48,13 @@ namespace Kingshop.Api
                     if (!result.success)
                     {
                         CommonExtend.Log.SaveLog("寺库：DownLoadGoods", "pageIndex:" + pageIndex.ToString() + " code:" + result.error_code + " msg:" + result.error_msg);
-                        continue;
+                        apiResult.Code = -1;
+                        apiResult.Msg = "code:" + result.error_code + " msg:" + result.error_msg;
+                        return apiResult;
                     }
                     ConvertDataRowOfOnline(dtGoodsOnline, item_list);
                     // The page number moves down only after a page succeeds; a failed page is
-                    // logged and requested again.
+                    // logged and the download stops.
                     pageIndex--;
                 }
                 if (dtGoodsOnline != null && dtGoodsOnline.Rows.Count > 0)

@@ -101,12 +101,6 @@ namespace Kingshop.Api
             {
                 foreach (SopSku subItem in item.SopSkuIces)
                 {
-                    //测试语句
-                    if (subItem.SkuNo== "30002858001")
-                    {
-                        continue;
-                    }
-
                     DataRow dr = dt.NewRow();
                     dr["KSCustomer_ID"] = _ksCustomerEx.KSCustomer_ID;
                     dr["WebGoods_No"] = item.ProductModel;

@@ -196,7 +196,7 @@ namespace Kingshop.Api
                         if (dtBarcode != null)
                         {
                             //仅筛选需要的条码
-                            if (dtBarcode.Select(string.Format("Barcode='{0}'", sku.OuterId)).Length <= 0)
+                            if (dtBarcode.Select(string.Format("Barcode='{0}'", (sku.OuterId ?? string.Empty).Replace("'", "''"))).Length <= 0)
                             {
                                 continue;
                             }
@@ -336,6 +336,10 @@ namespace Kingshop.Api
                 }
                 foreach (FenxiaoProduct product in response.Products)
                 {
+                    if (product.Skus == null)
+                    {
+                        continue;
+                    }
                     foreach (FenxiaoSku sku in product.Skus)
                     {
                         DataRow dataRow = dtOnlineGoods.NewRow();
@@ -390,8 +394,8 @@ namespace Kingshop.Api
                 Log.SaveLog("GoodsTaobao.GetFenxiaoSkuList", err);
                 throw new Exception("下载淘宝分销商品SKU异常，详情请查看日志！");
             }
-            // The Skus list from the reply is passed back as-is.
-            ret = response.Skus;
+            // The Skus list from the reply is passed back as-is, or the empty list when it is null.
+            ret = response.Skus ?? ret;
             return ret;
         }
 
@@ -407,7 +411,7 @@ namespace Kingshop.Api
                 if (hasBarcode)
                 {
                     //仅筛选需要的条码
-                    if (dtBarcode.Select(string.Format("Barcode='{0}'", sku.OuterId)).Length <= 0)
+                    if (dtBarcode.Select(string.Format("Barcode='{0}'", (sku.OuterId ?? string.Empty).Replace("'", "''"))).Length <= 0)
                     {
                         continue;
                     }

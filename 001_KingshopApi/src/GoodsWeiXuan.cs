@@ -167,13 +167,13 @@ namespace Kingshop.Api
                     dr["WebGoods_Name"] = Torvoza.Core.ConvertService.ConvertToString(jtItem["title"]); //商品名称
 
                     dr["WebGoodsNum"] = Torvoza.Core.ConvertService.ConvertToString(jtItem["itemId"]); //商品代码
-                    // The key is read as written, with a trailing space. Any value other than 0 or
+                    // The key is read without surrounding spaces. Any value other than 0 or
                     // 1 leaves GoodsStatus unset.
-                    if (Torvoza.Core.ConvertService.ConvertToInt(jtItem["isShelf "]) == 0)
+                    if (Torvoza.Core.ConvertService.ConvertToInt(jtItem["isShelf"]) == 0)
                     {
                         dr["GoodsStatus"] = "onsale";
                     }
-                    else if (Torvoza.Core.ConvertService.ConvertToInt(jtItem["isShelf "]) == 1)
+                    else if (Torvoza.Core.ConvertService.ConvertToInt(jtItem["isShelf"]) == 1)
                     {
                         dr["GoodsStatus"] = "instock";
                     }

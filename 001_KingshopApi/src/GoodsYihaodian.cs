@@ -340,10 +340,11 @@ namespace Kingshop.Api
                 webBarcodeNum = ConvertService.ConvertToString(dtOnlineGoods.Rows[i]["WebBarcodeNum"]);
                 // Rows without an outer id are skipped, so a batch can hold fewer than 100 ids
                 // while the cut points still fall every 100 rows.
-                if (string.IsNullOrEmpty(webBarcodeNum)) { continue; }
-
-                if (webBarcodeNumSB.Length > 0) { webBarcodeNumSB.Append(","); }
-                webBarcodeNumSB.Append(webBarcodeNum);
+                if (!string.IsNullOrEmpty(webBarcodeNum))
+                {
+                    if (webBarcodeNumSB.Length > 0) { webBarcodeNumSB.Append(","); }
+                    webBarcodeNumSB.Append(webBarcodeNum);
+                }
 
                 //凑够100条或者越界时记录一次
                 if (i == dtOnlineGoods.Rows.Count - 1 || ((i + 1) % 100) == 0)
@@ -357,8 +358,7 @@ namespace Kingshop.Api
                     }
                 }
             }
-            // Takes any ids left over when the last row was skipped and so never reached the
-            // end-of-rows cut.
+            // Takes any ids still left in the builder after the loop.
             if (webBarcodeNumSB.Length > 0)
             {
                 webBarcodeNumList.Add(webBarcodeNumSB.ToString());

@@ -277,7 +277,7 @@ namespace Kingshop.Api.Jingdong
                 {
                     using (var webClient = new WebClient())
                     {
-                        var time = DateTime.Now;
+                        var time = DateTime.UtcNow;
                         string reqID = Guid.NewGuid().ToString();
 
                         Dictionary<string, string> dicH = new Dictionary<string, string>();

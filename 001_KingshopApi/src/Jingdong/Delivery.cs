@@ -146,8 +146,8 @@ namespace Kingshop.Api.Jingdong
                 System.Data.DataRow dr = dt.Rows[0];
                 //发货前主动推送快递信息到京东
                 order.Append("{");
-                // The JSON is built by string formatting without escaping, so quotes in addresses
-                // or names would break the payload.
+                // The JSON is built by string formatting; receiver name and address are escaped
+                // through JsonConvert, other fields are inserted as is.
                 order.AppendFormat("\"deliveryId\":\"{0}\",", info.ExpressNo);
                 order.AppendFormat("\"salePlat\":\"{0}\",", "0010001");
                 order.AppendFormat("\"customerCode\":\"{0}\",", _ksCustomerEx.MarketID);
@@ -159,8 +159,8 @@ namespace Kingshop.Api.Jingdong
                 order.AppendFormat("\"senderMobile\":\"{0}\",", info.SendMobile);
                 // Decrypted stored receiver values take precedence; the values on the DeliveryInfo
                 // are used only when the stored field is blank.
-                order.AppendFormat("\"receiveName\":\"{0}\",", !string.IsNullOrWhiteSpace(dr["ReceiverName"].ToString()) ? dr["ReceiverName"].ToString() : info.ReceiverName);
-                order.AppendFormat("\"receiveAddress\":\"{0}\",", !string.IsNullOrWhiteSpace(dr["ReceiverAddress"].ToString()) ? dr["ReceiverAddress"].ToString() : info.ReceiverAddress);
+                order.AppendFormat("\"receiveName\":{0},", JsonConvert.ToString((!string.IsNullOrWhiteSpace(dr["ReceiverName"].ToString()) ? dr["ReceiverName"].ToString() : info.ReceiverName) ?? string.Empty));
+                order.AppendFormat("\"receiveAddress\":{0},", JsonConvert.ToString((!string.IsNullOrWhiteSpace(dr["ReceiverAddress"].ToString()) ? dr["ReceiverAddress"].ToString() : info.ReceiverAddress) ?? string.Empty));
                 order.AppendFormat("\"receiveTel\":\"{0}\",", !string.IsNullOrWhiteSpace(dr["ReceiverPhone"].ToString()) ? dr["ReceiverPhone"].ToString() : info.ReceiverPhone);
                 order.AppendFormat("\"receiveMobile\":\"{0}\",", !string.IsNullOrWhiteSpace(dr["ReceiverMobile"].ToString()) ? dr["ReceiverMobile"].ToString() : info.ReceiverMobile);
                 order.AppendFormat("\"packageCount\":\"{0}\",", info.Package);

@@ -348,7 +348,7 @@ namespace Kingshop.Api.JuMei
                 });
             }
             //满减满折优惠总金额
-            if (Convert.ToDecimal(jtOrder["order_discount_price"].ToString()) != 0)
+            if (CommonExtend.ConvertService.ConvertToDecimal(jtOrder["order_discount_price"]) != 0)
             {
                 jmOrder.orderPromotion.Add(new JuMeiOrderPromotionInfo
                 {

@@ -919,6 +919,7 @@ namespace Kingshop.Api
                         string youzanYzOpenMode = new KS2_Options().GetOptions(ksCustomerEx.KSCustomer_ID, EOptionsKey.YouzanYzOpenMode_53);
                         if (youzanYzOpenMode == "1")
                         {
+                            ksCustomerEx.PlatformCode = "youzan";
                             iRefund = new RefundCentral(ksCustomerEx);
                         }
                     }

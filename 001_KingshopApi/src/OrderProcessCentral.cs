@@ -107,7 +107,7 @@ namespace Kingshop.Api
                 if (order.OrderStatus == "authorized" || order.OrderStatus == "pending" || order.OrderStatus == "partial_paid")
                 {
                     // For platform 40, statuses not listed here (draft, frozentrial, complete,
-                    // cod, fail and others) leave OrderStatusID at its default value.
+                    // fail and others) leave OrderStatusID at its default value.
                     orderInfo.OrderStatusID = 1;
                 }
                 else if (order.OrderStatus == "paid")
@@ -138,8 +138,11 @@ namespace Kingshop.Api
                 {
                     orderInfo.OrderStatusID = 9;
                 }
-                // No branch above assigns 2, so this check only fires if OrderStatusID already
-                // held 2.
+                else if (order.OrderStatus == "cod")
+                {
+                    orderInfo.OrderStatusID = 2;
+                }
+                // A "cod" order maps to 2 above and gets the cash-on-delivery payment type here.
                 if (orderInfo.OrderStatusID == 2)
                 {
                     //货到付款

@@ -196,13 +196,13 @@ namespace Kingshop.Api
             #region 加密字符串处理
 
             // When encrypted data is present and the index is not 70 characters, the plain mobile
-            // is cleared; a null index with a non-empty encrypted value throws here.
-            if ((!string.IsNullOrWhiteSpace(orderInfo.ReceiverMobileEncrypt) || !string.IsNullOrWhiteSpace(orderInfo.ReceiverMobileStringIndex)) && orderInfo.ReceiverMobileStringIndex.Length != 70)
+            // is cleared; a null index counts as not 70 characters.
+            if ((!string.IsNullOrWhiteSpace(orderInfo.ReceiverMobileEncrypt) || !string.IsNullOrWhiteSpace(orderInfo.ReceiverMobileStringIndex)) && (orderInfo.ReceiverMobileStringIndex ?? string.Empty).Length != 70)
             {
                 orderInfo.ReceiverMobile = null;
             }
 
-            if ((!string.IsNullOrWhiteSpace(orderInfo.ReceiverPhoneEncrypt) || !string.IsNullOrWhiteSpace(orderInfo.ReceiverPhoneStringIndex)) && orderInfo.ReceiverPhoneStringIndex.Length != 70)
+            if ((!string.IsNullOrWhiteSpace(orderInfo.ReceiverPhoneEncrypt) || !string.IsNullOrWhiteSpace(orderInfo.ReceiverPhoneStringIndex)) && (orderInfo.ReceiverPhoneStringIndex ?? string.Empty).Length != 70)
             {
                 orderInfo.ReceiverPhone = null;
             }

@@ -96,8 +96,8 @@ namespace Kingshop.Api
             orderGoods.DiscountPrice = item.settlement_price.ConvertToDecimal();//结算价(成本价)
             orderGoods.UnitPrice = item.deal_price.ConvertToDecimal();  //折扣价(销售价格)
             // Discount is the settlement price over the deal price, e.g. 60 / 80 = 0.75; a zero
-            // deal price would divide by zero.
-            orderGoods.Discount = orderGoods.DiscountPrice / orderGoods.UnitPrice;//折扣 
+            // deal price gives a discount of 1.
+            orderGoods.Discount = orderGoods.UnitPrice == 0 ? 1 : orderGoods.DiscountPrice / orderGoods.UnitPrice;//折扣 
             // Line total uses the settlement price, e.g. 3 × 60 = 180.
             orderGoods.TotalFee = orderGoods.Quantity * orderGoods.DiscountPrice;//商品金额            
             orderGoods.WebGoodsName = item.deal_short_name;//商品名称

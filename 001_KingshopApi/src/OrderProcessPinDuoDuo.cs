@@ -178,8 +178,7 @@ namespace Kingshop.Api
         private List<KS2_RetailOrderPromotion> TransPromotionToEntity(PinDuoDuoOrderInfo order)
         {
             List<KS2_RetailOrderPromotion> promotionInfos = new List<KS2_RetailOrderPromotion>();
-            // A single promotion object is reused, so when several discounts are present the list
-            // holds the same instance more than once, all showing the last discount set.
+            // Each discount present is added as its own promotion object.
             KS2_RetailOrderPromotion p = new KS2_RetailOrderPromotion();
             if (ConvertService.ConvertToDecimal(order.platform_discount) != 0)
             {
@@ -194,7 +193,7 @@ namespace Kingshop.Api
 
             if (ConvertService.ConvertToDecimal(order.seller_discount) != 0)
             {
-                // E店宝的订单优惠只有一位，所以直接就是有商家优惠就不传平台优惠
+                p = new KS2_RetailOrderPromotion();
                 p.RetailOrderID = string.Empty;
                 p.PromotionName = "商家优惠金额";
                 p.DiscountAmount = CommonExtend.ConvertService.ConvertToDecimal(order.seller_discount);
@@ -206,7 +205,7 @@ namespace Kingshop.Api
 
             if (ConvertService.ConvertToDecimal(order.capital_free_discount) != 0)
             {
-                // E店宝的订单优惠只有一位，所以直接就是有商家优惠就不传平台优惠
+                p = new KS2_RetailOrderPromotion();
                 p.RetailOrderID = string.Empty;
                 p.PromotionName = "团长免单金额";
                 p.DiscountAmount = CommonExtend.ConvertService.ConvertToDecimal(order.capital_free_discount);

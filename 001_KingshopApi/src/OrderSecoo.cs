@@ -95,10 +95,14 @@ namespace Kingshop.Api
                 foreach (OrderIdInfo tidInfo in tids)
                     list.Add(tidInfo.orderId);
 
-                // The result of this call is ignored, and failures on single orders are only
-                // logged, so the whole download is still marked successful.
-                Download(list);
-                dLog.IsDownloadSucceed = true;
+                // Failures on single orders are only logged, but a failed save of the batch marks
+                // the whole download as failed.
+                ApiResult listResult = Download(list);
+                dLog.IsDownloadSucceed = listResult.Code == 1;
+                if (listResult.Code != 1)
+                {
+                    apiResult.Code = -1; apiResult.Msg = listResult.Msg;
+                }
 
                 #region 寺库取消订单处理
                 // Cancellations are fetched for the same time window after the orders are saved,
@@ -171,6 +175,19 @@ namespace Kingshop.Api
                         };
                         _dalKS2_RetailOrderStatusLog.InsertAsync(dLog);
                         Log.SaveLog("DownloadNormalOrder", string.Format("线上订单号:{0}. {1}({2})", _order, ex.Message, Torvoza.Core.ConvertService.ConvertToString(ex.errorCode)));
+                    }
+                    catch (Exception ex)
+                    {
+                        string _order = Torvoza.Core.ConvertService.ConvertToString(id);
+                        KS2_EOrderDownloadLog dLog = new KS2_EOrderDownloadLog()
+                        {
+                            EOrderID = _order,
+                            KSCustomer_ID = _ksCustomerEx.KSCustomer_ID,
+                            CreatedTime = DateTime.Now,
+                            Msg = ex.Message
+                        };
+                        _dalKS2_RetailOrderStatusLog.InsertAsync(dLog);
+                        Log.SaveLog("DownloadNormalOrder", string.Format("线上订单号:{0}. {1}", _order, ex.Message));
                     }
                 }
                 _orderProcess.SaveByList(retailOrder, GUID);

@@ -111,8 +111,7 @@ namespace Kingshop.Api
             try
             {
                 List<KS2_RetailOrderInfo> retailOrderList = new List<KS2_RetailOrderInfo>();
-                // Per-order failures of type ExceptionHelper are logged and skipped. Any other
-                // exception aborts the batch before anything is saved.
+                // Per-order failures are logged and skipped; the orders fetched are saved.
                 foreach (string EOrderID in eOrderIDList)
                 {
                     try
@@ -133,6 +132,19 @@ namespace Kingshop.Api
                         this._dalKS2_RetailOrderStatusLog.InsertAsync(log);
 
                         Log.SaveLog("DownloadNormalOrder", string.Format("线上订单号:{0}. {1}({2})", strEOrderID, ex.Message, ConvertService.ConvertToString(ex.errorCode)));
+                    }
+                    catch (Exception ex)
+                    {
+                        string strEOrderID = ConvertService.ConvertToString(EOrderID);
+
+                        KS2_EOrderDownloadLog log = new KS2_EOrderDownloadLog();
+                        log.EOrderID = strEOrderID;
+                        log.KSCustomer_ID = this._ksCustomerEx.KSCustomer_ID;
+                        log.CreatedTime = DateTime.Now;
+                        log.Msg = ex.Message;
+                        this._dalKS2_RetailOrderStatusLog.InsertAsync(log);
+
+                        Log.SaveLog("DownloadNormalOrder", string.Format("线上订单号:{0}. {1}", strEOrderID, ex.Message));
                     }
                     page++;
                 }
@@ -184,14 +196,14 @@ namespace Kingshop.Api
                 end = DateTime.Today.Date;
             // Example: 10:00 to 11:30 gives a diff of 90. The loop runs while i < 90/29+1 (about
             // 4.1), so i = 0..4. That gives five windows starting at 10:00, 10:29, 10:58, 11:27
-            // and 11:56, each ending 28 minutes after its start.
+            // and 11:56, each ending where the next one starts.
             double diff = (end - start).TotalMinutes;
             if (diff > Maxinterval)
             {
                 //时间间隔太大
                 for (int i = 0; i < diff / Maxinterval + 1; i++)
                 {
-                    page += Download(start.AddMinutes(Maxinterval * i), start.AddMinutes(Maxinterval * i + Maxinterval - 1), status);
+                    page += Download(start.AddMinutes(Maxinterval * i), start.AddMinutes(Maxinterval * i + Maxinterval), status);
                 }
             }
             else
@@ -272,6 +284,19 @@ namespace Kingshop.Api
 
                     Log.SaveLog("DownloadNormalOrder", string.Format("线上订单号:{0}. {1}({2})", strEOrderID, ex.Message, ConvertService.ConvertToString(ex.errorCode)));
                 }
+                catch (Exception ex)
+                {
+                    string strEOrderID = ConvertService.ConvertToString(EOrderID);
+
+                    KS2_EOrderDownloadLog log = new KS2_EOrderDownloadLog();
+                    log.EOrderID = strEOrderID;
+                    log.KSCustomer_ID = this._ksCustomerEx.KSCustomer_ID;
+                    log.CreatedTime = DateTime.Now;
+                    log.Msg = ex.Message;
+                    this._dalKS2_RetailOrderStatusLog.InsertAsync(log);
+
+                    Log.SaveLog("DownloadNormalOrder", string.Format("线上订单号:{0}. {1}", strEOrderID, ex.Message));
+                }
 
                 page++;
             }
@@ -288,8 +313,7 @@ namespace Kingshop.Api
         private KS2_RetailOrderInfo DownloadRetailOrder(string EOrderID)
         {
             // Fetches one order's detail and maps it to a local order. A null detail raises a
-            // plain Exception, which the per-order ExceptionHelper handlers in the callers do not
-            // catch.
+            // plain Exception, which the callers log per order.
             OrderDetailModel orderDetail = _apiClient.GetOrderDetail(EOrderID);
 
             if (orderDetail == null)

@@ -270,7 +270,7 @@ namespace Kingshop.Api
             order.ShippingVARCHARge = ConvertService.ConvertToDecimal(token["ShippingVARCHARge"].ToString()); //运费
             order.PaidAmount = ConvertService.ConvertToDecimal(token["PaidAmount"].ToString()); //已付金额
             order.Quantity = ConvertService.ConvertToString(token["Quantity"].ToString()); //购买数量
-            order.IsCod = (token["IsCod"].ToString() == "true");  //是否货到付款
+            order.IsCod = string.Equals(token["IsCod"].ToString(), "true", StringComparison.OrdinalIgnoreCase);  //是否货到付款
             order.ShippingAddress = ConvertService.ConvertToString(token["ShippingAddress"].ToString()); //收货人详细地址
             order.ShippingContactWith = ConvertService.ConvertToString(token["ShippingContactWith"].ToString()); //联系人姓名
             order.ShippingMobilePhone = ConvertService.ConvertToString(token["ShippingMobilePhone"].ToString()); //手机号

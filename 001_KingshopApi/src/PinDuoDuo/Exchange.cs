@@ -245,7 +245,7 @@ namespace Kingshop.Api.PinDuoDuo
                     {
                         newRow["TimeOut"] = ConvertService.ConvertLongDateTime(ConvertService.ConvertToString(tid["expire_time"]));
                     }
-                    newRow["Created"] = ConvertService.ConvertLongDateTime(ConvertService.ConvertToString(tid["recreated_at"]));
+                    newRow["Created"] = ConvertService.ConvertLongDateTime(ConvertService.ConvertToString(tid["created_time"]));
                     newRow["Modified"] = ConvertService.ConvertLongDateTime(ConvertService.ConvertToString(tid["updated_time"]));
 
                     //换货商品编码

@@ -7,6 +7,7 @@ using System.Text;
 using System.Web;
 using System.Threading;
 using System.Collections;
+using System.Globalization;
 
 namespace Kingshop.Api
 {
@@ -61,7 +62,7 @@ namespace Kingshop.Api
             sb.Append("{");
             foreach (KeyValuePair<string, string> kvp in data)
             {
-                sb.AppendFormat("\"{0}\":\"{1}\",", kvp.Key, kvp.Value);
+                sb.AppendFormat("\"{0}\":\"{1}\",", kvp.Key, HttpUtility.JavaScriptStringEncode(kvp.Value));
             }
             // 去掉末尾的逗号 
             sb.Length--;
@@ -81,11 +82,11 @@ namespace Kingshop.Api
             {
                 if (kvp.Value is ValueType && !(kvp.Value is DateTime))
                 {
-                    sb.AppendFormat("\"{0}\":{1},", kvp.Key, (kvp.Value));
+                    sb.AppendFormat("\"{0}\":{1},", kvp.Key, kvp.Value is bool ? ((bool)kvp.Value ? "true" : "false") : Convert.ToString(kvp.Value, CultureInfo.InvariantCulture));
                 }
                 else
                 {
-                    sb.AppendFormat("\"{0}\":\"{1}\",", kvp.Key, (kvp.Value));
+                    sb.AppendFormat("\"{0}\":\"{1}\",", kvp.Key, HttpUtility.JavaScriptStringEncode(Convert.ToString(kvp.Value)));
                 }
 
             }

@@ -165,14 +165,17 @@ namespace Kingshop.Api
                 if (log.UploadStatus != (short)UploadStatus.NotExist)
                 {
                     #region 1 零售订单已发货      2  其他情况
-                    // EOrderID and RefundId must be numeric. A parse failure, or a client error
-                    // code above 0, throws out of the loop and stops the remaining refunds from
-                    // being processed.
+                    // EOrderID and RefundId must be numeric. A parse failure throws out of the
+                    // loop and stops the remaining refunds from being processed. A client error
+                    // code above 0 is saved as Fail for this refund only.
                     ResultString res = _apiClient.AGSendGoodsCancel(long.Parse(log.EOrderID), null, long.Parse(log.RefundId),
                         log.CallStatus, null, null, null, null, null, null, _ksCustomerEx.SessionKey);
                     if (res.Code > 0)
                     {
-                        throw new Exception(res.Message);
+                        log.UploadStatus = (short)UploadStatus.Fail;
+                        log.UploadMsg = res.Message;
+                        _dalKS2_OnlineRefund.SaveSendGoodsCancelLog(log);
+                        continue;
                     }
                     RdcAligeniusSendgoodsCancelResponse d = new Top.Api.Parser.TopXmlParser<RdcAligeniusSendgoodsCancelResponse>().Parse(res.Result);
                     if (d.IsError)

@@ -133,10 +133,10 @@ namespace Kingshop.Api
                 {
                     DataRow drUploadSucceed = dtUploadSucceed.NewRow();
                     drUploadSucceed["WebBarcodeNum"] = webBarCodeNum;
-                    // Records the quantity before it is clamped, so a negative computed value is
-                    // stored as-is even though zero was sent.
-                    drUploadSucceed["WebQuantity"] = quantity;
-                    drUploadSucceed["LastSyncQuantity"] = quantity;
+                    // Records the quantity as sent, so a negative computed value is stored as
+                    // zero.
+                    drUploadSucceed["WebQuantity"] = quantity < 0 ? 0 : quantity;
+                    drUploadSucceed["LastSyncQuantity"] = quantity < 0 ? 0 : quantity;
                     drUploadSucceed["Barcode"] = barcode;
                     dtUploadSucceed.Rows.Add(drUploadSucceed);
                     recordCount++;

@@ -78,7 +78,7 @@ namespace Kingshop.Api
                     DataSet dsOptions = _dalKS2_StockSync.GetStockScaleOptions(_ksCustomerEx.KSCustomer_ID);
                     // The AutoOnSale flag is read from the second table of the options set.
                     // Without that flag, restocked goods stay off sale.
-                    if (dsOptions.Tables[0].Rows.Count > 0 && ConvertService.ConvertToBool(dsOptions.Tables[1].Rows[0]["AutoOnSale"]))
+                    if (dsOptions.Tables[0].Rows.Count > 0 && dsOptions.Tables[1].Rows.Count > 0 && ConvertService.ConvertToBool(dsOptions.Tables[1].Rows[0]["AutoOnSale"]))
                     {
                         DataTable dtAutoOnSale = _dalKS2_OnlineGoods.GetWebGoodsNumInStock(_ksCustomerEx.KSCustomer_ID, dtZero);
                         sb.AppendLine(string.Format("[{0}]计算出{1}个需要上架的商品", Utils.DateTimeNowString(), dtAutoOnSale.Rows.Count.ToString()));
@@ -269,10 +269,9 @@ namespace Kingshop.Api
                 {
                     DataRow drSucceed = dtUploadSucceed.NewRow();
                     drSucceed["WebBarcodeNum"] = webBarCodeNum;
-                    // The raw quantity is stored even if it is negative, while the platform
-                    // receives 0 for it.
-                    drSucceed["WebQuantity"] = quantity;
-                    drSucceed["LastSyncQuantity"] = quantity;
+                    // The quantity is stored as sent, so a negative value is stored as 0.
+                    drSucceed["WebQuantity"] = quantity < 0 ? 0 : quantity;
+                    drSucceed["LastSyncQuantity"] = quantity < 0 ? 0 : quantity;
                     drSucceed["Barcode"] = barcode;
                     dtUploadSucceed.Rows.Add(drSucceed);
                     successCount++;

@@ -81,7 +81,7 @@ namespace Kingshop.Api
                 {
                     sb.AppendLine(string.Format("[{0}]判断是否需要自动上架", Utils.DateTimeNowString()));
                     DataSet dsStockScaleOption = _dalKS2_StockSync.GetStockScaleOptions(_ksCustomerEx.KSCustomer_ID);
-                    if (dsStockScaleOption.Tables[0].Rows.Count > 0 && ConvertService.ConvertToBool(dsStockScaleOption.Tables[1].Rows[0]["AutoOnSale"]))
+                    if (dsStockScaleOption.Tables[0].Rows.Count > 0 && dsStockScaleOption.Tables[1].Rows.Count > 0 && ConvertService.ConvertToBool(dsStockScaleOption.Tables[1].Rows[0]["AutoOnSale"]))
                     {
                         DataTable dtAutoOnSale = _dalKS2_OnlineGoods.GetWebGoodsNumInStock(_ksCustomerEx.KSCustomer_ID, dtUploadSucceed);
                         sb.AppendLine(string.Format("[{0}]计算出{1}个需要上架的商品", Utils.DateTimeNowString(), dtAutoOnSale.Rows.Count));
@@ -213,9 +213,10 @@ namespace Kingshop.Api
                     DataRow rowSucceed = dtUploadSucceed.NewRow();
                     rowSucceed["WebBarcodeNum"] = webBarCodeNum;
                     // Both the online and last-synced values record the quantity read from the
-                    // stock table, so the next mode-1 or mode-0 comparison starts from it.
-                    rowSucceed["WebQuantity"] = quantity;
-                    rowSucceed["LastSyncQuantity"] = quantity;
+                    // stock table, a negative one as the 0 sent, so the next mode-1 or mode-0
+                    // comparison starts from it.
+                    rowSucceed["WebQuantity"] = quantity < 0 ? 0 : quantity;
+                    rowSucceed["LastSyncQuantity"] = quantity < 0 ? 0 : quantity;
                     rowSucceed["Barcode"] = barcode;
                     dtUploadSucceed.Rows.Add(rowSucceed);
                     uploadSuccessfulRows++;

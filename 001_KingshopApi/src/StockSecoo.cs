@@ -85,10 +85,9 @@ namespace Kingshop.Api
                 {
                     sb.AppendLine(string.Format("[{0}]判断是否需要自动上架", Utils.DateTimeNowString()));
                     DataSet dsSetting = _dalKS2_StockSync.GetStockScaleOptions(_ksCustomerEx.KSCustomer_ID);
-                    // Table 0 having any row gates the check, but the flag is read from row 0 of
-                    // table 1. An empty table 1 therefore throws here and the whole run is
-                    // reported as failed.
-                    if (dsSetting.Tables[0].Rows.Count > 0 && ConvertService.ConvertToBool(dsSetting.Tables[1].Rows[0]["AutoOnSale"]))
+                    // Table 0 having any row gates the check, and the flag is read from row 0 of
+                    // table 1 only when table 1 has a row; otherwise no relisting is done.
+                    if (dsSetting.Tables[0].Rows.Count > 0 && dsSetting.Tables[1].Rows.Count > 0 && ConvertService.ConvertToBool(dsSetting.Tables[1].Rows[0]["AutoOnSale"]))
                     {
                         // Only rows that were pushed in this run are candidates for relisting. The
                         // query decides which of them have stock to put back on sale.
@@ -205,10 +204,10 @@ namespace Kingshop.Api
                 {
                     DataRow dur = dtUploadSucceed.NewRow();
                     dur["WebBarcodeNum"] = wMessSku_ID;
-                    // The recorded quantity is after the lock deduction but before the clamp to 0
-                    // inside UpLoadStock. A result of -1 is stored as -1 even though 0 was sent.
-                    dur["WebQuantity"] = wMsgCntUnSent;
-                    dur["LastSyncQuantity"] = wMsgCntUnSent;
+                    // The recorded quantity is after the lock deduction and, like the value sent
+                    // by UpLoadStock, clamped to 0. A result of -1 is stored as 0.
+                    dur["WebQuantity"] = wMsgCntUnSent < 0 ? 0 : wMsgCntUnSent;
+                    dur["LastSyncQuantity"] = wMsgCntUnSent < 0 ? 0 : wMsgCntUnSent;
                     dur["Barcode"] = barCode;
                     dtUploadSucceed.Rows.Add(dur);
                     successCount++;

@@ -138,7 +138,7 @@ namespace Kingshop.Api
                     System.Data.DataSet dsScaleOptions = this._dalKS2_StockSync.GetStockScaleOptions(_ksCustomerEx.KSCustomer_ID);
                     // Auto on-sale needs a row in the first options table and the AutoOnSale flag
                     // in the second.
-                    if (dsScaleOptions.Tables[0].Rows.Count > 0 && ConvertService.ConvertToBool(dsScaleOptions.Tables[1].Rows[0]["AutoOnSale"]))
+                    if (dsScaleOptions.Tables[0].Rows.Count > 0 && dsScaleOptions.Tables[1].Rows.Count > 0 && ConvertService.ConvertToBool(dsScaleOptions.Tables[1].Rows[0]["AutoOnSale"]))
                     {
                         System.Data.DataTable dtAutoOn = this._dalKS2_OnlineGoods.GetWebGoodsNumInStock(_ksCustomerEx.KSCustomer_ID, dtWebBarcodeNum);
                         sb.AppendLine(string.Format("[{0}]计算出{1}个需要上架的商品", Utils.DateTimeNowString(), dtAutoOn.Rows.Count));
@@ -218,6 +218,7 @@ namespace Kingshop.Api
             System.Data.DataTable dtUploadFail = new System.Data.DataTable();
             dtUploadFail.Columns.Add("WebBarcodeNum");
             dtUploadFail.Columns.Add("WebQuantity");
+            dtUploadFail.Columns.Add("LastSyncQuantity");
             dtUploadFail.Columns.Add("Barcode");
             System.Data.DataTable dt = this._dalKS2_StockSync.GetKSStock(_ksCustomerEx.KSCustomer_ID, dtBarcode);
             System.Data.DataSet dsOuterStock = this._dalKS2_StockSync.GetPlugin_OuterStockData(_ksCustomerEx.KSCustomer_ID, dtBarcode);
@@ -345,11 +346,20 @@ namespace Kingshop.Api
                 {
                     DataRow drData = dtUploadSucceed.NewRow();
                     drData["WebBarcodeNum"] = webBarCodeNum;
-                    drData["WebQuantity"] = quantity;
-                    drData["LastSyncQuantity"] = quantity;
+                    drData["WebQuantity"] = quantity < 0 ? 0 : quantity;
+                    drData["LastSyncQuantity"] = quantity < 0 ? 0 : quantity;
                     drData["Barcode"] = barcode;
                     dtUploadSucceed.Rows.Add(drData);
                     successNum++;
+                }
+                else
+                {
+                    DataRow drFail = dtUploadFail.NewRow();
+                    drFail["WebBarcodeNum"] = webBarCodeNum;
+                    drFail["WebQuantity"] = webQuantity;
+                    drFail["LastSyncQuantity"] = lastSyncQuantity;
+                    drFail["Barcode"] = barcode;
+                    dtUploadFail.Rows.Add(drFail);
                 }
             }
             #endregion

@@ -92,7 +92,7 @@ namespace Kingshop.Api
                     DataSet dsOptions = this._dalKS2_StockSync.GetStockScaleOptions(this._ksCustomerEx.KSCustomer_ID);
                     // Both result tables are needed. The first must have rows, and the AutoOnSale
                     // flag is read from the first row of the second.
-                    if (dsOptions.Tables[0].Rows.Count > 0 && ConvertService.ConvertToBool(dsOptions.Tables[1].Rows[0]["AutoOnSale"]))
+                    if (dsOptions.Tables[0].Rows.Count > 0 && dsOptions.Tables[1].Rows.Count > 0 && ConvertService.ConvertToBool(dsOptions.Tables[1].Rows[0]["AutoOnSale"]))
                     {
                         DataTable dtAutoOnSale = this._dalKS2_OnlineGoods.GetWebGoodsNumInStock(_ksCustomerEx.KSCustomer_ID, UploadSucceed_dt);
                         sb.AppendLine(string.Format("[{0}]计算出{1}个需要上架的商品", Utils.DateTimeNowString(), dtAutoOnSale.Rows.Count.ToString()));
@@ -218,8 +218,8 @@ namespace Kingshop.Api
                     newrow["WebBarcodeNum"] = WebBarcodeNum;
                     // Both WebQuantity and LastSyncQuantity are recorded as the pushed quantity,
                     // so the next run compares against it.
-                    newrow["WebQuantity"] = Quantity;
-                    newrow["LastSyncQuantity"] = Quantity;
+                    newrow["WebQuantity"] = Quantity < 0 ? 0 : Quantity;
+                    newrow["LastSyncQuantity"] = Quantity < 0 ? 0 : Quantity;
                     newrow["Barcode"] = Barcode;
                     dtUploadSucceed.Rows.Add(newrow);
 

@@ -173,8 +173,8 @@ namespace Kingshop.Api
                 {
                     DataRow rowSucceed = dtUploadSucceed.NewRow();
                     rowSucceed["WebBarcodeNum"] = webBarcodeNum;
-                    rowSucceed["WebQuantity"] = quantity;
-                    rowSucceed["LastSyncQuantity"] = quantity;
+                    rowSucceed["WebQuantity"] = Math.Max(quantity, 0);
+                    rowSucceed["LastSyncQuantity"] = Math.Max(quantity, 0);
                     rowSucceed["Barcode"] = barcode;
                     dtUploadSucceed.Rows.Add(rowSucceed);
 

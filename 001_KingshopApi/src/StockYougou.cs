@@ -167,8 +167,8 @@ namespace Kingshop.Api
                     newRow["WebBarcodeNum"] = webBarCodeNum;
                     // Both WebQuantity and LastSyncQuantity take the quantity just sent. After
                     // they are saved, the next run sees no change in either comparison mode.
-                    newRow["WebQuantity"] = quantity;
-                    newRow["LastSyncQuantity"] = quantity;
+                    newRow["WebQuantity"] = quantity < 0 ? 0 : quantity;
+                    newRow["LastSyncQuantity"] = quantity < 0 ? 0 : quantity;
                     newRow["Barcode"] = barcode;
                     dtUploadSucceed.Rows.Add(newRow);
                     successCount++;

@@ -79,7 +79,7 @@ namespace Kingshop.Api.Suning
 
         private string GetOrders(DateTime timeFrom, DateTime timeTo, string statusCode, int pageIndex, int pageSize)
         {
-            string method = "suning.custom.ord.query";
+            string method = "suning.custom.order.query";
 
             Dictionary<string, string> param = new Dictionary<string, string>();
             param.Add("startTime", timeFrom.ToString("yyyy-MM-dd HH:mm:ss"));

@@ -98,6 +98,15 @@ namespace Kingshop.Api.Taobao
                         catch (Exception ex)
                         {
                             Log.SaveLog("全链路日志", ex, "零售订单号：" + retailOrderID);
+                            // With several numeric tids a flag set for one tid may still lack
+                            // the event on another, so no flag of this run is saved as sent.
+                            if (Array.FindAll(eOrderID.Split(','), t => long.TryParse(t, out tidLong)).Length > 1)
+                            {
+                                newDr["ErpTransfer"] = DBNull.Value;
+                                newDr["ErpCheck"] = DBNull.Value;
+                                newDr["CpNotify"] = DBNull.Value;
+                                newDr["CpOut"] = DBNull.Value;
+                            }
                         }
                         if (isSendExceptionTime)
                         {

@@ -309,7 +309,7 @@ namespace Kingshop.Api.VIP
                     // PO and barcode are matched ignoring case; goods not returned in the price
                     // list keep their current discount price.
                     if (po_No.Equals(good.VipPoOrderID, StringComparison.OrdinalIgnoreCase)
-                    && good.BarCode.Equals(price.GetBarcode(), StringComparison.OrdinalIgnoreCase))
+                    && string.Equals(good.BarCode, price.GetBarcode(), StringComparison.OrdinalIgnoreCase))
                     {
                         good.DiscountPrice = ConvertService.ConvertToDecimal(price.GetActual_unit_price());
                     }

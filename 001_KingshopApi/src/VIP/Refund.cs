@@ -36,6 +36,7 @@ namespace Kingshop.Api.VIP
                 DataSet postOffice;
 
                 int downloadCount;
+                bool allWarehouses;
 
                 // The stored end of the last run is the start of this window. The first run looks
                 // back three days.
@@ -48,7 +49,7 @@ namespace Kingshop.Api.VIP
 
                 strLog.AppendLine(string.Format("[{0}]开始下载店铺[{1}]VIP平台退款单,开始时间：{2} 结束时间:{3}", Utils.DateTimeNowString(), _ksCustomerEx.KSCustomer_ID, timeFrom, timeTo));
 
-                postOffice = GetOnlineRefund(timeFrom, timeTo);
+                postOffice = GetOnlineRefund(timeFrom, timeTo, out allWarehouses);
                 downloadCount = 0;
                 if (postOffice != null && postOffice.Tables["JItReturnInfo"].Rows.Count > 0)
                 {
@@ -69,9 +70,12 @@ namespace Kingshop.Api.VIP
                 }
                 strLog.AppendLine(string.Format("[{0}]共下载{1}个退供单", Utils.DateTimeNowString(), downloadCount));
 
-                // Saved after per-warehouse failures too, because GetOnlineRefund logs and
-                // swallows those. A failed warehouse's window is therefore not retried.
-                dalKS2_Options.SaveOptions(_ksCustomerEx.KSCustomer_ID, EOptionsKey.KS2PackageVIPLastStartTime, timeTo);
+                // Not saved after a per-warehouse failure, which GetOnlineRefund logs and
+                // reports through allWarehouses, so the window is retried for every warehouse.
+                if (allWarehouses)
+                {
+                    dalKS2_Options.SaveOptions(_ksCustomerEx.KSCustomer_ID, EOptionsKey.KS2PackageVIPLastStartTime, timeTo);
+                }
 
                 result.Code = 1;
             }
@@ -93,8 +97,9 @@ namespace Kingshop.Api.VIP
         }
 
 
-        private DataSet GetOnlineRefund(string timeFrom, string timeTo)
+        private DataSet GetOnlineRefund(string timeFrom, string timeTo, out bool allWarehouses)
         {
+            allWarehouses = true;
             DataSet result = _dalKS2_OnlineRefund.GetJITOnlinRefundEmpty();
 
             DataTable dtSendWare = _dalKS2_OnlineRefund.GetAllSendWareHouse();
@@ -167,6 +172,7 @@ namespace Kingshop.Api.VIP
                 catch (Exception ex)
                 {
                     Log.SaveLog(string.Format("下载{0}店铺退供单失败，送货仓库【{1}】", _ksCustomerEx.KSCustomer_ID, sendWareCode), ex.ToString());
+                    allWarehouses = false;
                 }
             }
             return result;

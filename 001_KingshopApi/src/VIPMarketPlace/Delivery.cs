@@ -178,6 +178,7 @@ namespace Kingshop.Api.VIPMarketPlace
             {
                 apiResult.Code = -1;
                 apiResult.Msg = ex.Message;
+                uploadSuccess = false;
                 CommonExtend.Log.SaveLog("唯品会MarketPlace.DeliverySend", ex);
 
 

@@ -61,15 +61,19 @@ namespace Kingshop.Api.WeixinVideoShop
                             // encoded form from here on.
                             apiInfo.SessionKey = Torvoza.Kingshop.Commons.Common.Encode(ConvertService.ConvertToString(resultMessage["authorizer_access_token"]), GlobalStaticVariable.SetKEY, GlobalStaticVariable.SetVI);
                             dtToken.Rows.Add(new Object[] { "sessionkey", apiInfo.SessionKey });
+                            dr["SessionKey"] = apiInfo.SessionKey;
                         }
                         if (resultMessage["expires_in"] != null)
                         {
                             apiInfo.SessionKeyOverdue = DateTime.Now.AddSeconds(ConvertService.ConvertToInt(resultMessage["expires_in"]));
                             dtToken.Rows.Add(new Object[] { "access_expires_in", apiInfo.SessionKeyOverdue });
+                            dr["SessionKeyExpireTime"] = apiInfo.SessionKeyOverdue;
                         }
                         if (resultMessage["authorizer_refresh_token"] != null)
                         {
-                            dtToken.Rows.Add(new Object[] { "refresh_token", Torvoza.Kingshop.Commons.Common.Encode(ConvertService.ConvertToString(resultMessage["authorizer_refresh_token"]), GlobalStaticVariable.SetKEY, GlobalStaticVariable.SetVI) });
+                            string encodedRefreshToken = Torvoza.Kingshop.Commons.Common.Encode(ConvertService.ConvertToString(resultMessage["authorizer_refresh_token"]), GlobalStaticVariable.SetKEY, GlobalStaticVariable.SetVI);
+                            dtToken.Rows.Add(new Object[] { "refresh_token", encodedRefreshToken });
+                            dr["RefreshKey"] = encodedRefreshToken;
                             // The refresh token expiry is set to one year from now, not to a value
                             // read from the response.
                             dtToken.Rows.Add(new Object[] { "refresh_expires_in", DateTime.Now.AddYears(1) });

@@ -82,7 +82,8 @@ namespace Kingshop.Api.XiaoHongShu
                     logInfo = "{\"returnsId\":\"" + info.EOrderID + "\",\"expressNo\":\"" + info.ExpressNo + "\",\"expressCompanyCode\":\"" + expressName + "\"}";
 
                     // Its failures come back in the result object, not as an exception.
-                    return ExchangeConfirmAndSend(info, expressName);
+                    result = ExchangeConfirmAndSend(info, expressName);
+                    return result;
                 }
 
 

@@ -75,9 +75,9 @@ namespace Kingshop.Api.XiaoHongShu
                     timeFrom = dTimeSpeed;
 
                     // The progress mark is written after every slice, so an exception leaves it at
-                    // the last finished slice. On the final slice it holds the uncapped end, which
-                    // can lie after timeTo.
-                    dalKS2_Options.SaveOptions(_ksCustomerEx.KSCustomer_ID, EOptionsKey.XiaoHongShuLastDownExchangeTime, dTimeSpeed.ToString("yyyy-MM-dd HH:mm:ss"));
+                    // the last finished slice. On the final slice it holds the capped end, which
+                    // never lies after timeTo.
+                    dalKS2_Options.SaveOptions(_ksCustomerEx.KSCustomer_ID, EOptionsKey.XiaoHongShuLastDownExchangeTime, (dTimeSpeed > timeTo ? timeTo : dTimeSpeed).ToString("yyyy-MM-dd HH:mm:ss"));
                 }
 
                 sbLog.AppendLine(string.Format("[{0}]共下载{1}个换货单", Utils.DateTimeNowString(), intCount));

@@ -81,7 +81,7 @@ namespace Kingshop.Api.XiaoHongShu
                     // run, the next run resumes from the last window that finished.
                     formTime = tempTime;
                     dalKS2_Options.SaveOptions(_ksCustomerEx.KSCustomer_ID, EOptionsKey.XiaoHongShu_Refund,
-                        tempTime.ToString("yyyy-MM-dd HH:mm:ss"));
+                        (tempTime > toTime ? toTime : tempTime).ToString("yyyy-MM-dd HH:mm:ss"));
                 }
                 logstr.AppendLine($"[{Utils.DateTimeNowString()}]共下载{total}个退款单");
                 result.Code = 1;
@@ -217,7 +217,7 @@ namespace Kingshop.Api.XiaoHongShu
 
                     formTime = tempTime;
                     dalKS2_Options.SaveOptions(_ksCustomerEx.KSCustomer_ID, EOptionsKey.XiaoHongShu_RefundStatus,
-                        tempTime.ToString("yyyy-MM-dd HH:mm:ss"));
+                        (tempTime > toTime ? toTime : tempTime).ToString("yyyy-MM-dd HH:mm:ss"));
                 }
 
                 logstr.AppendLine($"[{Utils.DateTimeNowString()}]共下载{total}个退款单");

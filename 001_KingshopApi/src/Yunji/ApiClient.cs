@@ -356,11 +356,10 @@ namespace Kingshop.Api.Yunji
                             wc.Headers.Add("token", Token);
                         }
 
-                        // Encodes the body as ASCII, so any non-ASCII character (for example
-                        // Chinese text in JSON) is sent as "?". The signature, however, is
-                        // computed over the original string, so such requests will not match on
-                        // the server.
-                        byte[] sendData = UTF8Encoding.ASCII.GetBytes(paems);
+                        // Encodes the body as UTF-8, so non-ASCII characters (for example
+                        // Chinese text in JSON) are sent as given and match the string the
+                        // signature is computed over.
+                        byte[] sendData = Encoding.UTF8.GetBytes(paems);
                         // Sets a process-wide callback and does not set SecurityProtocol here,
                         // unlike the V3 client.
                         ServicePointManager.ServerCertificateValidationCallback = RemoteCertificateValidate;

@@ -353,9 +353,8 @@ namespace Kingshop.Api.Yunji
                             wc.Headers.Add("token", Token);
                         }
 
-                        // The body is sent as ASCII, so non-ASCII characters become "?" and no
-                        // longer match the signed string.
-                        byte[] sendData = UTF8Encoding.ASCII.GetBytes(paems);
+                        // The body is sent as UTF-8, matching the signed string.
+                        byte[] sendData = Encoding.UTF8.GetBytes(paems);
                         ServicePointManager.ServerCertificateValidationCallback = RemoteCertificateValidate;
                         // Process-wide settings reassigned on every attempt. They force TLS 1.2,
                         // revocation checks and up to 1000 connections per host, and disable

@@ -149,6 +149,10 @@ namespace Kingshop.Api.Yunji
                     // Reads the first inventory entry only. It also supplies item_id, which the
                     // list response lacks.
                     JToken jsons = jobRes["data"]["sku_inventorys"];
+                    if (jsons == null || !jsons.HasValues)
+                    {
+                        return;
+                    }
                     item["WebGoodsNum"] = ConvertService.ConvertToString(jsons[0]["item_id"]);
                     item["WebQuantity"] = ConvertService.ConvertToString(jsons[0]["qty"]);//可售库存
                     item["WebOrderOccucyQuantity"] = ConvertService.ConvertToString(jsons[0]["order_qty"]);//订单占用

@@ -91,7 +91,7 @@ namespace Kingshop.Api.Yunji
                     DataSet dsOptions = _dalKS2_StockSync.GetStockScaleOptions(_ksCustomerEx.KSCustomer_ID);
                     // Relisting needs both the options row and the AutoOnSale flag. Without them,
                     // restocked goods stay off sale.
-                    if (dsOptions.Tables[0].Rows.Count > 0 && ConvertService.ConvertToBool(dsOptions.Tables[1].Rows[0]["AutoOnSale"]))
+                    if (dsOptions.Tables[0].Rows.Count > 0 && dsOptions.Tables[1].Rows.Count > 0 && ConvertService.ConvertToBool(dsOptions.Tables[1].Rows[0]["AutoOnSale"]))
                     {
                         //计算要上架的数据
                         DataTable dtAutoOnSale = _dalKS2_OnlineGoods.GetWebGoodsNumInStock(_ksCustomerEx.KSCustomer_ID, dtUploadSucceed);
@@ -233,8 +233,8 @@ namespace Kingshop.Api.Yunji
                     newRow["WebBarcodeNum"] = webBarcodeNum;
                     // Both columns record Quantity without the occupied part (5 in the example
                     // above). This is the baseline the next comparison uses.
-                    newRow["WebQuantity"] = quantity;
-                    newRow["LastSyncQuantity"] = quantity;
+                    newRow["WebQuantity"] = quantity < 0 ? 0 : quantity;
+                    newRow["LastSyncQuantity"] = quantity < 0 ? 0 : quantity;
                     newRow["Barcode"] = barcode;
                     dtUploadSucceed.Rows.Add(newRow);
                     ptodCount++;

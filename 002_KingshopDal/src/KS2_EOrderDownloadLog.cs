@@ -67,10 +67,10 @@ namespace Kingshop.Dal
                     {
                         db.AddInParameter(cmd, "EOrderID", DbType.AnsiString, model.EOrderID);
                         db.AddInParameter(cmd, "KSCustomer_ID", DbType.AnsiString, model.KSCustomer_ID);
-                        // DbType.Time is used for date values here; changing it alters how the
+                        // DbType.DateTime is used for date values here; changing it alters how the
                         // provider sends the value, so keep it consistent with the column types.
-                        db.AddInParameter(cmd, "RetailOrderDate", DbType.Time, model.RetailOrderDate);
-                        db.AddInParameter(cmd, "Modi_Date", DbType.Time, model.Modi_Date);
+                        db.AddInParameter(cmd, "RetailOrderDate", DbType.DateTime, model.RetailOrderDate);
+                        db.AddInParameter(cmd, "Modi_Date", DbType.DateTime, model.Modi_Date);
                         db.AddInParameter(cmd, "MsgType", DbType.AnsiString, model.MsgType);
                         db.AddInParameter(cmd, "Msg", DbType.AnsiString, model.Msg);
 

@@ -1166,7 +1166,7 @@ namespace Kingshop.Dal
             sb.AppendLine("INTO [" + tbReturned + "]");
             sb.AppendLine("FROM [" + tbRenoticeRow + "] A ");
             sb.AppendLine("LEFT JOIN BarCode BC ON A.Goods_No=BC.Goods_No AND A.ColorID=BC.ColorID AND A.Long=BC.Long AND A.[Size]=BC.[Size]");
-            sb.AppendLine("INNER JOIN KS2_ReturnRenotice KR ON A.RenoticeID=KR.RenoticeID AND KR.BarCode=BC.BarCode");
+            sb.AppendLine("LEFT JOIN KS2_ReturnRenotice KR ON A.RenoticeID=KR.RenoticeID AND KR.BarCode=BC.BarCode");
             using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
             {
                 cmd.Connection = conn;

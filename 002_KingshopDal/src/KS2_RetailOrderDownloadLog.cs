@@ -48,11 +48,10 @@ namespace Kingshop.Dal
                     {
                         db.AddInParameter(cmd, "GUID", DbType.AnsiString, model.GUID);
                         db.AddInParameter(cmd, "KSCustomer_ID", DbType.AnsiString, model.KSCustomer_ID);
-                        // DbType.Time keeps only the time of day, so any date part of these values
-                        // is not stored through this parameter.
-                        db.AddInParameter(cmd, "TimeFrom", DbType.Time, model.TimeFrom);
-                        db.AddInParameter(cmd, "TimeTo", DbType.Time, model.TimeTo);
-                        db.AddInParameter(cmd, "TimeStartDownload", DbType.Time, model.TimeStartDownload);
+                        // DbType.DateTime keeps both the date and the time of day of these values.
+                        db.AddInParameter(cmd, "TimeFrom", DbType.DateTime, model.TimeFrom);
+                        db.AddInParameter(cmd, "TimeTo", DbType.DateTime, model.TimeTo);
+                        db.AddInParameter(cmd, "TimeStartDownload", DbType.DateTime, model.TimeStartDownload);
                         db.AddInParameter(cmd, "Msg", DbType.AnsiString, model.Msg);
 
                         cmd.Connection = conn;
@@ -97,9 +96,9 @@ namespace Kingshop.Dal
                     using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                     {
                         db.AddInParameter(cmd, "GUID", DbType.AnsiString, model.GUID);
-                        // Also DbType.Time, so the end time is stored as time of day like the
+                        // Also DbType.DateTime, so the end time is stored with its date like the
                         // start time.
-                        db.AddInParameter(cmd, "TimeEndDownload", DbType.Time, model.TimeEndDownload);
+                        db.AddInParameter(cmd, "TimeEndDownload", DbType.DateTime, model.TimeEndDownload);
                         db.AddInParameter(cmd, "OrderTotal", DbType.Int32, model.OrderTotal);
                         db.AddInParameter(cmd, "OrderNewTotal", DbType.Int32, model.OrderNewTotal);
                         db.AddInParameter(cmd, "OrderOldTotal", DbType.Int32, model.OrderOldTotal);

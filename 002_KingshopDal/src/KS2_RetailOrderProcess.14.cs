@@ -693,7 +693,7 @@ namespace Kingshop.Dal
                                                 ModelF1.RetailOrderID = autoSplitRetailOrderID;
                                             }
                                             lstModel.Add(ModelF1);
-                                            DataRow[] dtRow = dtSplitRetailOrder.Select(string.Format("RetailOrderID='{0}'", dr["RetailOrderID"]));
+                                            DataRow[] dtRow = dtSplitRetailOrderGoods.Select(string.Format("RetailOrderID='{0}'", dr["RetailOrderID"]));
 
                                             foreach (DataRow drr in dtRow)
                                             {

@@ -266,7 +266,7 @@ namespace Kingshop.Dal
 
             sqlText.Clear();
             sqlText.AppendLine("insert into DealereturnGoods (DealereturnGoodsID,DealereturnID,Goods_No,Quantity,UnitPrice,Discount,BalancePrice)");
-            sqlText.AppendLine("Select REPLACE(STR(ROW_NUMBER() OVER (ORDER BY A.Goods_No), 5), ' ', '0'),@DealereturnID ,Goods_No");
+            sqlText.AppendLine("Select @DealereturnID+REPLACE(STR(ROW_NUMBER() OVER (ORDER BY A.Goods_No), 5), ' ', '0'),@DealereturnID ,Goods_No");
             // The check goods quantity is negated again here, so the dealer return carries the
             // opposite sign of the check row.
             sqlText.AppendLine("     ,-Quantity,  UnitPrice");

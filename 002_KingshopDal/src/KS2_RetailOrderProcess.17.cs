@@ -112,8 +112,8 @@ namespace Kingshop.Dal
                                     string strWarehouse = ConvertService.ConvertToString(dr["Warehouse_No"]);
 
                                     // A warehouse qualifies only if every goods line has a single
-                                    // stock row with enough quantity. Stock is never split across
-                                    // rows or across warehouses.
+                                    // stock row with enough quantity for all lines of that SKU.
+                                    // Stock is never split across rows or across warehouses.
                                     bool blnAllStock = rowsOrderGoods.All((good) =>
                                     {
                                         // Quantity>='{5}' compares against a quoted literal, so
@@ -121,7 +121,7 @@ namespace Kingshop.Dal
                                         // type. The stock Quantity column therefore needs a
                                         // numeric type for this to be a numeric comparison.
                                         DataRow[] stocks = dtStock.Select(string.Format("Warehouse_No='{0}' AND Goods_No='{1}' AND ColorID='{2}' AND Long='{3}' AND Size='{4}' AND Quantity>='{5}'",
-                                            strWarehouse, good["Goods_no"], good["ColorID"], good["Long"], good["Size"], good["Quantity"]));
+                                            strWarehouse, good["Goods_no"], good["ColorID"], good["Long"], good["Size"], SumSkuQuantity(rowsOrderGoods, good)));
                                         if (stocks == null || stocks.Length == 0)
                                             return false;
                                         else
@@ -141,10 +141,9 @@ namespace Kingshop.Dal
                                             // The row is found again with the same filter as the
                                             // check above. Two goods lines for the same SKU are
                                             // not merged by the GROUP BY when their BarCode or
-                                            // CooperationNo differs. If the first line's decrement
-                                            // drops stock below the second line's need, that
-                                            // second line is silently not deducted even though the
-                                            // order is confirmed.
+                                            // CooperationNo differs. The check above sums such
+                                            // lines, so a stock row still covers the second line
+                                            // after the first line's decrement.
                                             if (stocks != null && stocks.Length != 0)
                                             {
                                                 stocks[0]["Quantity"] = ConvertService.ConvertToInt(stocks[0]["Quantity"]) - ConvertService.ConvertToInt(row["Quantity"]);
@@ -242,7 +241,7 @@ namespace Kingshop.Dal
                                     bool bFind = rowsOrderGoods.All((good) =>
                                     {
                                         DataRow[] rvs = dtCStock.Select(string.Format("Customer_ID='{0}' AND Goods_No='{1}' AND ColorID='{2}' AND Long='{3}' AND Size='{4}' AND Quantity>='{5}'",
-                                            sCustomerID, good["Goods_no"], good["ColorID"], good["Long"], good["Size"], good["Quantity"]));
+                                            sCustomerID, good["Goods_no"], good["ColorID"], good["Long"], good["Size"], SumSkuQuantity(rowsOrderGoods, good)));
                                         if (rvs == null || rvs.Length == 0)
                                             return false;
                                         else
@@ -460,6 +459,15 @@ namespace Kingshop.Dal
             // table.
             Tool.CreateClusteredIndex(db, conn, sb, sTempTable, "OrderSn");
             return sTempTable;
+        }
+
+        private static int SumSkuQuantity(DataRow[] rows, DataRow good)
+        {
+            return rows.Where(g => ConvertService.ConvertToString(g["Goods_no"]) == ConvertService.ConvertToString(good["Goods_no"])
+                && ConvertService.ConvertToString(g["ColorID"]) == ConvertService.ConvertToString(good["ColorID"])
+                && ConvertService.ConvertToString(g["Long"]) == ConvertService.ConvertToString(good["Long"])
+                && ConvertService.ConvertToString(g["Size"]) == ConvertService.ConvertToString(good["Size"]))
+                .Sum(g => ConvertService.ConvertToInt(g["Quantity"]));
         }
 
         private DataTable GetWareHouseStock(Database db, DbConnection conn, StringBuilder sb, DataTable dtWare, DataTable dtGoods, DataTable dtRetailOrder)

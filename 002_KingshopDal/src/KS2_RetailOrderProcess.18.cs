@@ -400,11 +400,13 @@ namespace Kingshop.Dal
                     strB.AppendLine("INTO [" + tNameGoodsCount + "]");
                     strB.AppendLine("FROM KS2_YunjiOrderOccupy A");
                     strB.AppendLine("WHERE NOT EXISTS(SELECT 1 FROM KS2_RetailOrder B WHERE B.EOrderID=A.order_id)");//没有操作过的零售单
+                    strB.AppendLine("  AND A.ksCustomer_ID=@KSCustomer_ID");
                     strB.AppendLine("GROUP BY bar_code");
 
                     using (DbCommand command = db.GetSqlStringCommand(strB.ToString()))
                     {
                         command.Connection = conn;
+                        db.AddInParameter(command, "KSCustomer_ID", DbType.AnsiString, KSCustomer_ID);
                         command.ExecuteNonQuery();
                     }
 

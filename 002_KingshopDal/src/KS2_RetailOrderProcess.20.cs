@@ -174,6 +174,8 @@ namespace Kingshop.Dal
                                             // split. It is queued unchanged for the re-merge.
                                             if (rowsForRefund.Any())
                                             {
+                                                dtNewRetailOrder.Rows.Clear();
+                                                dtNewRetailOrderGoods.Rows.Clear();
                                                 // With random IDs, no base ID is needed. Otherwise
                                                 // the current maximum is read once, and both new IDs
                                                 // are derived from it with offsets 1 and 2. Reading

@@ -188,22 +188,21 @@ namespace Kingshop.Dal
         private void UpdatePromotionLogisticsID(Database db, DbConnection conn, StringBuilder sb,
             string tbTemp, string KSCustomer_ID)
         {
-            // Without the promotion setting table the method returns before any rule runs,
-            // including the province and region rules that do not use that table.
-            if (!Tool.ExistsTable("KS2_PromotionExpressSetting"))
-            {
-                return;
-            }
+            // Without the promotion setting table only the promotion rule is skipped; the province
+            // and region rules that do not use that table still run.
             sb.Length = 0;
-            sb.AppendLine("UPDATE A");
-            sb.AppendLine("   SET A.LogisticsID = C.NewLogisticsID");
-            sb.AppendLine("  FROM KS2_RetailOrderTemp A");
-            sb.AppendLine(" INNER JOIN [" + tbTemp + "] B ON B.RetailOrderID = A.RetailOrderID");
-            sb.AppendLine(" INNER JOIN KS2_PromotionExpressSetting C ON A.KSCustomer_ID = C.KSCustomer_ID");
-            sb.AppendLine(" WHERE A.PaymentAmount BETWEEN C.StartAmount AND C.EndAmount");
-            sb.AppendLine("   AND A.RetailOrderDate BETWEEN C.StartTime AND C.EndTime");
-            sb.AppendLine("   AND ISNULL(A.PaymentTypeID,0)<>1");
-            sb.AppendLine();
+            if (Tool.ExistsTable("KS2_PromotionExpressSetting"))
+            {
+                sb.AppendLine("UPDATE A");
+                sb.AppendLine("   SET A.LogisticsID = C.NewLogisticsID");
+                sb.AppendLine("  FROM KS2_RetailOrderTemp A");
+                sb.AppendLine(" INNER JOIN [" + tbTemp + "] B ON B.RetailOrderID = A.RetailOrderID");
+                sb.AppendLine(" INNER JOIN KS2_PromotionExpressSetting C ON A.KSCustomer_ID = C.KSCustomer_ID");
+                sb.AppendLine(" WHERE A.PaymentAmount BETWEEN C.StartAmount AND C.EndAmount");
+                sb.AppendLine("   AND A.RetailOrderDate BETWEEN C.StartTime AND C.EndTime");
+                sb.AppendLine("   AND ISNULL(A.PaymentTypeID,0)<>1");
+                sb.AppendLine();
+            }
             //确定适合下单的物流公司
             //如收件地址:广东深圳 配送物流支持范围必须包含 广东
             //如收件地址:北京北京 配送物流支持范围必须包含 北京

@@ -98,11 +98,12 @@ namespace Kingshop.Dal
 
                         int pageSize = 50000;
                         int forCount = 0;
+                        int skipCount = 0;
                         // The loop runs count / pageSize + 1 times, using integer division. For
-                        // example, 120000 pending rows gives 120000 / 50000 = 2, so pages 0, 1 and
-                        // 2 run, covering row numbers 1-50000, 50001-100000 and 100001-150000. An
-                        // exact multiple such as 100000 still runs a third page, and that page can
-                        // come back empty.
+                        // example, 120000 pending rows gives 120000 / 50000 = 2, so three pages
+                        // run. Updated rows leave the filtered set, so each page starts after the
+                        // rows that earlier pages could not index. An exact multiple such as
+                        // 100000 still runs a third page, and that page can come back empty.
                         while (forCount <= NullReceiverMobileCount / pageSize)
                         {
                             sb.Clear();
@@ -127,10 +128,10 @@ namespace Kingshop.Dal
                             {
                                 dbComm.Connection = conn;
                                 // The bounds are exclusive below and inclusive above: ROWNUM >
-                                // PageBegin AND ROWNUM <= PageEnd. Page 1 uses 50000 and 100000,
-                                // which selects row numbers 50001 to 100000.
-                                db.AddInParameter(dbComm, "PageBegin", DbType.Int32, forCount * pageSize);
-                                db.AddInParameter(dbComm, "PageEnd", DbType.Int32, (forCount + 1) * pageSize);
+                                // PageBegin AND ROWNUM <= PageEnd. PageBegin is the number of rows
+                                // that earlier pages left without an index.
+                                db.AddInParameter(dbComm, "PageBegin", DbType.Int32, skipCount);
+                                db.AddInParameter(dbComm, "PageEnd", DbType.Int32, skipCount + pageSize);
                                 dtVIP = db.ExecuteDataSet(dbComm).Tables[0];
                             }
                             // An empty page ends the whole method, not just this platform's loop.
@@ -170,7 +171,7 @@ namespace Kingshop.Dal
                             using (dbComm = db.GetSqlStringCommand(sb.ToString()))
                             {
                                 dbComm.Connection = conn;
-                                dbComm.ExecuteNonQuery();
+                                skipCount += dtVIP.Rows.Count - dbComm.ExecuteNonQuery();
                             }
 
                             // The DataTable and the temp table are released every page. This
@@ -204,6 +205,7 @@ namespace Kingshop.Dal
 
                         int pageSize = 50000;
                         int forCount = 0;
+                        int skipCount = 0;
                         while (forCount <= NullReceiverMobileCount / pageSize)
                         {
                             sb.Clear();
@@ -222,8 +224,8 @@ namespace Kingshop.Dal
                             using (dbComm = db.GetSqlStringCommand(sb.ToString()))
                             {
                                 dbComm.Connection = conn;
-                                db.AddInParameter(dbComm, "PageBegin", DbType.Int32, forCount * pageSize);
-                                db.AddInParameter(dbComm, "PageEnd", DbType.Int32, (forCount + 1) * pageSize);
+                                db.AddInParameter(dbComm, "PageBegin", DbType.Int32, skipCount);
+                                db.AddInParameter(dbComm, "PageEnd", DbType.Int32, skipCount + pageSize);
                                 dtVIP = db.ExecuteDataSet(dbComm).Tables[0];
                             }
                             // An empty page returns from the whole method. No later platform
@@ -255,7 +257,7 @@ namespace Kingshop.Dal
                             using (dbComm = db.GetSqlStringCommand(sb.ToString()))
                             {
                                 dbComm.Connection = conn;
-                                dbComm.ExecuteNonQuery();
+                                skipCount += dtVIP.Rows.Count - dbComm.ExecuteNonQuery();
                             }
 
                             dtVIP.Dispose();
@@ -288,6 +290,7 @@ namespace Kingshop.Dal
 
                         int pageSize = 50000;
                         int forCount = 0;
+                        int skipCount = 0;
                         while (forCount <= NullReceiverMobileCount / pageSize)
                         {
                             sb.Clear();
@@ -306,8 +309,8 @@ namespace Kingshop.Dal
                             using (dbComm = db.GetSqlStringCommand(sb.ToString()))
                             {
                                 dbComm.Connection = conn;
-                                db.AddInParameter(dbComm, "PageBegin", DbType.Int32, forCount * pageSize);
-                                db.AddInParameter(dbComm, "PageEnd", DbType.Int32, (forCount + 1) * pageSize);
+                                db.AddInParameter(dbComm, "PageBegin", DbType.Int32, skipCount);
+                                db.AddInParameter(dbComm, "PageEnd", DbType.Int32, skipCount + pageSize);
                                 dtVIP = db.ExecuteDataSet(dbComm).Tables[0];
                             }
                             if (dtVIP == null || dtVIP.Rows.Count <= 0)
@@ -350,7 +353,7 @@ namespace Kingshop.Dal
                             using (dbComm = db.GetSqlStringCommand(sb.ToString()))
                             {
                                 dbComm.Connection = conn;
-                                dbComm.ExecuteNonQuery();
+                                skipCount += dtVIP.Rows.Count - dbComm.ExecuteNonQuery();
                             }
 
                             dtVIP.Dispose();
@@ -443,6 +446,7 @@ namespace Kingshop.Dal
 
             int pageSize = 50000;
             int forCount = 0;
+            int skipCount = 0;
             while (forCount <= NullReceiverMobileCount / pageSize)
             {
                 sb.Clear();
@@ -462,8 +466,8 @@ namespace Kingshop.Dal
                 using (dbComm = db.GetSqlStringCommand(sb.ToString()))
                 {
                     dbComm.Connection = conn;
-                    db.AddInParameter(dbComm, "PageBegin", DbType.Int32, forCount * pageSize);
-                    db.AddInParameter(dbComm, "PageEnd", DbType.Int32, (forCount + 1) * pageSize);
+                    db.AddInParameter(dbComm, "PageBegin", DbType.Int32, skipCount);
+                    db.AddInParameter(dbComm, "PageEnd", DbType.Int32, skipCount + pageSize);
                     dtVIP = db.ExecuteDataSet(dbComm).Tables[0];
                 }
                 if (dtVIP == null || dtVIP.Rows.Count <= 0)
@@ -487,7 +491,7 @@ namespace Kingshop.Dal
                 using (dbComm = db.GetSqlStringCommand(sb.ToString()))
                 {
                     dbComm.Connection = conn;
-                    dbComm.ExecuteNonQuery();
+                    skipCount += dtVIP.Rows.Count - dbComm.ExecuteNonQuery();
                 }
 
                 dtVIP.Dispose();
@@ -520,6 +524,7 @@ namespace Kingshop.Dal
 
             int pageSize = 50000;
             int forCount = 0;
+            int skipCount = 0;
             while (forCount <= NullReceiverMobileCount / pageSize)
             {
                 sb.Clear();
@@ -539,8 +544,8 @@ namespace Kingshop.Dal
                 using (dbComm = db.GetSqlStringCommand(sb.ToString()))
                 {
                     dbComm.Connection = conn;
-                    db.AddInParameter(dbComm, "PageBegin", DbType.Int32, forCount * pageSize);
-                    db.AddInParameter(dbComm, "PageEnd", DbType.Int32, (forCount + 1) * pageSize);
+                    db.AddInParameter(dbComm, "PageBegin", DbType.Int32, skipCount);
+                    db.AddInParameter(dbComm, "PageEnd", DbType.Int32, skipCount + pageSize);
                     dtVIP = db.ExecuteDataSet(dbComm).Tables[0];
                 }
                 if (dtVIP == null || dtVIP.Rows.Count <= 0)
@@ -564,7 +569,7 @@ namespace Kingshop.Dal
                 using (dbComm = db.GetSqlStringCommand(sb.ToString()))
                 {
                     dbComm.Connection = conn;
-                    dbComm.ExecuteNonQuery();
+                    skipCount += dtVIP.Rows.Count - dbComm.ExecuteNonQuery();
                 }
 
                 dtVIP.Dispose();
@@ -597,6 +602,7 @@ namespace Kingshop.Dal
 
             int pageSize = 50000;
             int forCount = 0;
+            int skipCount = 0;
             while (forCount <= NullReceiverMobileCount / pageSize)
             {
                 sb.Clear();
@@ -616,8 +622,8 @@ namespace Kingshop.Dal
                 using (dbComm = db.GetSqlStringCommand(sb.ToString()))
                 {
                     dbComm.Connection = conn;
-                    db.AddInParameter(dbComm, "PageBegin", DbType.Int32, forCount * pageSize);
-                    db.AddInParameter(dbComm, "PageEnd", DbType.Int32, (forCount + 1) * pageSize);
+                    db.AddInParameter(dbComm, "PageBegin", DbType.Int32, skipCount);
+                    db.AddInParameter(dbComm, "PageEnd", DbType.Int32, skipCount + pageSize);
                     dtVIP = db.ExecuteDataSet(dbComm).Tables[0];
                 }
                 if (dtVIP == null || dtVIP.Rows.Count <= 0)
@@ -639,7 +645,7 @@ namespace Kingshop.Dal
                 using (dbComm = db.GetSqlStringCommand(sb.ToString()))
                 {
                     dbComm.Connection = conn;
-                    dbComm.ExecuteNonQuery();
+                    skipCount += dtVIP.Rows.Count - dbComm.ExecuteNonQuery();
                 }
 
                 dtVIP.Dispose();
@@ -672,6 +678,7 @@ namespace Kingshop.Dal
 
             int pageSize = 50000;
             int forCount = 0;
+            int skipCount = 0;
             while (forCount <= NullReceiverMobileCount / pageSize)
             {
                 sb.Clear();
@@ -691,8 +698,8 @@ namespace Kingshop.Dal
                 using (dbComm = db.GetSqlStringCommand(sb.ToString()))
                 {
                     dbComm.Connection = conn;
-                    db.AddInParameter(dbComm, "PageBegin", DbType.Int32, forCount * pageSize);
-                    db.AddInParameter(dbComm, "PageEnd", DbType.Int32, (forCount + 1) * pageSize);
+                    db.AddInParameter(dbComm, "PageBegin", DbType.Int32, skipCount);
+                    db.AddInParameter(dbComm, "PageEnd", DbType.Int32, skipCount + pageSize);
                     dtVIP = db.ExecuteDataSet(dbComm).Tables[0];
                 }
                 if (dtVIP == null || dtVIP.Rows.Count <= 0)
@@ -714,7 +721,7 @@ namespace Kingshop.Dal
                 using (dbComm = db.GetSqlStringCommand(sb.ToString()))
                 {
                     dbComm.Connection = conn;
-                    dbComm.ExecuteNonQuery();
+                    skipCount += dtVIP.Rows.Count - dbComm.ExecuteNonQuery();
                 }
 
                 dtVIP.Dispose();
@@ -747,6 +754,7 @@ namespace Kingshop.Dal
 
             int pageSize = 50000;
             int forCount = 0;
+            int skipCount = 0;
             while (forCount <= NullReceiverMobileCount / pageSize)
             {
                 sb.Clear();
@@ -766,8 +774,8 @@ namespace Kingshop.Dal
                 using (dbComm = db.GetSqlStringCommand(sb.ToString()))
                 {
                     dbComm.Connection = conn;
-                    db.AddInParameter(dbComm, "PageBegin", DbType.Int32, forCount * pageSize);
-                    db.AddInParameter(dbComm, "PageEnd", DbType.Int32, (forCount + 1) * pageSize);
+                    db.AddInParameter(dbComm, "PageBegin", DbType.Int32, skipCount);
+                    db.AddInParameter(dbComm, "PageEnd", DbType.Int32, skipCount + pageSize);
                     dtVIP = db.ExecuteDataSet(dbComm).Tables[0];
                 }
                 if (dtVIP == null || dtVIP.Rows.Count <= 0)
@@ -813,7 +821,7 @@ namespace Kingshop.Dal
                 using (dbComm = db.GetSqlStringCommand(sb.ToString()))
                 {
                     dbComm.Connection = conn;
-                    dbComm.ExecuteNonQuery();
+                    skipCount += dtVIP.Rows.Count - dbComm.ExecuteNonQuery();
                 }
 
                 dtVIP.Dispose();

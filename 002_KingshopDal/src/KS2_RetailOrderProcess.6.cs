@@ -43,6 +43,7 @@ namespace Kingshop.Dal
             }
 
             var batchCount = 50000;
+            int skipped = 0;
             for (int j = 0; j <= length / batchCount; j++)
             {
                 sb.Clear();
@@ -62,8 +63,8 @@ namespace Kingshop.Dal
                 using (cmd = db.GetSqlStringCommand(sb.ToString()))
                 {
                     cmd.Connection = conn;
-                    db.AddInParameter(cmd, "PageBegin", DbType.Int32, j * batchCount);
-                    db.AddInParameter(cmd, "PageEnd", DbType.Int32, (j + 1) * batchCount);
+                    db.AddInParameter(cmd, "PageBegin", DbType.Int32, skipped);
+                    db.AddInParameter(cmd, "PageEnd", DbType.Int32, skipped + batchCount);
                     dt = db.ExecuteDataSet(cmd).Tables[0];
                 }
 
@@ -105,7 +106,7 @@ namespace Kingshop.Dal
                 using (cmd = db.GetSqlStringCommand(sb.ToString()))
                 {
                     cmd.Connection = conn;
-                    cmd.ExecuteNonQuery();
+                    skipped += dt.Rows.Count - cmd.ExecuteNonQuery();
                 }
 
                 dt.Dispose();

@@ -104,7 +104,7 @@ namespace Kingshop.Dal
                     if (LackStockNoCanMerge)
                     {
                         sb.AppendLine(" AND ISNULL(A.isLackStock,0) <> 1 ");
-                        sb.AppendLine(" AND ISNULL(B.isLackStock,0) <> 1 ");
+                        sb.AppendLine(" AND NOT EXISTS (SELECT 1 FROM KS2_RetailOrderGoods C WHERE A.RetailOrderID=C.RetailOrderID AND ISNULL(C.isLackStock,0) = 1) ");
                     }
                     sb.AppendLine("       AND NOT EXISTS (SELECT 1 FROM KS2_RetailOrder WHERE MergeRetailOrderID = A.RetailOrderID)");
                     // Only orders downloaded within the last month are considered, which keeps the

@@ -480,7 +480,7 @@ namespace Kingshop.Dal
                 sb.AppendLine("select 1 from KS2_RetailOrder A");
                 sb.AppendLine("where 1=1");
                 sb.AppendLine("and exists (Select 1 from [" + retailOrderTable + "] WHERE ID = @ID AND RetailOrderID = A.RetailOrderID AND [Selected]=1)");
-                sb.AppendLine("and exists (Select 1 from [" + retailOrderTable + "] WHERE ID = @ID group by ID  having COUNT(RetailOrderID) > 1)");
+                sb.AppendLine("and exists (Select 1 from [" + retailOrderTable + "] WHERE ID = @ID AND [Selected]=1 group by ID  having COUNT(RetailOrderID) > 1)");
                 sb.AppendLine(") begin");
 
                 sb.AppendLine(" IF EXISTS(SELECT 1 FROM KS2_RetailOrder A WHERE EXISTS (");

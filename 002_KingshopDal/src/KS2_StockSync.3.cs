@@ -437,6 +437,7 @@ namespace Kingshop.Dal
                         // SaveExceptionGoodsNum are left out of the result.
                         sbSql.AppendLine(" AND NOT EXISTS(SELECT 1 FROM KS2_OnlineGoodsException CA WHERE A.KSCustomer_ID=CA.KSCustomer_ID AND A.WebGoodsNum=CA.WebGoodsNum AND A.WebBarcodeNum=CA.WebBarcodeNum AND CA.ExceptionType=1 )");
                     }
+                    sbSql.AppendLine("AND A.KSCustomer_ID=@KSCustomer_ID");
                     if (!string.IsNullOrWhiteSpace(onlineArea_ID))
                     {
                         sbSql.AppendLine("AND A.OnlineArea_ID = @OnlineArea_ID ");
@@ -451,6 +452,7 @@ namespace Kingshop.Dal
                     using (DbCommand dbCmd = db.GetSqlStringCommand(sbSql.ToString()))
                     {
                         dbCmd.Connection = conn;
+                        db.AddInParameter(dbCmd, "KSCustomer_ID", DbType.AnsiString, ksCustomer_ID);
                         db.AddInParameter(dbCmd, "OnlineArea_ID", DbType.AnsiString, onlineArea_ID);
                         dbCmd.ExecuteNonQuery();
                     }

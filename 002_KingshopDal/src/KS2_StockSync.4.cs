@@ -316,9 +316,9 @@ namespace Kingshop.Dal
 
                     string strArea_ID_Stock = DatabaseService.NewTempTableName();
                     strSql.Length = 0;
-                    // Quantity is null-guarded before summing, but LastWebQty is not. The SUM
-                    // skips nulls and returns null only if all rows in the group are null.
-                    strSql.AppendLine(@"SELECT Area_ID,BarCode,SUM(ISNULL(Quantity,0)) Quantity,sum(LastWebQty) LastWebQty");
+                    // Quantity is null-guarded before summing, but LastWebQty is not. The
+                    // MAX skips nulls and returns null only if all rows in the group are null.
+                    strSql.AppendLine(@"SELECT Area_ID,BarCode,SUM(ISNULL(Quantity,0)) Quantity,MAX(LastWebQty) LastWebQty");
                     strSql.AppendLine(@"INTO [" + strArea_ID_Stock + @"]");
                     strSql.AppendLine(@"FROM [" + strUsableStock + @"]");
                     strSql.AppendLine(@"GROUP BY Area_ID,BarCode");

@@ -455,7 +455,7 @@ namespace Kingshop.Dal
                         sbSql.AppendLine("         LEFT JOIN KS2_RetailChainWarehouse SI ON SI.WarehouseNo=A.OnlineArea_ID AND si.KSCustomer_ID=A.KSCustomer_ID");
                         sbSql.AppendLine("         INNER JOIN BarCode bar ON bar.BarCode=A.Barcode");
                         sbSql.AppendLine("         INNER JOIN Goods G ON bar.Goods_no=G.Goods_no AND ISNULL(G.ShutOut,0) = 0");
-                        sbSql.AppendLine("         LEFT JOIN [" + strTableByGoodsInfoAndStockType + "] B ON A.Barcode=B.BarCode");
+                        sbSql.AppendLine("         LEFT JOIN (SELECT MIN(StockID) StockID, StockType, Barcode FROM [" + strTableByGoodsInfoAndStockType + "] GROUP BY StockType, Barcode) B ON A.Barcode=B.BarCode");
                         //此处C没做查询条件判断，没有记录也不影响
                         sbSql.AppendLine("         LEFT JOIN [KS2_WarehouseShopConfig] C ON B.[StockID]=C.[ID] AND B.[StockType]=C.[UnitType] AND C.KSCustomer_ID=A.KSCustomer_ID AND C.MainID=SI.WarehouseID");
                         sbSql.AppendLine("     WHERE A.KSCustomer_ID = @KSCustomer_ID");

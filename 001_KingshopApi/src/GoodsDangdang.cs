@@ -99,7 +99,7 @@ namespace Kingshop.Api
             //去掉线下不存在的条码
             for (var index = dt.Rows.Count - 1; index >= 0; index--)
             {
-                DataRow[] rows = dtBarcode.Select(string.Format("BarCode='{0}'", dt.Rows[index]["BarCode"]));
+                DataRow[] rows = dtBarcode.Select(string.Format("BarCode='{0}'", ConvertService.ConvertToString(dt.Rows[index]["BarCode"]).Replace("'", "''")));
                 if (rows.Length == 0)
                 {
                     dt.Rows.RemoveAt(index);

@@ -33,11 +33,9 @@ namespace Kingshop.Api
                 DataSet ds = _dalKS2_StockSync.GetStockScaleOptions(_ksCustomerEx.KSCustomer_ID);
                 // Online handling runs only when the first options table has rows.
                 bool isOnLine = ds.Tables[0].Rows.Count > 0;
-                // Assumes the second options table has at least one row; if it is empty, this
-                // throws and the run is reported as failed before anything is saved. A DBNull flag
-                // counts as false.
-                bool isAutoOnSale = ds.Tables[1].Rows[0]["AutoOnSale"] != DBNull.Value && Convert.ToBoolean(ds.Tables[1].Rows[0]["AutoOnSale"]);
-                bool isAutoLeaveSale = ds.Tables[1].Rows[0]["AutoLeaveSale"] != DBNull.Value && Convert.ToBoolean(ds.Tables[1].Rows[0]["AutoLeaveSale"]);
+                // An empty second options table, or a DBNull flag, counts as false.
+                bool isAutoOnSale = ds.Tables[1].Rows.Count > 0 && ds.Tables[1].Rows[0]["AutoOnSale"] != DBNull.Value && Convert.ToBoolean(ds.Tables[1].Rows[0]["AutoOnSale"]);
+                bool isAutoLeaveSale = ds.Tables[1].Rows.Count > 0 && ds.Tables[1].Rows[0]["AutoLeaveSale"] != DBNull.Value && Convert.ToBoolean(ds.Tables[1].Rows[0]["AutoLeaveSale"]);
 
                 IDictionary<string, DataRow> webGoods = new Dictionary<string, DataRow>();
 

@@ -155,8 +155,8 @@ namespace Kingshop.Api
                 {
                     DataRow r = dtUploadSucceed.NewRow();
                     r["WebBarcodeNum"] = webBarCodeNum;
-                    r["WebQuantity"] = quantity;
-                    r["LastSyncQuantity"] = quantity;
+                    r["WebQuantity"] = quantity < 0 ? 0 : quantity;
+                    r["LastSyncQuantity"] = quantity < 0 ? 0 : quantity;
                     r["Barcode"] = barcode;
                     dtUploadSucceed.Rows.Add(r);
                     rightCount++;

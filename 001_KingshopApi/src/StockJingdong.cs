@@ -106,12 +106,12 @@ namespace Kingshop.Api
 
                     #region 自动上架
 
-                    // The condition reads Tables[1].Rows[0] only after Tables[0] is known to have
+                    // The condition reads Tables[1].Rows[0] only after both tables are known to have
                     // rows, because of short-circuit evaluation. Any exception here jumps to the
                     // catch, which sets Code to -1 and skips saving the sync time.
                     DataSet dsStockScale = _dalKS2_StockSync.GetStockScaleOptions(_ksCustomerEx.KSCustomer_ID);
                     //判断是否需要自动上架
-                    if (dsStockScale.Tables[0].Rows.Count > 0 && ConvertService.ConvertToBool(dsStockScale.Tables[1].Rows[0]["AutoOnSale"]))
+                    if (dsStockScale.Tables[0].Rows.Count > 0 && dsStockScale.Tables[1].Rows.Count > 0 && ConvertService.ConvertToBool(dsStockScale.Tables[1].Rows[0]["AutoOnSale"]))
                     {
                         //自动上架
                         DataTable dtOnSale = _dalKS2_OnlineGoods.GetWebGoodsNumInStock(_ksCustomerEx.KSCustomer_ID, dtUploadSucceed);
@@ -247,8 +247,8 @@ namespace Kingshop.Api
                 {
                     DataRow dataRow = dtUploadSucceed.NewRow();
                     dataRow["WebBarcodeNum"] = WebBarCodeNum;//标识商品编码
-                    dataRow["WebQuantity"] = Quantity;
-                    dataRow["LastSyncQuantity"] = Quantity;
+                    dataRow["WebQuantity"] = Quantity < 0 ? 0 : Quantity;
+                    dataRow["LastSyncQuantity"] = Quantity < 0 ? 0 : Quantity;
                     dataRow["Barcode"] = Barcode;
                     dtUploadSucceed.Rows.Add(dataRow);
                     successfulCount++;

@@ -83,7 +83,7 @@ namespace Kingshop.Api
 
                     DataSet dsStockScale = _dalKS2_StockSync.GetStockScaleOptions(_ksCustomerEx.KSCustomer_ID);
                     //判断是否需要自动上架
-                    if (dsStockScale.Tables[0].Rows.Count > 0 && Torvoza.Core.ConvertService.ConvertToBool(dsStockScale.Tables[1].Rows[0]["AutoOnSale"]))
+                    if (dsStockScale.Tables[0].Rows.Count > 0 && dsStockScale.Tables[1].Rows.Count > 0 && Torvoza.Core.ConvertService.ConvertToBool(dsStockScale.Tables[1].Rows[0]["AutoOnSale"]))
                     {
                         //自动上架
                         DataTable dtOnSale = _dalKS2_OnlineGoods.GetWebBarCodeNumInStock(_ksCustomerEx.KSCustomer_ID, dtUploadSucceed);
@@ -206,8 +206,8 @@ namespace Kingshop.Api
                 {
                     DataRow dataRow = dtUploadSucceed.NewRow();
                     dataRow["WebBarcodeNum"] = WebBarCodeNum;//标识商品编码
-                    dataRow["WebQuantity"] = Quantity;
-                    dataRow["LastSyncQuantity"] = Quantity;
+                    dataRow["WebQuantity"] = Quantity < 0 ? 0 : Quantity;
+                    dataRow["LastSyncQuantity"] = Quantity < 0 ? 0 : Quantity;
                     dataRow["Barcode"] = Barcode;
                     dtUploadSucceed.Rows.Add(dataRow);
                     successfulCount++;

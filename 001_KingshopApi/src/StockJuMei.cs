@@ -195,8 +195,8 @@ namespace Kingshop.Api
                     // passed by ref into every pass.
                     DataRow drSucceed = dtUploadSucceed.NewRow();
                     drSucceed["WebBarcodeNum"] = webBarCodeNum;
-                    drSucceed["WebQuantity"] = quantity;
-                    drSucceed["LastSyncQuantity"] = quantity;
+                    drSucceed["WebQuantity"] = quantity < 0 ? 0 : quantity;
+                    drSucceed["LastSyncQuantity"] = quantity < 0 ? 0 : quantity;
                     drSucceed["Barcode"] = barcode;
                     dtUploadSucceed.Rows.Add(drSucceed);
                     successCount++;

@@ -74,9 +74,9 @@ namespace Kingshop.Api
                 {
                     sb.AppendLine(string.Format("[{0}]判断是否需要自动上架", Utils.DateTimeNowString()));
                     DataSet ds = _dalKS2_StockSync.GetStockScaleOptions(_ksCustomerEx.KSCustomer_ID);
-                    // The settings are read from two tables. Rows in Tables[0] are required, but
-                    // the flag itself is read from the first row of Tables[1].
-                    if (ds.Tables[0].Rows.Count > 0 && ds.Tables[1].Rows[0]["AutoOnSale"].ConvertToBool())
+                    // The settings are read from two tables. Rows in both are required, and the
+                    // flag itself is read from the first row of Tables[1].
+                    if (ds.Tables[0].Rows.Count > 0 && ds.Tables[1].Rows.Count > 0 && ds.Tables[1].Rows[0]["AutoOnSale"].ConvertToBool())
                     {
 
                         // Candidates for relisting come only from SKUs whose push succeeded in

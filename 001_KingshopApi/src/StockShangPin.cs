@@ -161,10 +161,9 @@ namespace Kingshop.Api
                 {
                     DataRow dur = dtUploadSucceed.NewRow();
                     dur["WebBarcodeNum"] = wMessSku_ID;
-                    // The raw local quantity is recorded, even if it is negative, although 0 is
-                    // what gets sent in that case.
-                    dur["WebQuantity"] = wMsgCntUnSent;
-                    dur["LastSyncQuantity"] = wMsgCntUnSent;
+                    // The local quantity is recorded as sent, so a negative value is stored as 0.
+                    dur["WebQuantity"] = wMsgCntUnSent < 0 ? 0 : wMsgCntUnSent;
+                    dur["LastSyncQuantity"] = wMsgCntUnSent < 0 ? 0 : wMsgCntUnSent;
                     dur["Barcode"] = barCode;
                     dtUploadSucceed.Rows.Add(dur);
                     successCount++;

@@ -81,9 +81,8 @@ namespace Kingshop.Api
                     sb.AppendLine(string.Format("[{0}]判断是否需要自动上架", Utils.DateTimeNowString()));
                     var ds = _dalKS2_StockSync.GetStockScaleOptions(_ksCustomerEx.KSCustomer_ID);
                     // Auto on-sale runs only when the options query returns rows in table 0 and
-                    // the first row of table 1 has AutoOnSale set; table 1 must then hold at least
-                    // one row.
-                    if (ds.Tables[0].Rows.Count > 0 && ds.Tables[1].Rows[0]["AutoOnSale"].ConvertToBool())
+                    // the first row of table 1 has AutoOnSale set; an empty table 1 skips it.
+                    if (ds.Tables[0].Rows.Count > 0 && ds.Tables[1].Rows.Count > 0 && ds.Tables[1].Rows[0]["AutoOnSale"].ConvertToBool())
                     {
                         // Only SKUs uploaded in this run are checked for putting back on sale.
                         var dtAutoOnSale = _dalKS2_OnlineGoods.GetWebGoodsNumInStock(_ksCustomerEx.KSCustomer_ID, dtUploadSucceed);
@@ -195,8 +194,8 @@ namespace Kingshop.Api
                 {
                     DataRow newDr = dtUploadSucceed.NewRow();
                     newDr["WebBarcodeNum"] = webBarCodeNum;
-                    newDr["WebQuantity"] = quantity;
-                    newDr["LastSyncQuantity"] = quantity;
+                    newDr["WebQuantity"] = quantity < 0 ? 0 : quantity;
+                    newDr["LastSyncQuantity"] = quantity < 0 ? 0 : quantity;
                     newDr["Barcode"] = barcode;
                     dtUploadSucceed.Rows.Add(newDr);
                     executionSucceedCount++;

@@ -190,8 +190,8 @@ namespace Kingshop.Api
                 {
                     DataRow rowSucceed = dtUploadSucceed.NewRow();
                     rowSucceed["WebBarcodeNum"] = webBarcodeNum;
-                    rowSucceed["WebQuantity"] = quantity;
-                    rowSucceed["LastSyncQuantity"] = quantity;
+                    rowSucceed["WebQuantity"] = quantity < 0 ? 0 : quantity;
+                    rowSucceed["LastSyncQuantity"] = quantity < 0 ? 0 : quantity;
                     rowSucceed["Barcode"] = barcode;
                     dtUploadSucceed.Rows.Add(rowSucceed);
 
@@ -200,7 +200,7 @@ namespace Kingshop.Api
                     rowL["Barcode"] = ConvertService.ConvertToString(row["Barcode"]);
                     rowL["KSCustomer_ID"] = ConvertService.ConvertToString(row["KSCustomer_ID"]);
                     rowL["Area_ID"] = ConvertService.ConvertToString(row["Area_ID"]);
-                    rowL["Quantity"] = ConvertService.ConvertToString(row["Quantity"]);
+                    rowL["Quantity"] = quantity < 0 ? 0 : quantity;
                     dtStockL.Rows.Add(rowL);
                 }
             }

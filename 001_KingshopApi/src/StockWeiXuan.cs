@@ -112,7 +112,7 @@ namespace Kingshop.Api
                     var optionsRule = _dalKS2_StockSync.GetStockScaleOptions(_ksCustomerEx.KSCustomer_ID);
                     // Both result tables must be present: the row count is taken from the first
                     // table and the AutoOnSale flag from the first row of the second.
-                    if (optionsRule.Tables[0].Rows.Count > 0 && ConvertService.ConvertToBool(optionsRule.Tables[1].Rows[0]["AutoOnSale"]))
+                    if (optionsRule.Tables[0].Rows.Count > 0 && optionsRule.Tables[1].Rows.Count > 0 && ConvertService.ConvertToBool(optionsRule.Tables[1].Rows[0]["AutoOnSale"]))
                     {
                         // Only goods whose stock was pushed in this run are checked for listing.
                         DataTable dtAutoOnSale = _dalKS2_OnlineGoods.GetWebGoodsNumInStock(_ksCustomerEx.KSCustomer_ID, dtUploadSucceed);
@@ -337,8 +337,8 @@ namespace Kingshop.Api
                     // example, after pushing 5, the next run skips the SKU while stock stays at 5.
                     DataRow drNew = dtUploadSucceed.NewRow();
                     drNew["WebBarcodeNum"] = webBarcodeNum;
-                    drNew["WebQuantity"] = quantity;
-                    drNew["LastSyncQuantity"] = quantity;
+                    drNew["WebQuantity"] = quantity < 0 ? 0 : quantity;
+                    drNew["LastSyncQuantity"] = quantity < 0 ? 0 : quantity;
                     drNew["Barcode"] = barcode;
                     dtUploadSucceed.Rows.Add(drNew);
                     #endregion

@@ -85,7 +85,7 @@ namespace Kingshop.Api
                     DataSet ds = _dalKS2_StockSync.GetStockScaleOptions(_ksCustomerEx.KSCustomer_ID);
                     // Both conditions must hold: the first table has rows, and the AutoOnSale flag
                     // in the first row of the second table is true.
-                    if (ds.Tables[0].Rows.Count > 0 && ConvertService.ConvertToBool(ds.Tables[1].Rows[0]["AutoOnSale"]))
+                    if (ds.Tables[0].Rows.Count > 0 && ds.Tables[1].Rows.Count > 0 && ConvertService.ConvertToBool(ds.Tables[1].Rows[0]["AutoOnSale"]))
                     {
                         // Candidates come only from the items pushed successfully in this run.
                         DataTable dtAutoOnSale = _dalKS2_OnlineGoods.GetWebBarCodeNumInStock(_ksCustomerEx.KSCustomer_ID, dtUploadSucceed);
@@ -200,8 +200,8 @@ namespace Kingshop.Api
                 {
                     DataRow rowSucceed = dtUploadSucceed.NewRow();
                     rowSucceed["WebBarcodeNum"] = webBarcodeNum;
-                    rowSucceed["WebQuantity"] = quantity;
-                    rowSucceed["LastSyncQuantity"] = quantity;
+                    rowSucceed["WebQuantity"] = quantity < 0 ? 0 : quantity;
+                    rowSucceed["LastSyncQuantity"] = quantity < 0 ? 0 : quantity;
                     rowSucceed["Barcode"] = barcode;
                     dtUploadSucceed.Rows.Add(rowSucceed);
 

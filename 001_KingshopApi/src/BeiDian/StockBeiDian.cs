@@ -167,14 +167,14 @@ namespace Kingshop.Api.BeiDian
                 int WebQuantity = ConvertService.ConvertToInt(drRow["WebQuantity"]);
                 var Quantity = ConvertService.ConvertToInt(drRow["Quantity"]);
                 // The raw Quantity is passed here. The overload clamps a negative value to zero
-                // before sending, but the success row below records the unclamped value.
+                // before sending, and the success row below records it as zero too.
                 bool blean = UploadStock(_ksCustomerEx.KSCustomer_ID, Barcode, WebGoods_Name, WebGoods_No, WebGoodsNum, WebBarcodeNum, WebQuantity, Quantity);
                 if (blean)
                 {
                     DataRow newDr = dtUploadSucceed.NewRow();
                     newDr["WebBarcodeNum"] = WebBarcodeNum;
-                    newDr["WebQuantity"] = Quantity;
-                    newDr["LastSyncQuantity"] = Quantity;
+                    newDr["WebQuantity"] = Quantity < 0 ? 0 : Quantity;
+                    newDr["LastSyncQuantity"] = Quantity < 0 ? 0 : Quantity;
                     newDr["Barcode"] = Barcode;
                     dtUploadSucceed.Rows.Add(newDr);
                     successCount++;

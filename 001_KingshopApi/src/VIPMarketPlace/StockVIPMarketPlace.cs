@@ -81,9 +81,8 @@ namespace Kingshop.Api.VIPMarketPlace
                     sb.AppendLine(string.Format("[{0}]判断是否需要自动上架", Utils.DateTimeNowString()));
                     DataSet dsScaleOpt = _dalKS2_StockSync.GetStockScaleOptions(_ksCustomerEx.KSCustomer_ID);
                     // Auto-listing runs only when the stock-scale options exist and the AutoOnSale
-                    // flag in the second table is true. Because the check reads Tables[1].Rows[0],
-                    // that table must hold at least one row whenever Tables[0] has rows.
-                    if (dsScaleOpt.Tables[0].Rows.Count > 0 && ConvertService.ConvertToBool(dsScaleOpt.Tables[1].Rows[0]["AutoOnSale"]))
+                    // flag in the second table is true. An empty second table skips auto-listing.
+                    if (dsScaleOpt.Tables[0].Rows.Count > 0 && dsScaleOpt.Tables[1].Rows.Count > 0 && ConvertService.ConvertToBool(dsScaleOpt.Tables[1].Rows[0]["AutoOnSale"]))
                     {
                         DataTable dtAutoOnSale = _dalKS2_OnlineGoods.GetWebGoodsNumInStock(_ksCustomerEx.KSCustomer_ID, uploadSucceed);
                         sb.AppendLine(string.Format("[{0}]计算出{1}个需要上架的商品", Utils.DateTimeNowString(), dtAutoOnSale.Rows.Count.ToString()));
@@ -202,8 +201,8 @@ namespace Kingshop.Api.VIPMarketPlace
                 {
                     DataRow r = dtUploadSucceed.NewRow();
                     r["WebBarcodeNum"] = webBarCodeNum;
-                    r["WebQuantity"] = quantity;
-                    r["LastSyncQuantity"] = quantity;
+                    r["WebQuantity"] = quantity < 0 ? 0 : quantity;
+                    r["LastSyncQuantity"] = quantity < 0 ? 0 : quantity;
                     r["Barcode"] = barcode;
                     dtUploadSucceed.Rows.Add(r);
                     successRowsCount++;

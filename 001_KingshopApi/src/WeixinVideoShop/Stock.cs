@@ -87,9 +87,8 @@ namespace Kingshop.Api.WeixinVideoShop
                 {
                     sb.AppendLine(string.Format("[{0}]判断是否需要自动上架", Utils.DateTimeNowString()));
                     DataSet ds = _dalKS2_StockSync.GetStockScaleOptions(_ksCustomerEx.KSCustomer_ID);
-                    // Table 0 is checked for rows but the flag is read from table 1, so table 1
-                    // must have at least one row whenever table 0 does, or Rows[0] throws.
-                    if (ds.Tables[0].Rows.Count > 0
+                    // Both tables are checked for rows before the flag is read from table 1.
+                    if (ds.Tables[0].Rows.Count > 0 && ds.Tables[1].Rows.Count > 0
                         && ConvertService.ConvertToBool(ds.Tables[1].Rows[0]["AutoOnSale"]))
                     {
                         DataTable dt = _dalKS2_OnlineGoods.GetWebGoodsNumInStock(_ksCustomerEx.KSCustomer_ID, dtUploadSucceed);
@@ -228,10 +227,10 @@ namespace Kingshop.Api.WeixinVideoShop
                     // 成功
                     DataRow dataRow = dtUploadSucceed.NewRow();
                     dataRow["WebBarcodeNum"] = webBarCodeNum;
-                    // The value stored is the raw Quantity, so a negative local stock is recorded
-                    // locally as negative even though 0 was sent.
-                    dataRow["WebQuantity"] = updateQuantity;
-                    dataRow["LastSyncQuantity"] = updateQuantity;
+                    // The value stored is the quantity as sent, so a negative local stock is
+                    // recorded as 0.
+                    dataRow["WebQuantity"] = updateQuantity < 0 ? 0 : updateQuantity;
+                    dataRow["LastSyncQuantity"] = updateQuantity < 0 ? 0 : updateQuantity;
                     dataRow["Barcode"] = barcode;
                     dtUploadSucceed.Rows.Add(dataRow);
                     succssCount++;

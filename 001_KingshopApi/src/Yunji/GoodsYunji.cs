@@ -168,6 +168,10 @@ namespace Kingshop.Api.Yunji
                 if (ConvertService.ConvertToString(jobRes["flag"]) == "success" && ConvertService.ConvertToString(jobRes["code"]) == "000")
                 {
                     JToken jsons = jobRes["sku_inventorys"];
+                    if (jsons == null || !jsons.HasValues)
+                    {
+                        return;
+                    }
                     // Only the first inventory entry is used, since the query is for a single SKU.
                     item["WebQuantity"] = ConvertService.ConvertToString(jsons[0]["qty"]);//可售库存
                     item["WebOrderOccucyQuantity"] = ConvertService.ConvertToString(jsons[0]["order_qty"]);//订单占用

@@ -102,10 +102,9 @@ namespace Kingshop.Api.Yunji
                     DataSet dsStockScaleOption = _dalKS2_StockSync.GetStockScaleOptions(_ksCustomerEx.KSCustomer_ID);
 
                     // Relisting requires at least one row in the first options table, and it reads
-                    // AutoOnSale from the first row of the second table. If the first table has
-                    // rows while the second is empty, Rows[0] throws and the whole sync reports
-                    // -1.
-                    if (dsStockScaleOption.Tables[0].Rows.Count > 0 && ConvertService.ConvertToBool(dsStockScaleOption.Tables[1].Rows[0]["AutoOnSale"]))
+                    // AutoOnSale from the first row of the second table. An empty second table
+                    // skips relisting.
+                    if (dsStockScaleOption.Tables[0].Rows.Count > 0 && dsStockScaleOption.Tables[1].Rows.Count > 0 && ConvertService.ConvertToBool(dsStockScaleOption.Tables[1].Rows[0]["AutoOnSale"]))
                     {                                                                                    //修改为使用云集自己SKU生成的WebBarcodeNum条形码进行自动上下架的判断
                         DataTable dtWebGoodsNumInStock = _dalKS2_OnlineGoods.GetWebGoodsNumInStock(_ksCustomerEx.KSCustomer_ID, dtUploadSucceed);
                         sb.AppendLine(string.Format("[{0}]计算出{1}个需要上架的商品", Utils.DateTimeNowString(), dtWebGoodsNumInStock.Rows.Count.ToString()));
@@ -234,8 +233,8 @@ namespace Kingshop.Api.Yunji
                 {
                     DataRow dr = dtUploadSucceed.NewRow();
                     dr["WebBarcodeNum"] = webBarCodeNum;
-                    dr["WebQuantity"] = quantity;
-                    dr["LastSyncQuantity"] = quantity;
+                    dr["WebQuantity"] = quantity < 0 ? 0 : quantity;
+                    dr["LastSyncQuantity"] = quantity < 0 ? 0 : quantity;
                     dr["Barcode"] = barcode;
                     dtUploadSucceed.Rows.Add(dr);
                     successCount += 1;

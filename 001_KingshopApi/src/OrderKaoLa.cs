@@ -131,6 +131,19 @@ namespace Kingshop.Api
                         Log.SaveLog("下载零售订单异常", string.Format("线上订单号:{0}. {1}({2})", sEorderid, ex.Message,
                             ConvertService.ConvertToString(ex.errorCode)));
                     }
+                    catch (Exception ex)
+                    {
+                        string sEorderid = ConvertService.ConvertToString(eorderid);
+                        KS2_EOrderDownloadLog log = new KS2_EOrderDownloadLog()
+                        {
+                            EOrderID = sEorderid,
+                            KSCustomer_ID = _ksCustomerEx.KSCustomer_ID,
+                            CreatedTime = DateTime.Now,
+                            Msg = ex.Message
+                        };
+                        this._dalKS2_RetailOrderStatusLog.InsertAsync(log);  //记录日志
+                        Log.SaveLog("下载零售订单异常", string.Format("线上订单号:{0}. {1}", sEorderid, ex.Message));
+                    }
                     // The counter goes up for every order number, including ones that failed and
                     // were only logged.
                     orderTotal++;
@@ -286,8 +299,7 @@ namespace Kingshop.Api
 
             if (order == null)
             {
-                // Thrown as a plain Exception rather than ExceptionHelper, so the per-order catch
-                // in the callers does not handle it.
+                // Thrown as a plain Exception; the order-number download logs it per order.
                 throw new Exception(string.Format("{0}订单明细获取失败", eOrderID));
             }
             KS2_RetailOrderInfo _entity = new KS2_RetailOrderInfo();

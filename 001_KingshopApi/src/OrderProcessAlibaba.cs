@@ -142,9 +142,9 @@ namespace Kingshop.Api
             goodsInfo.SkuPropertiesName = "";
             goodsInfo.DiscountPrice = CommonExtend.ConvertService.ConvertToDecimal(item.DiscountPrice);
             goodsInfo.UnitPrice = CommonExtend.ConvertService.ConvertToDecimal(item.Price);
-            // A zero Price makes this division fail; the ratio uses the raw item values, not the
+            // A zero Price gives a discount of 1; the ratio uses the raw item values, not the
             // converted decimals above.
-            goodsInfo.Discount = item.DiscountPrice / item.Price;
+            goodsInfo.Discount = item.Price == 0 ? 1 : item.DiscountPrice / item.Price;
 
             goodsInfo.RefundID = item.RefundId;
             // A blank refund status is stored as "" instead of being run through the status

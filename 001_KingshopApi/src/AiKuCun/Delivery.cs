@@ -162,6 +162,7 @@ namespace Kingshop.Api.AiKuCun
             }
             catch (Exception ex)
             {
+                result = false;
                 throw ex;
             }
             finally

@@ -452,6 +452,7 @@ namespace Kingshop.Api.Central
                 // The rethrow keeps only the message and the online order id; the inner stack
                 // trace is not kept.
                 String str = string.Format("中台DeliverySend失败[{0}],{1}", info.EOrderID, ex.Message);
+                succeeded = false;
 
                 throw new Exception(str);
             }

@@ -46,8 +46,7 @@ namespace Kingshop.Api.Yunji
             KS2_Delivery dalKSDelivery = new KS2_Delivery();
             ApiResult result = new ApiResult();
             result.Code = 1;
-            // Starts true and is cleared only by a rejected response, so a failure before the call
-            // still logs as success unless the flag was changed.
+            // Starts true and is cleared by a rejected response or any exception.
             Boolean flag = true;
             // Stays empty when the call is never made, and the log then records no response.
             string resultJson = "";
@@ -149,6 +148,7 @@ namespace Kingshop.Api.Yunji
             {
                 result.Code = -1;
                 result.Msg = ex.Message;
+                flag = false;
                 // Rethrowing with "throw ex" resets the stack trace to this method.
                 throw ex;
             }

@@ -45,8 +45,7 @@ namespace Kingshop.Api.Yunji
             KS2_Delivery dalKSDelivery = new KS2_Delivery();
             ApiResult result = new ApiResult();
             result.Code = 1;
-            // Remains true unless a response is rejected, so failures before the call are logged
-            // with success true.
+            // Remains true unless a response is rejected or an exception is thrown.
             Boolean flag = true;
             string resultJson = "";
             try
@@ -143,6 +142,7 @@ namespace Kingshop.Api.Yunji
             {
                 result.Code = -1;
                 result.Msg = ex.Message;
+                flag = false;
                 // "throw ex" replaces the original stack trace.
                 throw ex;
             }

@@ -51,7 +51,7 @@ namespace Kingshop.Dal
                         db.AddInParameter(cmd, "GUID", DbType.AnsiString, model.GUID);
                         db.AddInParameter(cmd, "KSCustomer_ID", DbType.AnsiString, model.KSCustomer_ID);
                         db.AddInParameter(cmd, "DownloadType", DbType.AnsiString, model.DownloadType);
-                        db.AddInParameter(cmd, "TimeStartDownload", DbType.Time, model.TimeStartDownload);
+                        db.AddInParameter(cmd, "TimeStartDownload", DbType.DateTime, model.TimeStartDownload);
                         db.AddInParameter(cmd, "Msg", DbType.AnsiString, model.Msg);
 
                         cmd.Connection = conn;
@@ -101,7 +101,7 @@ namespace Kingshop.Dal
                     using (DbCommand cmd = db.GetSqlStringCommand(strSql.ToString()))
                     {
                         db.AddInParameter(cmd, "GUID", DbType.AnsiString, model.GUID);
-                        db.AddInParameter(cmd, "TimeEndDownload", DbType.Time, model.TimeEndDownload);
+                        db.AddInParameter(cmd, "TimeEndDownload", DbType.DateTime, model.TimeEndDownload);
                         db.AddInParameter(cmd, "GoodsTotal", DbType.Int32, model.GoodsTotal);
                         db.AddInParameter(cmd, "IsDownloadSucceed", DbType.Boolean, model.IsDownloadSucceed);
                         db.AddInParameter(cmd, "Msg", DbType.AnsiString, model.Msg);

@@ -1170,9 +1170,9 @@ namespace Kingshop.Dal
                         db.AddInParameter(cmd, "UploadStatus", DbType.Int16, model.UploadStatus);
                         db.AddInParameter(cmd, "UploadMsg", DbType.AnsiString, model.UploadMsg);
                         db.AddInParameter(cmd, "CallStatus", DbType.AnsiString, model.CallStatus);
-                        // DbType.Time carries a time of day only.
-                        db.AddInParameter(cmd, "CreateTime", DbType.Time, model.CreateTime);
-                        db.AddInParameter(cmd, "LastUploadTime", DbType.Time, model.LastUploadTime);
+                        // DbType.DateTime carries the date and the time of day.
+                        db.AddInParameter(cmd, "CreateTime", DbType.DateTime, model.CreateTime);
+                        db.AddInParameter(cmd, "LastUploadTime", DbType.DateTime, model.LastUploadTime);
                         cmd.Connection = conn;
 
                         cmd.ExecuteNonQuery();

@@ -61,7 +61,7 @@ namespace Kingshop.Dal
                         db.AddInParameter(cmd, "KSCustomer_ID", DbType.AnsiString, model.KSCustomer_ID);
                         // CreatedTime is bound but the statement never references it; both
                         // branches stamp the server time with GETDATE().
-                        db.AddInParameter(cmd, "CreatedTime", DbType.Time, model.CreatedTime);
+                        db.AddInParameter(cmd, "CreatedTime", DbType.DateTime, model.CreatedTime);
                         db.AddInParameter(cmd, "Msg", DbType.AnsiString, model.Msg);
 
                         cmd.Connection = conn;

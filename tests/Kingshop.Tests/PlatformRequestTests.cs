@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Web;
 using Kingshop.Api;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Kingshop.Tests
@@ -20,6 +21,17 @@ namespace Kingshop.Tests
             var data = new Dictionary<string, string> { { "v", "2.0" }, { "app_key", "k1" }, { "access_token", "" }, { "360buy_param_json", "{\"a\":1}" } };
 
             Assert.Equal(Hash.Md5("s1360buy_param_json{\"a\":1}access_tokenapp_keyk1v2.0s1").ToUpperInvariant(), PostService.GetSign(data, "s1"));
+        }
+
+        // PostService.GetJsonString builds the JSON of the Mogujie, WeiXuan, JD HuFu and Suning calls: a quote,
+        // backslash or line break in a value (a receiver's address) is escaped.
+        [Fact]
+        public void PostServiceJsonEscapesTheValues()
+        {
+            string json = PostService.GetJsonString(new Dictionary<string, string> { { "address", "Room \"A\"\\1\n" }, { "name", "张三" } });
+
+            Assert.Equal("Room \"A\"\\1\n", (string)JObject.Parse(json)["address"]);
+            Assert.Equal("张三", (string)JObject.Parse(json)["name"]);
         }
 
         // PostService.DoPost: a url-encoded form; the reply is read in the given encoding (Dangdang: GBK);
@@ -89,6 +101,25 @@ namespace Kingshop.Tests
                 Assert.Equal(new[] { "a1", "1700000000", sign }, new[] { request.Query["appid"], request.Query["timestamp"], request.Query["sign"] });
                 Assert.False(request.Query.ContainsKey("body"));
                 Assert.Equal("{\"pageNo\":1}", request.Body);
+            }
+        }
+
+        // Yunji (both API versions): parameters but "body" go in the query, "body" is the JSON payload, sent as
+        // UTF-8 like the text its sign is computed over.
+        [Fact]
+        public void YunjiRequestSendsTheBodyAsUtf8()
+        {
+            using (var server = new LocalServer())
+            {
+                server.Reply = r => LocalServer.Text(200, "application/json", "{\"code\":\"000\"}");
+                const string body = "{\"receiver_name\":\"张三\"}";
+                var data = new Dictionary<string, string> { { "app_key", "k1" }, { "body", body } };
+
+                Assert.Equal("{\"code\":\"000\"}", Kingshop.Api.Yunji.ApiClient.DoPost(server.Url + "open", data));
+                Assert.Equal("{\"code\":\"000\"}", Kingshop.Api.Yunji.ApiClient_V3.DoPost(server.Url + "open", data));
+
+                Assert.All(server.Requests, r => Assert.Equal(new[] { body, "k1" }, new[] { r.Body, r.Query["app_key"] }));
+                Assert.Equal(2, server.Requests.Count);
             }
         }
 

@@ -316,7 +316,7 @@ namespace Kingshop.Api.Yunji
             }
 
             var builder = new StringBuilder();
-            var paems = "";
+            var body = "";
 
             if (data != null && data.Count > 0)
             {
@@ -328,7 +328,7 @@ namespace Kingshop.Api.Yunji
                     }
                     else
                     {
-                        paems = pair.Value;
+                        body = pair.Value;
                     }
                     
                 }
@@ -359,7 +359,7 @@ namespace Kingshop.Api.Yunji
                         // Encodes the body as UTF-8, so non-ASCII characters (for example
                         // Chinese text in JSON) are sent as given and match the string the
                         // signature is computed over.
-                        byte[] sendData = Encoding.UTF8.GetBytes(paems);
+                        byte[] sendData = Encoding.UTF8.GetBytes(body);
                         // Sets a process-wide callback and does not set SecurityProtocol here,
                         // unlike the V3 client.
                         ServicePointManager.ServerCertificateValidationCallback = RemoteCertificateValidate;

@@ -313,7 +313,7 @@ namespace Kingshop.Api.Yunji
             }
 
             var builder = new StringBuilder();
-            var paems = "";
+            var body = "";
 
             if (data != null && data.Count > 0)
             {
@@ -325,7 +325,7 @@ namespace Kingshop.Api.Yunji
                     }
                     else
                     {
-                        paems = pair.Value;
+                        body = pair.Value;
                     }
                 }
                 if (builder.Length > 0)
@@ -354,7 +354,7 @@ namespace Kingshop.Api.Yunji
                         }
 
                         // The body is sent as UTF-8, matching the signed string.
-                        byte[] sendData = Encoding.UTF8.GetBytes(paems);
+                        byte[] sendData = Encoding.UTF8.GetBytes(body);
                         ServicePointManager.ServerCertificateValidationCallback = RemoteCertificateValidate;
                         // Process-wide settings reassigned on every attempt. They force TLS 1.2,
                         // revocation checks and up to 1000 connections per host, and disable

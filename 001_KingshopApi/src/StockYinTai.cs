@@ -229,9 +229,9 @@ namespace Kingshop.Api
                 // the log.
                 if (!ConvertService.ConvertToBool(resultData["isSuccessful"]))
                 {
-                    string ss = resultData["description"].ToString().Trim();
+                    string description = resultData["description"].ToString().Trim();
                     ks2_StockLog.IsSuccess = false;
-                    ks2_StockLog.FailMessage = "失败，原因：" + ss;
+                    ks2_StockLog.FailMessage = "失败，原因：" + description;
                     return false;
                 }
                 return true;

@@ -359,14 +359,14 @@ namespace Kingshop.Api.BaiSon
                 sbParams.AppendFormat("{0}={1}&", p.Key, HttpUtility.UrlEncode(p.Value));
             }
             sbParams.AppendFormat("{0}={1}", "sign", HttpUtility.UrlEncode(signResult));
-            string temp = sbParams.ToString();
+            string postBody = sbParams.ToString();
 
             //请求开始
             WebClient myWebClient = new WebClient();
             myWebClient.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
             // ASCII encoding is enough here because every value has already been URL-encoded to
             // ASCII. The response is decoded as UTF-8.
-            byte[] postData = System.Text.Encoding.ASCII.GetBytes(temp);
+            byte[] postData = System.Text.Encoding.ASCII.GetBytes(postBody);
             byte[] responseData = myWebClient.UploadData(url, "POST", postData);
             string promotion = Encoding.UTF8.GetString(responseData);
             return promotion;

@@ -106,8 +106,8 @@ namespace Kingshop.Api.BeiDian
 
             while (currentIndex > 0)
             {
-                var tmp = GetOrderList(timeFrom, timeTo, currentIndex, pageSize);
-                foreach (var item in tmp)
+                var pageOrders = GetOrderList(timeFrom, timeTo, currentIndex, pageSize);
+                foreach (var item in pageOrders)
                 {
                     listOrder.Add(item);
                 }

@@ -93,13 +93,13 @@ namespace Kingshop.Api.Mogujie
             {
                 // Only the order number, logistics ID and tracking number are logged as the
                 // request, alongside the raw response.
-                object p0 = new
+                object loggedRequest = new
                 {
                     info.EOrderID,
                     info.LogisticsID,
                     info.ExpressNo
                 };
-                outerMessage = JsonConvert.SerializeObject(p0);
+                outerMessage = JsonConvert.SerializeObject(loggedRequest);
                 new Kingshop.Dal.KS2_Delivery().InsertOrderStatusUploadLog(info.EOrderID, IsSuccess, outerMessage, Data);
             }
             return apiResult;

@@ -413,27 +413,27 @@ namespace Kingshop.Api.Taobao
                 }
                 foreach (DataRow dr in rows)
                 {
-                    int temp = ConvertService.ConvertToInt(dr["Num"]);
+                    int rowNum = ConvertService.ConvertToInt(dr["Num"]);
                     string eorderGoodsID = drSplit["EOrderGoodsID"].ToString();
                     // Remaining = num - deliveryNum. If one goods row holds less than that, all of
                     // it is taken and the loop moves to the next row; otherwise only the remainder
                     // is taken and the loop stops. Example: num 5, delivered 1, rows of 3 and 4:
                     // the first gives 3 (row Num becomes 0, delivered 4), the second gives 1 (row
                     // Num becomes 3).
-                    if ((num - deliveryNum) > temp)
+                    if ((num - deliveryNum) > rowNum)
                     {
                         if (!tableRetail.Rows.Contains(eorderGoodsID))
                         {
-                            tableRetail.Rows.Add(new object[] { eorderGoodsID, temp });
+                            tableRetail.Rows.Add(new object[] { eorderGoodsID, rowNum });
                         }
                         else
                         {
                             DataRow rowNew = tableRetail.Rows.Find(eorderGoodsID); 
-                            rowNew["DeliveryNum"] = ConvertService.ConvertToInt(rowNew["DeliveryNum"]) + temp;
+                            rowNew["DeliveryNum"] = ConvertService.ConvertToInt(rowNew["DeliveryNum"]) + rowNum;
                         }
 
                         dr["Num"] = 0;
-                        deliveryNum += temp;
+                        deliveryNum += rowNum;
                     }
                     else
                     {
@@ -447,7 +447,7 @@ namespace Kingshop.Api.Taobao
                             DataRow rowNew = tableRetail.Rows.Find(eorderGoodsID);
                             rowNew["DeliveryNum"] = ConvertService.ConvertToInt(rowNew["DeliveryNum"]) + (num - deliveryNum);
                         }
-                        dr["Num"] = temp - (num - deliveryNum);
+                        dr["Num"] = rowNum - (num - deliveryNum);
                         deliveryNum = num;
                         break;
                     }

@@ -434,9 +434,9 @@ namespace Kingshop.Api.YinTai
             }
             // The signature covers APPKEY, SECRECTKEY, TIMEREQ and then the call's parameters in
             // insertion order; changing that order changes the signature.
-            string temp = BuildHttpQueryString(textParams);
+            string queryString = BuildHttpQueryString(textParams);
 
-            string sign = GetSignByMD5(_ksCustomerEx.AppSecret, temp);
+            string sign = GetSignByMD5(_ksCustomerEx.AppSecret, queryString);
             IDictionary<string, string> requestHead = new Dictionary<string, string>();
             requestHead.Add("Content_type", "json");
             requestHead.Add("sip_http_method", "post");

@@ -206,10 +206,10 @@ namespace Kingshop.Api.Yunji
             }
 
             //库存为0自动下架
-            int temp = ItemDelisting(ref rows);
-            if (temp > 0)
+            int delistedCount = ItemDelisting(ref rows);
+            if (delistedCount > 0)
             {
-                sb.AppendLine(string.Format("[{0}]自动下架{1}件宝贝：宝贝的数量为0，自动下架", Utils.DateTimeNowString(), temp.ToString()));
+                sb.AppendLine(string.Format("[{0}]自动下架{1}件宝贝：宝贝的数量为0，自动下架", Utils.DateTimeNowString(), delistedCount.ToString()));
             }
             sb.AppendLine(string.Format("[{0}]计算出{1}个需要同步库存的SKU", Utils.DateTimeNowString(), rows.Count.ToString()));
             int ptodCount = 0;

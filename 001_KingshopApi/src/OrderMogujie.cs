@@ -268,7 +268,7 @@ namespace Kingshop.Api
                     throw new Exception("不包含结点result.data.openApiOrderDetailResDtos");
                 }
 
-                JToken data = jsonModel["result"]["data"]["openApiOrderDetailResDtos"] as JToken;
+                JToken data = jsonModel["result"]["data"]["openApiOrderDetailResDtos"];
                 MogujieOrderInfo order;
                 foreach (var item in data)
                 {
@@ -333,7 +333,7 @@ namespace Kingshop.Api
             orderModel.consigneeInfo.receiverProvince = jtOrder["receiverProvince"].ConvertToString();
             orderModel.consigneeInfo.receiverZip = jtOrder["receiverZip"].ConvertToString();
             //订单详情
-            foreach (var item in jtOrder["itemOrderInfos"] as JToken)
+            foreach (var item in jtOrder["itemOrderInfos"])
             {
                 MogujieItemDetailInfo itemEx = new MogujieItemDetailInfo();
                 itemEx.img = item["img"].ConvertToString();

@@ -1273,7 +1273,7 @@ namespace Kingshop.Api
                 Decimal groupValue = row["GroupValue"].ConvertToDecimal();
                 // Times the threshold is reached, rounded down. Example: 250 against a group value
                 // of 100 gives 2, which multiplies the gift amount when LoopCalculate is Given.
-                int loop = ((int)Math.Floor(orderTotalValue / groupValue)).ConvertToInt();
+                int loop = (int)Math.Floor(orderTotalValue / groupValue);
                 int promoType = GetPromoPropByName(dtRPromoExProp, RPromoID, "GivenType").ConvertToInt();
                 int loopCalculate = GetPromoPropByName(dtRPromoExProp, RPromoID, "LoopCalculate").ConvertToInt();
                 DataRow[] rows = dtRPromoExContent.Select(string.Format("RPromoID = '{0}' AND GroupID = '{1}'", RPromoID, GroupID));

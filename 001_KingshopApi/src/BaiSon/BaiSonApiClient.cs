@@ -258,7 +258,7 @@ namespace Kingshop.Api.BaiSon
             JObject json = (JObject)JsonConvert.DeserializeObject(msg);
             // Success requires flag ACK and a data value other than the empty-input-stream text,
             // because the service can answer ACK for an empty request body.
-            if (json["flag"] != null && ((JToken)json["flag"]).ToString() == "ACK" && ((JToken)json["data"] ?? (JToken)string.Empty).ToString() != "输入流长度为0")
+            if (json["flag"] != null && json["flag"].ToString() == "ACK" && (json["data"] ?? (JToken)string.Empty).ToString() != "输入流长度为0")
             {
                 blSuccess = true;
             }
@@ -266,7 +266,7 @@ namespace Kingshop.Api.BaiSon
             {
                 // On refusal, msg is replaced with a readable reason, so the raw response appears
                 // only in the log above.
-                msg = "BaiSonAPI“ewms.billcancel.set”不允许取消订单，异常信息为：" + (json["data"] == null ? string.Empty : ((JToken)json["data"]).ToString());
+                msg = "BaiSonAPI“ewms.billcancel.set”不允许取消订单，异常信息为：" + (json["data"] == null ? string.Empty : json["data"].ToString());
             }
             return blSuccess;
         }

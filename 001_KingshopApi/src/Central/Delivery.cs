@@ -226,7 +226,7 @@ namespace Kingshop.Api.Central
 
                 // Platform 40 uses the same de-duplication and stores its sent lines in the split
                 // table with quantities.
-                if (Convert.ToInt32(_ksCustomerEx.PlatformID) == 40)
+                if (_ksCustomerEx.PlatformID == 40)
                 {
                     isJingDongCZApi = true;
                 }

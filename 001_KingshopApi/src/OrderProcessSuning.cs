@@ -31,8 +31,7 @@ namespace Kingshop.Api
                 }
 
                 orderEntity.PromotionDetails = TransPromotionToEntity(order);
-                var result = orderEntity;
-                return result;
+                return orderEntity;
             }
             catch
             {

@@ -64,7 +64,7 @@ namespace Kingshop.Api
             // Both flag1 (IsAccess) and IsSupportIncrement are needed to set flag. flag2
             // (multi-point) is considered only when that pair does not hold, so flag and flag2 are
             // never both set here.
-            if (_ksCustomerEx.PlatformID == 20) //若是是有赞抓取门店商品标记
+            if (_ksCustomerEx.PlatformID == (int)EPlatform.Youzan) //若是是有赞抓取门店商品标记
             {
                 if (new KS2_Options().IsOptionsTrue(_ksCustomerEx.KSCustomer_ID, EOptionsKey.IsAccess))
                 {
@@ -212,7 +212,7 @@ namespace Kingshop.Api
                 {
                     // The group-based path returns its own result, which becomes apiResult; a Code
                     // still 0 afterwards is turned into -1 by the check below.
-                    if (_ksCustomerEx.PlatformID == 20 && new KS2_Options().IsOptionsTrue(_ksCustomerEx.KSCustomer_ID, EOptionsKey.IsSupporterYouZanByGroup))
+                    if (_ksCustomerEx.PlatformID == (int)EPlatform.Youzan && new KS2_Options().IsOptionsTrue(_ksCustomerEx.KSCustomer_ID, EOptionsKey.IsSupporterYouZanByGroup))
                     {
                         //无门店有赞店 按分组获取商品
                         apiResult = GetOnlineGoodsByGroupId(0, dtBarcode);

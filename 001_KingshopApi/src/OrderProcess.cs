@@ -527,7 +527,7 @@ namespace Kingshop.Api
             int eExpressType;
             // The express type comes from the order only on these platforms and conditions.
             // Otherwise the shop's default is used.
-            if (order.PlatformID == 17 && order.IsJitx == 1)
+            if (order.PlatformID == (int)EPlatform.VIP && order.IsJitx == 1)
             {
                 eExpressType = 4;
             }
@@ -906,7 +906,7 @@ namespace Kingshop.Api
 
                 // For platform 1, a line whose barcode is still blank loses its goods number as
                 // well.
-                if (order.PlatformID == 1/*taobao*/)
+                if (order.PlatformID == (int)EPlatform.Taobao)
                 {
                     if (String.IsNullOrWhiteSpace(goods.BarCode))
                         goods.Goods_No = string.Empty;
@@ -930,7 +930,7 @@ namespace Kingshop.Api
         {
             // Platforms 24 and 12 keep the amounts sent by the marketplace unchanged.
             if (order.KS2_RetailOrderGoods == null || order.PlatformID == 24/*自有平台当当不进行计算*/
-                 || order.PlatformID == 12) //微商城订单二级商品有效，直接使用线上金额
+                 || order.PlatformID == (int)EPlatform.WEI_XIN_MALL) //微商城订单二级商品有效，直接使用线上金额
                 return;
 
             //以下平台订单折扣金额包含平台店铺优惠均分，是否使用折后价参与平均计算

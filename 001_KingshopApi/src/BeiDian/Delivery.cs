@@ -119,9 +119,9 @@ namespace Kingshop.Api.BeiDian
                 // The log becomes the exception text followed by the raw response. The response
                 // part is empty when the failure happened before the API call.
                 isSucceed = false;
-                var r = log;
+                var response = log;
                 log = ex.ToString();
-                log = log + "\n 返回数据:" + r;
+                log = log + "\n 返回数据:" + response;
                 CommonExtend.Log.SaveLog("Beidian.DeliverySend", log);
                 throw;
             }
@@ -129,8 +129,8 @@ namespace Kingshop.Api.BeiDian
             {
                 // Runs on success and failure alike. isSucceed is false whenever any exception was
                 // thrown.
-                var a = new {EOrderID = info.EOrderID, LogisticsID = info.LogisticsID, ExpressNo = info.ExpressNo};
-                var uploadInfo = Newtonsoft.Json.JsonConvert.SerializeObject(a);
+                var loggedRequest = new {EOrderID = info.EOrderID, LogisticsID = info.LogisticsID, ExpressNo = info.ExpressNo};
+                var uploadInfo = Newtonsoft.Json.JsonConvert.SerializeObject(loggedRequest);
                 new Dal.KS2_Delivery().InsertOrderStatusUploadLog(info.EOrderID, isSucceed, uploadInfo, log);
 
             }

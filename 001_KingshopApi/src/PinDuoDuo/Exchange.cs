@@ -176,37 +176,36 @@ namespace Kingshop.Api.PinDuoDuo
                     {
                         throw new Exception(ConvertService.ConvertToString(jInfo["error_response"]["error_code"]) + ":" + ConvertService.ConvertToString(jInfo["error_response"]["error_msg"]));
                     }
-                    JToken tid = jInfo;
-                    if (tid == null)
+                    if (jInfo == null)
                     {
                         Log.SaveLog(json);
                         throw new Exception("下载换货单详细异常");
                     }
-                    if (ConvertService.ConvertToInt(tid["error_code"]) != 0)
+                    if (ConvertService.ConvertToInt(jInfo["error_code"]) != 0)
                     {
-                        throw new Exception("error_code:" + ConvertService.ConvertToString(tid["error_code"]) + ";error_msg:" + ConvertService.ConvertToString(tid["error_msg"]) + ";sub_code:" + ConvertService.ConvertToString(tid["sub_code"]) + ";sub_msg:" + ConvertService.ConvertToString(tid["sub_msg"]) + ";");
+                        throw new Exception("error_code:" + ConvertService.ConvertToString(jInfo["error_code"]) + ";error_msg:" + ConvertService.ConvertToString(jInfo["error_msg"]) + ";sub_code:" + ConvertService.ConvertToString(jInfo["sub_code"]) + ";sub_msg:" + ConvertService.ConvertToString(jInfo["sub_msg"]) + ";");
                     }
                     var newRow = dtExchange.NewRow();
                     newRow["KSCustomer_ID"] = _ksCustomerEx.KSCustomer_ID;
-                    newRow["DisputeID"] = ConvertService.ConvertToString(tid["id"]);
+                    newRow["DisputeID"] = ConvertService.ConvertToString(jInfo["id"]);
                     // BizOrderID is order_sn followed by sku_id, both trimmed and with no
                     // separator.
-                    newRow["BizOrderID"] = ConvertService.ConvertToString(tid["order_sn"]).Trim() + ConvertService.ConvertToString(tid["sku_id"]).Trim();
-                    newRow["AlipayNo"] = ConvertService.ConvertToString(tid["order_sn"]);
-                    newRow["Status"] = ConvertService.ConvertToString(tid["after_sales_status"]);
-                    newRow["SellerLogisticNo"] = ConvertService.ConvertToString(tid["exchange_shipping_detail"]["merchant_exchange_trunk_number"]);
-                    newRow["SellerLogisticName"] = ConvertService.ConvertToString(tid["exchange_shipping_detail"]["merchant_exchange_ship_id"]);
-                    newRow["Reason"] = ConvertService.ConvertToString(tid["after_sales_reason"]);
-                    newRow["BoughtSku"] = ConvertService.ConvertToString(tid["sku_id"]);
-                    newRow["Num"] = ConvertService.ConvertToString(tid["goods_number"]);
-                    if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(tid["goods_price"])))
+                    newRow["BizOrderID"] = ConvertService.ConvertToString(jInfo["order_sn"]).Trim() + ConvertService.ConvertToString(jInfo["sku_id"]).Trim();
+                    newRow["AlipayNo"] = ConvertService.ConvertToString(jInfo["order_sn"]);
+                    newRow["Status"] = ConvertService.ConvertToString(jInfo["after_sales_status"]);
+                    newRow["SellerLogisticNo"] = ConvertService.ConvertToString(jInfo["exchange_shipping_detail"]["merchant_exchange_trunk_number"]);
+                    newRow["SellerLogisticName"] = ConvertService.ConvertToString(jInfo["exchange_shipping_detail"]["merchant_exchange_ship_id"]);
+                    newRow["Reason"] = ConvertService.ConvertToString(jInfo["after_sales_reason"]);
+                    newRow["BoughtSku"] = ConvertService.ConvertToString(jInfo["sku_id"]);
+                    newRow["Num"] = ConvertService.ConvertToString(jInfo["goods_number"]);
+                    if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(jInfo["goods_price"])))
                     {
-                        newRow["Price"] = ConvertService.ConvertToDecimal(tid["goods_price"]);
+                        newRow["Price"] = ConvertService.ConvertToDecimal(jInfo["goods_price"]);
                     }
-                    newRow["ExchangeSku"] = ConvertService.ConvertToString(tid["exchange_shipping_detail"]["sku_id_exchange"]);
-                    newRow["BuyerLogisticNo"] = ConvertService.ConvertToString(tid["exchange_shipping_detail"]["customer_send_back_trunk_number"]);
-                    newRow["BuyerLogisticName"] = ConvertService.ConvertToString(tid["exchange_shipping_detail"]["customer_send_back_ship_id"]);
-                    string buyerPhone = ConvertService.ConvertToString(tid["exchange_shipping_detail"]["merchant_exchange_detail_phone"]);
+                    newRow["ExchangeSku"] = ConvertService.ConvertToString(jInfo["exchange_shipping_detail"]["sku_id_exchange"]);
+                    newRow["BuyerLogisticNo"] = ConvertService.ConvertToString(jInfo["exchange_shipping_detail"]["customer_send_back_trunk_number"]);
+                    newRow["BuyerLogisticName"] = ConvertService.ConvertToString(jInfo["exchange_shipping_detail"]["customer_send_back_ship_id"]);
+                    string buyerPhone = ConvertService.ConvertToString(jInfo["exchange_shipping_detail"]["merchant_exchange_detail_phone"]);
                     // An encrypted phone is stored as ^^^cipher^^^ followed by the index value at
                     // level 2; the name and address use level 1. Plain values are stored as they
                     // are.
@@ -215,7 +214,7 @@ namespace Kingshop.Api.PinDuoDuo
                         buyerPhone = "^^^" + buyerPhone + "^^^" + PDDSafeController.GetIndexData(buyerPhone, 2);
                     }
                     newRow["BuyerPhone"] = buyerPhone;
-                    string buyerName = ConvertService.ConvertToString(tid["exchange_shipping_detail"]["merchant_exchange_detail_receiver"]);
+                    string buyerName = ConvertService.ConvertToString(jInfo["exchange_shipping_detail"]["merchant_exchange_detail_receiver"]);
                     if (PDDSafeController.isEncryptData(buyerName))
                     {
                         buyerName = "^^^" + buyerName + "^^^" + PDDSafeController.GetIndexData(buyerName, 1);
@@ -225,8 +224,8 @@ namespace Kingshop.Api.PinDuoDuo
                     // The address is made of ^^^-separated parts: province, city and town, then
                     // the detail. An encrypted detail gets extra separators and its index value
                     // appended.
-                    var BuyerAddress = ConvertService.ConvertToString(tid["exchange_shipping_detail"]["exchange_receiver_province"]) + "^^^" + ConvertService.ConvertToString(tid["exchange_shipping_detail"]["exchange_receiver_city"]) + "^^^" + ConvertService.ConvertToString(tid["exchange_shipping_detail"]["exchange_receiver_town"]) + "^^^";
-                    var receiver_address = ConvertService.ConvertToString(tid["exchange_shipping_detail"]["merchant_exchange_detail_address"]);
+                    var BuyerAddress = ConvertService.ConvertToString(jInfo["exchange_shipping_detail"]["exchange_receiver_province"]) + "^^^" + ConvertService.ConvertToString(jInfo["exchange_shipping_detail"]["exchange_receiver_city"]) + "^^^" + ConvertService.ConvertToString(jInfo["exchange_shipping_detail"]["exchange_receiver_town"]) + "^^^";
+                    var receiver_address = ConvertService.ConvertToString(jInfo["exchange_shipping_detail"]["merchant_exchange_detail_address"]);
                     if (PDDSafeController.isEncryptData(receiver_address))
                     {
                         BuyerAddress = BuyerAddress + "^^^";
@@ -238,19 +237,19 @@ namespace Kingshop.Api.PinDuoDuo
                         BuyerAddress = BuyerAddress + "^^^" + receiver_address;
                     }
                     newRow["BuyerAddress"] = BuyerAddress;
-                    newRow["GoodStatus"] = ConvertService.ConvertToString(tid["shipping_status"]);
+                    newRow["GoodStatus"] = ConvertService.ConvertToString(jInfo["shipping_status"]);
                     // TimeOut is left unset when expire_time is blank; Created and Modified are
                     // always converted.
-                    if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(tid["expire_time"])))
+                    if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(jInfo["expire_time"])))
                     {
-                        newRow["TimeOut"] = ConvertService.ConvertLongDateTime(ConvertService.ConvertToString(tid["expire_time"]));
+                        newRow["TimeOut"] = ConvertService.ConvertLongDateTime(ConvertService.ConvertToString(jInfo["expire_time"]));
                     }
-                    newRow["Created"] = ConvertService.ConvertLongDateTime(ConvertService.ConvertToString(tid["created_time"]));
-                    newRow["Modified"] = ConvertService.ConvertLongDateTime(ConvertService.ConvertToString(tid["updated_time"]));
+                    newRow["Created"] = ConvertService.ConvertLongDateTime(ConvertService.ConvertToString(jInfo["created_time"]));
+                    newRow["Modified"] = ConvertService.ConvertLongDateTime(ConvertService.ConvertToString(jInfo["updated_time"]));
 
                     //换货商品编码
-                    newRow["BoughtBarcode"] = GetBarcodeByWebBarcodeNum(ConvertService.ConvertToString(tid["sku_id"]));
-                    newRow["ExchangeBarcode"] = GetBarcodeByWebBarcodeNum(ConvertService.ConvertToString(tid["exchange_shipping_detail"]["sku_id_exchange"]));
+                    newRow["BoughtBarcode"] = GetBarcodeByWebBarcodeNum(ConvertService.ConvertToString(jInfo["sku_id"]));
+                    newRow["ExchangeBarcode"] = GetBarcodeByWebBarcodeNum(ConvertService.ConvertToString(jInfo["exchange_shipping_detail"]["sku_id_exchange"]));
                     dtExchange.Rows.Add(newRow);
                 }
 

@@ -34,17 +34,16 @@ namespace Kingshop.Api.Secoo
                 expressName = dr[0]["PlatformCode"].ToString();
             }
             var orderIds = info.EOrderID;
-            var expressNum = expressName;
             var expressNo = info.ExpressNo;
             // Send takes (expressNum, expressName, orderIds), but here the number goes in the
             // first slot and the name in the second, so the API receives expressNum as the waybill
             // number and expressName as the courier code.
-            var result = _apiClient.Send(expressNo, expressNum, orderIds);
+            var result = _apiClient.Send(expressNo, expressName, orderIds);
             if (!result.success)
             {
                 var msg =
                     string.Format("寺库发货通知失败[{0}],错误编号：{1},错误描述：{2},expressName:{3},express_no:{4}", info.EOrderID,
-                        result.error_code, result.error_msg, expressNum, expressNo);
+                        result.error_code, result.error_msg, expressName, expressNo);
                 apiResult.Code = -1;
                 apiResult.Msg = msg;
                 // Failure throws, so callers never get the -1 result; the message carries the

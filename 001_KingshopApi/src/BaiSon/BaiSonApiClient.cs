@@ -258,7 +258,7 @@ namespace Kingshop.Api.BaiSon
             JObject json = (JObject)JsonConvert.DeserializeObject(msg);
             // Success requires flag ACK and a data value other than the empty-input-stream text,
             // because the service can answer ACK for an empty request body.
-            if (json["flag"] != null && ((JToken)json["flag"]).ToString() == "ACK" && ((JToken)json["data"] ?? (JToken)string.Empty).ToString() != "输入流长度为0")
+            if (json["flag"] != null && json["flag"].ToString() == "ACK" && (json["data"] ?? (JToken)string.Empty).ToString() != "输入流长度为0")
             {
                 blSuccess = true;
             }
@@ -266,7 +266,7 @@ namespace Kingshop.Api.BaiSon
             {
                 // On refusal, msg is replaced with a readable reason, so the raw response appears
                 // only in the log above.
-                msg = "BaiSonAPI“ewms.billcancel.set”不允许取消订单，异常信息为：" + (json["data"] == null ? string.Empty : ((JToken)json["data"]).ToString());
+                msg = "BaiSonAPI“ewms.billcancel.set”不允许取消订单，异常信息为：" + (json["data"] == null ? string.Empty : json["data"].ToString());
             }
             return blSuccess;
         }
@@ -359,14 +359,14 @@ namespace Kingshop.Api.BaiSon
                 sbParams.AppendFormat("{0}={1}&", p.Key, HttpUtility.UrlEncode(p.Value));
             }
             sbParams.AppendFormat("{0}={1}", "sign", HttpUtility.UrlEncode(signResult));
-            string temp = sbParams.ToString();
+            string postBody = sbParams.ToString();
 
             //请求开始
             WebClient myWebClient = new WebClient();
             myWebClient.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
             // ASCII encoding is enough here because every value has already been URL-encoded to
             // ASCII. The response is decoded as UTF-8.
-            byte[] postData = System.Text.Encoding.ASCII.GetBytes(temp);
+            byte[] postData = System.Text.Encoding.ASCII.GetBytes(postBody);
             byte[] responseData = myWebClient.UploadData(url, "POST", postData);
             string promotion = Encoding.UTF8.GetString(responseData);
             return promotion;

@@ -15,7 +15,7 @@ namespace Torvoza.Kingshop.Commons
         [CentralParameter(PlatformCode = "caodong", IsJoinCentral = true, IsOrder = true, IsGoods = true, IsStock = true, IsDelivery = true, IsRefund = true, IsRefundStatus = true)]
         CaoDong = 47,
         // ApiFactory: "xiaodian", central classes for every job (ExchangeCentral, SendGoodsCancelCentral, SafeLogDouDian);
-        // Central/DouDianExpressEBill.cs:64; GetKS2CustomerForAutoReturnCentral lists 36.
+        // Central.DouDianExpressEBill; GetKS2CustomerForAutoReturnCentral lists 36.
         [CentralParameter(PlatformCode = "xiaodian", IsJoinCentral = true, IsOrder = true, IsGoods = true, IsStock = true, IsDelivery = true, IsRefund = true, IsRefundStatus = true, IsExchange = true, IsSendGoodsCancel = true, IsSafeLog = true)]
         XiaoDian = 36,
         // ApiFactory: "yike", OrderCentral, GoodsCentral, StockCentral, Central.Delivery, RefundCentral.
@@ -54,9 +54,9 @@ namespace Torvoza.Kingshop.Commons
         [CentralParameter(PlatformCode = "tmallglobal", IsJoinCentral = true, IsGoods = true)]
         TmallGlobal = 45,
         Am = 59,
-        // 39 "kuaishou": Central/KuaiShouExpressEBill.cs:16,64; the hub classes handle 39 for orders (OrderCentral.cs:40,227),
-        // stock against the downloaded online goods (StockCentral.cs:605), delivery (Central/Delivery.cs:188,1133,1160) and
-        // refunds (RefundCentral, KS2_OnlineRefund.cs:759, GetKS2CustomerForAutoReturnCentral); NewSafeLog: SafeLogKuaiShou.
+        // 39 "kuaishou": Central.KuaiShouExpressEBill; the hub classes handle 39 for orders (OrderCentral),
+        // stock against the downloaded online goods (StockCentral), delivery (Central.Delivery) and
+        // refunds (RefundCentral, KS2_OnlineRefund, GetKS2CustomerForAutoReturnCentral); NewSafeLog: SafeLogKuaiShou.
         [CentralParameter(PlatformCode = "kuaishou", IsJoinCentral = true, IsOrder = true, IsGoods = true, IsStock = true, IsDelivery = true, IsRefund = true, IsRefundStatus = true, IsSafeLog = true)]
         KuaiShou = 39,
         拼多多 = PinDuoDuo,

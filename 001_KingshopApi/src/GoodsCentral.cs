@@ -324,15 +324,16 @@ namespace Kingshop.Api
                     if (isSpecialMode)
                     {
                         // With no store failing, total is forced to 1. An incremental run where
-                        // nothing changed therefore still reports success.
+                        // nothing changed therefore still reports success. The last download time
+                        // moves on only then, so a failed store's window is fetched again.
                         if (!isHasError)
                         {
                             // 设置成1, 表示下载成功
                             total = 1;
-                        }
 
-                        //保存最后下载商品时间
-                        new KS2_Options().SaveOptionsData(this._ksCustomerEx.KSCustomer_ID, "KS2_LastDownOnlineGoodsTime", systemTime.ToString("yyyy-MM-dd HH:mm:ss"));
+                            //保存最后下载商品时间
+                            new KS2_Options().SaveOptionsData(this._ksCustomerEx.KSCustomer_ID, "KS2_LastDownOnlineGoodsTime", systemTime.ToString("yyyy-MM-dd HH:mm:ss"));
+                        }
                     }
 
                     if (total <= 0)

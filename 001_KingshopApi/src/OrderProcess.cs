@@ -245,8 +245,10 @@ namespace Kingshop.Api
             // different guids stay apart.
             this.InsertTempByDs(ds, guid);
             this.SaveByTemp(guid);
-            // Gift records from every batch this instance has processed are passed here.
+            // The gift records of this batch are saved, then cleared so that no later batch
+            // saves them again.
             this.SaveGivenQuantity(this._dtGivenContent);
+            this._dtGivenContent.Clear();
         }
 
         /// <summary>
@@ -1371,8 +1373,8 @@ namespace Kingshop.Api
                 temp.IsGiftGoods = true;
                 order.KS2_RetailOrderGoods.Add(temp);
             }
-            // Records build up in _dtGivenContent across calls and are written by
-            // SaveGivenQuantity after each batch save.
+            // Records build up in _dtGivenContent until the batch is saved, when
+            // SaveGivenQuantity writes them and they are cleared.
             this._dtGivenContent.Merge(dtGivenRecord);
         }
 

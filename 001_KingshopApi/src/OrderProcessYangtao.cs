@@ -79,6 +79,7 @@ namespace Kingshop.Api
             info.EOrderGoodsID = item.skuCode;//线上子订单编号
             info.Quantity = item.stock1.ConvertToInt();
             // supplyPrice1 is in cents; for example 1990 becomes 19.90.
+            info.UnitPrice = item.supplyPrice1.ConvertToDecimal() / 100;
             info.DiscountPrice = item.supplyPrice1.ConvertToDecimal() / 100;
             info.Discount = 1;
             // The line total is quantity times the unit price after division, because Discount is

@@ -742,12 +742,12 @@ namespace Kingshop.Dal
                 }
                     
                 // Optional columns go in only if they exist in the database and also in the source
-                // table. The SELECT INTO, the INSERT list and the SELECT list must apply the same
-                // filter so their columns line up.
-                if (OnlineGoodsExistColumn.Count(s => s.Value && dtOnlineGoods.Columns.Contains(s.Key)) > 0)
+                // table, where "[Long]" is the plain column Long. The SELECT INTO, the INSERT list
+                // and the SELECT list must apply the same filter so their columns line up.
+                if (OnlineGoodsExistColumn.Count(s => s.Value && dtOnlineGoods.Columns.Contains(s.Key.Trim('[', ']'))) > 0)
                 {
                     sb.Append(",");
-                    sb.AppendLine(string.Join(",", OnlineGoodsExistColumn.Where(s => s.Value && dtOnlineGoods.Columns.Contains(s.Key)).Select(s => s.Key)));
+                    sb.AppendLine(string.Join(",", OnlineGoodsExistColumn.Where(s => s.Value && dtOnlineGoods.Columns.Contains(s.Key.Trim('[', ']'))).Select(s => s.Key)));
                 }
 
                 // Duplicate incoming rows with the same customer, WebGoodsNum and WebBarcodeNum
@@ -774,10 +774,10 @@ namespace Kingshop.Dal
                 {
                     sb.AppendLine(",Properties");
                 }
-                if (OnlineGoodsExistColumn.Count(s => s.Value && dtOnlineGoods.Columns.Contains(s.Key)) > 0)
+                if (OnlineGoodsExistColumn.Count(s => s.Value && dtOnlineGoods.Columns.Contains(s.Key.Trim('[', ']'))) > 0)
                 {
                     sb.Append(",");
-                    sb.AppendLine(string.Join(",", OnlineGoodsExistColumn.Where(s => s.Value && dtOnlineGoods.Columns.Contains(s.Key)).Select(s => s.Key)));
+                    sb.AppendLine(string.Join(",", OnlineGoodsExistColumn.Where(s => s.Value && dtOnlineGoods.Columns.Contains(s.Key.Trim('[', ']'))).Select(s => s.Key)));
                 }
                 sb.AppendLine("                            )");
                 sb.AppendLine("SELECT KSCustomer_ID,Barcode,WebGoods_No,WebGoods_Name,Heavy,WebGoodsNum");
@@ -788,10 +788,10 @@ namespace Kingshop.Dal
                 {
                     sb.AppendLine(",Properties");
                 }
-                if (OnlineGoodsExistColumn.Count(s => s.Value && dtOnlineGoods.Columns.Contains(s.Key)) > 0)
+                if (OnlineGoodsExistColumn.Count(s => s.Value && dtOnlineGoods.Columns.Contains(s.Key.Trim('[', ']'))) > 0)
                 {
                     sb.Append(",");
-                    sb.AppendLine(string.Join(",", OnlineGoodsExistColumn.Where(s => s.Value && dtOnlineGoods.Columns.Contains(s.Key)).Select(s => s.Key)));
+                    sb.AppendLine(string.Join(",", OnlineGoodsExistColumn.Where(s => s.Value && dtOnlineGoods.Columns.Contains(s.Key.Trim('[', ']'))).Select(s => s.Key)));
                 }
                 sb.AppendLine("  FROM [" + tbOnLineGoodsRowNum + "]");
                 // Only one row per key is inserted. For example, three incoming rows for the same

@@ -485,8 +485,8 @@ namespace Kingshop.Dal
                             }
                         }
                         #endregion
-                        // The table is cleared only on success. After a rollback, stale IDs would
-                        // remain for the next order's update.
+                        // The table is cleared here and in the catch below, so no IDs are left for
+                        // the next order's update.
                         updatedRetailOrderLogisticsIDTable.Clear();
 
                         dtResult.Rows.Add(dr);
@@ -496,6 +496,7 @@ namespace Kingshop.Dal
                     {
                         if (tran != null)
                             tran.Rollback();
+                        updatedRetailOrderLogisticsIDTable.Clear();
 
                         // sb holds the last SQL that was built, which gives the log the failing
                         // statement.

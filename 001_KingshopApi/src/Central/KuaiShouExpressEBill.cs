@@ -66,13 +66,17 @@ namespace Kingshop.Api.Central
             JObject newObj;
             try
             {
-                // The parse only checks that the reply is JSON; its contents are not examined, so
-                // any reply that parses returns the default result.
                 newObj = JsonConvert.DeserializeObject(json) as JObject;
             }
             catch
             {
                 throw new Exception("解析中台消息失败：" + json);
+            }
+            // A reply whose code is not "0" reports a failed cancel.
+            if (newObj["code"] != null && newObj["code"].ToString() != "0")
+            {
+                result.Code = -1;
+                result.Msg = CommonExtend.ConvertService.ConvertToString(newObj["message"]);
             }
           
             return result;

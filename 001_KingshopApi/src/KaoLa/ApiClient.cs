@@ -180,7 +180,7 @@ namespace Kingshop.Api.KaoLa
             var method = "kaola.item.searchBasicByCondition";
             IDictionary<string, string> dic = new Dictionary<string, string>();
             //item_status ；1、待上架；2、在售；3、仓库中；4、已售罄
-            dic.Add("page_no", "1000");
+            dic.Add("page_no", "1");
             dic.Add("page_size", "1");
             string retVal = CallApi(method, dic);
             int goodsTotal = 0;
@@ -707,8 +707,8 @@ namespace Kingshop.Api.KaoLa
 
                     resultList.Add(item);
                 }
-                // goodsTotal counts only the items in this reply, not the shop total.
-                goodsTotal = resultList.Count();
+                // goodsTotal is the shop total the reply gives, not the items on this page.
+                goodsTotal = ConvertService.ConvertToInt(objSource["kaola_item_searchBasicByCondition_response"]["total_count"]);
             }
             catch (Exception ex)
             {

@@ -461,15 +461,6 @@ namespace Kingshop.Api.YinTai
             byte[] data;
             HttpWebRequest webrequest;
             data = Encoding.UTF8.GetBytes(ApiParamterstr);
-            webrequest = GetWebRequest(APIURL, "POST");
-            webrequest.ContentType = "application/x-www-form-urlencoded;charset=utf-8";
-            webrequest.Headers.Add("ClientName", _ksCustomerEx.AppKey);
-            webrequest.Headers.Add("ClientId", _ksCustomerEx.AppKey);
-            webrequest.Headers.Add("Language", "Chinese");
-            ////' 发送参数
-            Stream requestStream = webrequest.GetRequestStream();
-            requestStream.Write(data, 0, data.Length);
-            requestStream.Close();
             string returnResult = string.Empty;
             // Up to three attempts: a failure that mentions an internal server error or gateway
             // timeout waits one second and tries again while more than one attempt remains; any
@@ -482,8 +473,16 @@ namespace Kingshop.Api.YinTai
                     // The call is recorded before each attempt, so a retried request is counted
                     // more than once.
                     Tool.CallApiSuccess(_ksCustomerEx.SellerNo, _platformName, method);
-                    // Every retry asks the same request object for a response; the body was
-                    // written once, before the loop.
+                    // Every attempt sends a new request with the same body.
+                    webrequest = GetWebRequest(APIURL, "POST");
+                    webrequest.ContentType = "application/x-www-form-urlencoded;charset=utf-8";
+                    webrequest.Headers.Add("ClientName", _ksCustomerEx.AppKey);
+                    webrequest.Headers.Add("ClientId", _ksCustomerEx.AppKey);
+                    webrequest.Headers.Add("Language", "Chinese");
+                    ////' 发送参数
+                    Stream requestStream = webrequest.GetRequestStream();
+                    requestStream.Write(data, 0, data.Length);
+                    requestStream.Close();
                     HttpWebResponse httpResponse = (HttpWebResponse)webrequest.GetResponse();
                     // The response's declared charset picks the decoding; an empty or unknown name
                     // makes GetEncoding throw.

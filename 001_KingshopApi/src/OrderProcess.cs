@@ -783,6 +783,7 @@ namespace Kingshop.Api
                         BarCode = goods.BarCode,
                         Quantity = goods.Quantity,
                         SkuPropertiesName = goods.SkuPropertiesName,
+                        WebBarcodeNum = goods.WebBarcodeNum,
                         DiscountPrice = goods.DiscountPrice,
                         UnitPrice = goods.UnitPrice,
                         Discount = goods.Discount,

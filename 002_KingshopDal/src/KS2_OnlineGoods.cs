@@ -2365,28 +2365,28 @@ namespace Kingshop.Dal
                         }
                  if (jsonSkuPropertiesName == null) continue;
 
-                    string size = ConvertService.ConvertToString(jsonSkuPropertiesName["尺码"]).Trim();
+                    string size = ConvertService.ConvertToString(jsonSkuPropertiesName["尺码"]).Trim().Replace("'", "''");
                     if (!string.IsNullOrEmpty(size))
                     {
-                        // Values are placed inside DataTable.Select filter strings. A value
-                        // containing a quote character breaks the filter expression.
+                        // Values are placed inside DataTable.Select filter strings, so each
+                        // quote is doubled.
                         strWhere = strWhere + " AND Size='" + size + "'";
                     }
-                    string color = ConvertService.ConvertToString(jsonSkuPropertiesName["颜色"]).Trim();
+                    string color = ConvertService.ConvertToString(jsonSkuPropertiesName["颜色"]).Trim().Replace("'", "''");
                     if (!string.IsNullOrEmpty(color))
                     {
                         // Color matches either the color code or the color name from vGoodsColor.
                         strWhere = strWhere + " AND (ColorID='" + color + "' OR Color='" + color + "')";
                     }
-                    string inlong = ConvertService.ConvertToString(jsonSkuPropertiesName["内长"]).Trim();
+                    string inlong = ConvertService.ConvertToString(jsonSkuPropertiesName["内长"]).Trim().Replace("'", "''");
                     if (!string.IsNullOrEmpty(inlong))
                     {
                         strWhere = strWhere + " AND [long]='" + inlong + "'";
                     }
-                    strWhere = strWhere + " AND WebGoods_No='" + ConvertService.ConvertToString(dr["WebGoods_No"]).Trim() + "' ";
+                    strWhere = strWhere + " AND WebGoods_No='" + ConvertService.ConvertToString(dr["WebGoods_No"]).Trim().Replace("'", "''") + "' ";
                            }
                         else{
-                               strWhere = strWhere + " AND WebGoods_No='" + ConvertService.ConvertToString(dr["WebGoods_No"]).Trim() + "' ";
+                               strWhere = strWhere + " AND WebGoods_No='" + ConvertService.ConvertToString(dr["WebGoods_No"]).Trim().Replace("'", "''") + "' ";
 }
                    
 
